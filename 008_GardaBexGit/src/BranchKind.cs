@@ -9,5 +9,5 @@ public enum BranchKind
     /// <summary>
     /// Remote-only branches exist on origin without a local branch.
     /// </summary>
-    RemoteOnly
+    Remote
 }

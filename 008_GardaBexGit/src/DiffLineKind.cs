@@ -10,5 +10,5 @@ public enum DiffLineKind
     /// <summary>
     /// Context lines appear on both sides of a hunk.
     /// </summary>
-    Removed
+    Deleted
 }

@@ -489,7 +489,7 @@ public sealed class GitService : IGitService
             {
                 // Collect the remote candidate here and filter it against
                 // the complete set of local short-names in pass 2 below.
-                remotes.Add(new BranchInfo(shortName, BranchKind.RemoteOnly, lastCommitAt));
+                remotes.Add(new BranchInfo(shortName, BranchKind.Remote, lastCommitAt));
             }
         }
 

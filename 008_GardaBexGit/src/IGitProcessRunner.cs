@@ -14,6 +14,6 @@ public interface IGitProcessRunner
     Task<GitResult> RunAsync(
         String workingDirectory,
         IReadOnlyList<String> arguments,
-        IReadOnlyDictionary<String, String>? environment = null,
+        IReadOnlyDictionary<String, String?>? environmentVariables = null,
         CancellationToken ct = default);
 }

@@ -58,7 +58,7 @@ public interface IGitService
     /// For the main worktree:   {cwd}/.git (directory).
     /// For a linked worktree:   the path stored in the .git file, e.g. /repo/.git/worktrees/foo.
     /// </summary>
-    Task<String> GetGitDirAsync(String workingDirectory, CancellationToken ct = default);
+    Task<String?> GetGitDirAsync(String workingDirectory, CancellationToken ct = default);
 
     /// <summary>
     /// Runs <c>git worktree add</c>. If <paramref name="createBranch"/> is true, the branch is
@@ -102,7 +102,7 @@ public interface IGitService
     /// <summary>
     /// Returns dirty/ahead status for a worktree by running <c>git status --porcelain --branch</c>.
     /// </summary>
-    Task<(Boolean IsDirty, Int32 Ahead)> GetWorktreeStatusAsync(String worktreePath, CancellationToken ct = default);
+    Task<(Boolean HasUncommittedChanges, Int32 DirtyFileCount)> GetWorktreeStatusAsync(String worktreePath, CancellationToken ct = default);
 
     /// <summary>
     /// Returns <see langword="true"/> when <paramref name="path"/> is a linked worktree — a secondary
