@@ -10,7 +10,7 @@ namespace GardaBex.Sound;
 ///
 /// Kind routing:
 /// <list type="bullet">
-///   <item><description><see cref="FinishNotificationKind.Completed"/> → <see cref="INotificationService.NotifyFinish"/>
+///   <item><description><see cref="FinishNotificationKind.TurnEnd"/> → <see cref="INotificationService.NotifyFinish"/>
 ///   only when <c>Capabilities.TurnEndTaskbarFlash</c> is set.</description></item>
 ///   <item><description>Every other kind → <see cref="INotificationService.NotifyFinish"/> unconditionally.</description></item>
 ///   <item><description>Every kind → <see cref="ISoundCueService.PlayFinish"/> when <c>Capabilities.SoundEnabled</c> is set.</description></item>
@@ -37,8 +37,8 @@ public static class SessionFinishFanOut
         ArgumentNullException.ThrowIfNull(capabilities);
         ArgumentNullException.ThrowIfNull(logger);
 
-        // Completed notifications only when the taskbar-flash capability allows; other kinds always notify.
-        if ((kind != FinishNotificationKind.Completed) || capabilities.TurnEndTaskbarFlash)
+        // Turn-end notifications only when the taskbar-flash capability allows; other kinds always notify.
+        if ((kind != FinishNotificationKind.TurnEnd) || capabilities.TurnEndTaskbarFlash)
         {
             // Each call is wrapped separately, so a notification failure never skips the sound.
             try { notifications.NotifyFinish(session, kind); }

@@ -1,4 +1,5 @@
 using GardaBex.Skins;
+using NAudio.Wave;
 
 namespace GardaBex.Sound;
 

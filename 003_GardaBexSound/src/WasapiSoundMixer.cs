@@ -1,3 +1,5 @@
+using NAudio.Wave;
+
 namespace GardaBex.Sound;
 
 /// <summary>

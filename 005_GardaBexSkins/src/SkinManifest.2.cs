@@ -94,6 +94,39 @@ internal sealed class AnimationClipConverter : JsonConverter<AnimationClipDto>
         => throw new NotSupportedException("AnimationClipDto is read-only.");
 }
 
+// ─── TweakDto / OverlaySpecDto / SoundEntryDto ───────────────────────────────
+
+internal sealed class TweakDto
+{
+    [JsonPropertyName("type")] public string? Type { get; set; }
+    [JsonPropertyName("key")] public string? Key { get; set; }
+    [JsonPropertyName("label")] public string? Label { get; set; }
+    [JsonPropertyName("min")] public double? Min { get; set; }
+    [JsonPropertyName("max")] public double? Max { get; set; }
+    [JsonPropertyName("step")] public double? Step { get; set; }
+    [JsonPropertyName("unit")] public string? Unit { get; set; }
+    [JsonPropertyName("options")] public List<string?>? Options { get; set; }
+    [JsonPropertyName("default")]
+    [JsonConverter(typeof(PolymorphicDefaultConverter))]
+    public TweakDefault? Default { get; set; }
+
+    [JsonIgnore] public double? DefaultNumber => Default?.Number;
+    [JsonIgnore] public bool? DefaultBool => Default?.Boolean;
+    [JsonIgnore] public string? DefaultString => Default?.String;
+}
+
+internal sealed class OverlaySpecDto
+{
+    [JsonPropertyName("fields")] public List<string?>? Fields { get; set; }
+    [JsonPropertyName("position")] public string? Position { get; set; }
+}
+
+internal sealed class SoundEntryDto
+{
+    [JsonPropertyName("file")] public string? File { get; set; }
+    [JsonPropertyName("label")] public string? Label { get; set; }
+}
+
 // ─── SkinSizeDto ──────────────────────────────────────────────────────────────
 
 internal sealed class SkinSizeDto

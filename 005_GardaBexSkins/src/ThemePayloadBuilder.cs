@@ -50,14 +50,14 @@ public static class ThemePayloadBuilder
         }
 
         return new ThemePayload(
-            Dark: isDark,
-            ThemeName: isDark ? "dark" : "light",
+            IsDark: isDark,
+            Mode: isDark ? "dark" : "light",
             Background: Required(RequiredFieldBrushKeys["background"]),
             Foreground: Required(RequiredFieldBrushKeys["foreground"]),
             Subtle: Required(RequiredFieldBrushKeys["subtle"]),
             Accent: Required(RequiredFieldBrushKeys["accent"]),
             Critical: Required(RequiredFieldBrushKeys["critical"]),
-            Status: status);
+            Statuses: status);
 
         // Treats both null and empty as missing, so a lookup that returns "" for an absent key
         // still throws instead of sending a blank colour.

@@ -893,7 +893,7 @@ public class SessionManager : IAsyncDisposable
                 CreateAndSwitchWorktree cw =>
                     await _gitService.AddWorktreeAsync(
                         await GetMainRepoPathFor(session, ct).ConfigureAwait(false),
-                        cw.NewPath, cw.Branch, ct: ct).ConfigureAwait(false),
+                        cw.NewPath, cw.Branch, createBranch: true, ct: ct).ConfigureAwait(false),
                 ChangeWorkingDirectory cd => new Git.GitResult(0, "", ""),
                 _ => throw new InvalidOperationException("Unknown BindingChange case: " + change.GetType().Name),
             };
@@ -1611,7 +1611,7 @@ public class SessionManager : IAsyncDisposable
             // An idle prompt or a turn end means claude is back at its prompt. The whole gate is
             // discarded, including grants that never received a closing event.
             case HookEventKind.Notification when HookEventRouter.IsIdlePromptNotification(evt):
-            case HookEventKind.TurnEnd:
+            case HookEventKind.Stop:
                 // The session is back at its prompt: no permission window
                 // can still be open.
                 _permissionGates.TryRemove(sessionId, out _);
@@ -2001,7 +2001,7 @@ public class SessionManager : IAsyncDisposable
         // still open, busyAfter stays true and no toast fires until they finish.
         var busyTransition = busyBefore && !busyAfter && statusAfter == SessionStatus.Waiting;
         var idleHookOrTurnEnd =
-            evt.Event == HookEventKind.TurnEnd ||
+            evt.Event == HookEventKind.Stop ||
             (evt.Event == HookEventKind.Notification && HookEventRouter.IsIdlePromptNotification(evt));
 
         // The "I'm free" cue is a long-task-completion signal: only fire when
@@ -2261,9 +2261,9 @@ public class SessionManager : IAsyncDisposable
             Raise(
                 SessionBranchChanged,
                 new SessionBranchChangedEventArgs(
-                    Session: session,
-                    OldBranch: previous,
-                    NewBranch: branchRead));
+                    session,
+                    previous,
+                    branchRead));
         }
     }
 
@@ -2304,7 +2304,7 @@ public class SessionManager : IAsyncDisposable
         // If BranchReconciling transitioned from false to true, the flag changed → fire the event
         if (flagWasPreviouslyClear)
         {
-            Raise(SessionBranchStateChanged, new SessionBranchStateChangedEventArgs(session, BranchReconciling: true, BranchLookupFailed: previouslyFailed));
+            Raise(SessionBranchStateChanged, new SessionBranchStateChangedEventArgs(session, reconciling: true, lookupFailed: previouslyFailed));
         }
 
         // Outside the lock: do the lookup + UI publication. ConfigureAwait(false)
@@ -2382,15 +2382,15 @@ public class SessionManager : IAsyncDisposable
         // Always raise the state-changed event (whether or not the flag transitioned),
         // so consumers can drive retry-in-progress affordances from the BranchReconciling
         // bit without needing a per-call value comparison.
-        Raise(SessionBranchStateChanged, new SessionBranchStateChangedEventArgs(session, BranchReconciling: false, BranchLookupFailed: session.BranchLookupFailed));
+        Raise(SessionBranchStateChanged, new SessionBranchStateChangedEventArgs(session, reconciling: false, lookupFailed: session.BranchLookupFailed));
 
         if (failureFlagSet)
         {
             Raise(
                 SessionBranchLookupFailed,
                 new SessionBranchLookupFailedEventArgs(
-                    Session: session,
-                    Message: failureMessage));
+                    session,
+                    failureMessage));
         }
 
         if (branchChanged)
@@ -2398,9 +2398,9 @@ public class SessionManager : IAsyncDisposable
             Raise(
                 SessionBranchChanged,
                 new SessionBranchChangedEventArgs(
-                    Session: session,
-                    OldBranch: oldBranchValue,
-                    NewBranch: newBranch));
+                    session,
+                    oldBranchValue,
+                    newBranch));
 
             // Best-effort persist of the new branch value. PersistAsync
             // re-acquires the same SemaphoreSlim(1,1) gate, so this stays

@@ -21,9 +21,9 @@ public interface IPtySession : IDisposable
     /// </summary>
     ChannelReader<ReadOnlyMemory<byte>> Output { get; }
 
-    Task WriteAsync(ReadOnlyMemory<byte> data, CancellationToken ct);
+    Task WriteAsync(ReadOnlyMemory<byte> data, CancellationToken ct = default);
 
-    Task ResizeAsync(short columns, short rows, CancellationToken ct);
+    Task ResizeAsync(short columns, short rows, CancellationToken ct = default);
 
     Task StopAsync(TimeSpan grace, CancellationToken ct);
 }

@@ -10,7 +10,7 @@ public static class DiffOverlay
 {
     /// <summary>Tags added and deleted lines in <paramref name="full"/> whose content also
     /// appears in <paramref name="committed"/> as <see cref="DiffOrigin.Committed"/>; other
-    /// added and deleted lines become <see cref="DiffOrigin.Worktree"/>, and all remaining
+    /// added and deleted lines become <see cref="DiffOrigin.Uncommitted"/>, and all remaining
     /// lines <see cref="DiffOrigin.Committed"/>.</summary>
     public static DiffModel Merge(DiffModel full, DiffModel committed)
     {
@@ -62,8 +62,8 @@ public static class DiffOverlay
                     // Committed, Worktree in file order.
                     var origin = line.Kind switch
                     {
-                        DiffLineKind.Added => Consume(addBag, line.Content) ? DiffOrigin.Committed : DiffOrigin.Worktree,
-                        DiffLineKind.Deleted => Consume(deleteBag, line.Content) ? DiffOrigin.Committed : DiffOrigin.Worktree,
+                        DiffLineKind.Added => Consume(addBag, line.Content) ? DiffOrigin.Committed : DiffOrigin.Uncommitted,
+                        DiffLineKind.Deleted => Consume(deleteBag, line.Content) ? DiffOrigin.Committed : DiffOrigin.Uncommitted,
                         _ => DiffOrigin.Committed,
                     };
                     lines.Add(line with { Origin = origin });

@@ -74,7 +74,7 @@ public sealed class EntitlementService : IEntitlementService, IDisposable
             return EntitlementState.Entitled.Instance;
         }
 
-        if (claim.Status == SubscriptionStatus.CancelledAtPeriodEnd)
+        if (claim.Status == SubscriptionStatus.Canceled)
         {
             // A cancelled subscription keeps access strictly until its
             // already-paid period ends; lapse is immediate past that point

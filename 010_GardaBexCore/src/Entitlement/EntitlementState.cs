@@ -2,13 +2,6 @@ using GardaBex.Billing;
 
 namespace GardaBex.Core.Entitlement;
 
-public enum LockedReason
-{
-    NotSignedIn,
-    NoSubscription,
-    PaymentLapsed,
-}
-
 /// <summary>
 /// Closed set of states: Entitled is a singleton, while SoftWarn and Locked compare by value, which
 /// is how RecomputeAndRaise skips no-op changes.

@@ -29,7 +29,7 @@ public static class PersonalizationPolicy
 
 /// <summary>
 /// The tier-aware session cap. Not a raw count check: a session whose
-/// terminal exited (<see cref="SessionStatus.Completed"/>) or whose pane
+/// terminal exited (<see cref="SessionStatus.Stopped"/>) or whose pane
 /// died (<see cref="SessionStatus.Errored"/>) frees its slot even though its
 /// worktree note may still read active. Reuses the existing status values
 /// rather than adding a new one.
@@ -37,11 +37,11 @@ public static class PersonalizationPolicy
 public static class SessionCapPolicy
 {
     /// <summary>
-    /// Every status other than Completed and Errored holds a slot, including any status added
+    /// Every status other than Stopped and Errored holds a slot, including any status added
     /// later.
     /// </summary>
     public static bool IsActive(SessionStatus status) =>
-        status is not (SessionStatus.Completed or SessionStatus.Errored);
+        status is not (SessionStatus.Stopped or SessionStatus.Errored);
 
     /// <summary>
     /// Counts the slot-holding statuses in a snapshot taken at the start of a

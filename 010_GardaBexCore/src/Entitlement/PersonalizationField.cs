@@ -4,17 +4,18 @@ namespace GardaBex.Core.Entitlement;
 public enum PersonalizationField
 {
     /// <summary>
-    /// Values are not grouped by area: TerminalFontSize and TerminalLineHeight follow Theme, so
+    /// Values are not grouped by area: FontSize and TerminalLineHeight follow Theme, so
     /// append new fields at the end.
     /// </summary>
-    TerminalForeground = 0,
-    TerminalBackground = 1,
-    TerminalFontFamily = 2,
+    Foreground = 0,
+    Background = 1,
+    FontFamily = 2,
     BoardBackground = 3,
     BoardSize = 4,
     BoardSpacing = 5,
     SkinTweak = 6,
     Theme = 7,
-    TerminalFontSize = 8,
+    FontSize = 8,
     TerminalLineHeight = 9,
+    HighContrastOverride = 10,
 }

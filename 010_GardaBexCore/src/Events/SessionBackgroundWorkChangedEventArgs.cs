@@ -1,4 +1,3 @@
-using GardaBex.Core.Sessions;
 
 namespace GardaBex.Core.Events;
 

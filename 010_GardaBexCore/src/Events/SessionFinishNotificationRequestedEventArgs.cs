@@ -1,5 +1,4 @@
 using GardaBex.Core.Notifications;
-using GardaBex.Core.Sessions;
 
 namespace GardaBex.Core.Events;
 

@@ -330,7 +330,7 @@ public static class ModelPickerParser
             string alias = ResolveAlias(displayName);
             results.Add(new ProbedModel(
                 Alias: alias,
-                Name: ExtractFriendlyName(description) ?? displayName,
+                DisplayName: ExtractFriendlyName(description) ?? displayName,
                 Description: description,
                 SupportsEffort: true,
                 EffortLevels: Array.Empty<string>(),

@@ -6,11 +6,11 @@ namespace GardaBex.Core.Notifications;
 /// One audio-output endpoint: the render-endpoint id, a human-readable name,
 /// and whether this endpoint is the Windows-default device.
 /// </summary>
-/// <param name="DeviceId">Render-endpoint id.</param>
+/// <param name="Id">Render-endpoint id.</param>
 /// <param name="FriendlyName">Human-readable device name.</param>
 /// <param name="IsDefault">True when this endpoint is the Windows-default playback device.</param>
 public sealed record AudioOutputDeviceOption(
-    string DeviceId,
+    string Id,
     string FriendlyName,
     bool IsDefault);
 
@@ -34,17 +34,17 @@ public interface IAudioOutputController
     /// <summary>
     /// The last user-selected render-endpoint id; empty means the Windows-default device.
     /// </summary>
-    string SavedDeviceId { get; }
+    string? SavedDeviceId { get; }
 
     /// <summary>
     /// The render-endpoint id in use; empty means the Windows-default device.
     /// </summary>
-    string ActiveDeviceId { get; }
+    string? ActiveDeviceId { get; }
 
     /// <summary>
     /// Human-readable name of the endpoint in use.
     /// </summary>
-    string ActiveDeviceName { get; }
+    string? ActiveDeviceName { get; }
 
     /// <summary>Raised whenever the saved/active device state changes.</summary>
     event EventHandler StateChanged;

@@ -86,7 +86,7 @@ public sealed class ThemeService : IThemeService, IDisposable
         {
             ThemeMode.Dark => ResolvedTheme.Dark,
             ThemeMode.Light => ResolvedTheme.Light,
-            ThemeMode.FollowOS => GetOsTheme(),
+            ThemeMode.System => GetOsTheme(),
             _ => ResolvedTheme.Dark,
         };
     }
@@ -100,12 +100,12 @@ public sealed class ThemeService : IThemeService, IDisposable
 
     private void EnsureOsSubscription()
     {
-        if (_mode is ThemeMode.FollowOS && !_osSubscribed)
+        if (_mode is ThemeMode.System && !_osSubscribed)
         {
             _uiSettings.ColorValuesChanged += OnOsColorsChanged;
             _osSubscribed = true;
         }
-        else if (_mode is not ThemeMode.FollowOS && _osSubscribed)
+        else if (_mode is not ThemeMode.System && _osSubscribed)
         {
             _uiSettings.ColorValuesChanged -= OnOsColorsChanged;
             _osSubscribed = false;
@@ -120,7 +120,7 @@ public sealed class ThemeService : IThemeService, IDisposable
         {
             // The system event may still arrive after unsubscribing or disposal; this check
             // ignores such late calls.
-            if (_disposed || _mode is not ThemeMode.FollowOS)
+            if (_disposed || _mode is not ThemeMode.System)
                 return;
 
             newTheme = GetOsTheme();
