@@ -57,12 +57,12 @@ public static partial class GitDiffParser
                 else if (line.StartsWith("Binary files ", StringComparison.Ordinal) || line.StartsWith("GIT binary patch", StringComparison.Ordinal)) file.IsBinary = true;
                 else if (line.StartsWith("--- ", StringComparison.Ordinal))
                 {
-                    var p = line[4..];
+                    var p = line[4..].TrimEnd('\t'); // git appends a tab when the path holds a space
                     if (p.StartsWith("a/", StringComparison.Ordinal)) file.OldPath = p[2..];
                 }
                 else if (line.StartsWith("+++ ", StringComparison.Ordinal))
                 {
-                    var p = line[4..];
+                    var p = line[4..].TrimEnd('\t');
                     if (p.StartsWith("b/", StringComparison.Ordinal)) file.NewPath = p[2..];
                 }
             }
