@@ -6,8 +6,9 @@
   const webview = window.chrome && window.chrome.webview;
   const post = msg => webview && webview.postMessage(JSON.stringify(msg));
 
-  // Private OSC carrying "percent;used;total" for the context meter (forwarded as "context").
-  const CONTEXT_OSC = 7717;
+  // Claude Code's context readout in the terminal text, e.g. "85k/200k tokens (42%)",
+  // forwarded as "context" for the card's context meter.
+  const CONTEXT_READOUT = /(\d+(?:\.\d+)?)k\/(\d+(?:\.\d+)?)k tokens \((\d+(?:\.\d+)?)%\)/;
 
   const container = document.getElementById('terminals');
   const sessions = new Map();   // sessionId -> { term, fit, el }
@@ -47,13 +48,6 @@
     term.onResize(({ cols, rows }) => post({ type: 'resize', sessionId: id, cols, rows }));
     term.buffer.onBufferChange(buf =>
       post({ type: 'altBuffer', sessionId: id, active: buf.type === 'alternate' }));
-    term.parser.registerOscHandler(CONTEXT_OSC, payload => {
-      const [percent, used, total] = payload.split(';').map(Number);
-      if ([percent, used, total].every(Number.isFinite)) {
-        post({ type: 'context', sessionId: id, percent, used: Math.trunc(used), total: Math.trunc(total) });
-      }
-      return true;
-    });
     term.attachCustomKeyEventHandler(ev => onKey(id, term, ev));
   }
 
@@ -122,7 +116,16 @@
       appearance.delete(m.sessionId);
       if (visibleId === m.sessionId) visibleId = null;
     },
-    output: m => { const s = sessions.get(m.sessionId); if (s) s.term.write(m.text); },
+    output: m => {
+      const s = sessions.get(m.sessionId);
+      if (!s) return;
+      s.term.write(m.text);
+      const c = CONTEXT_READOUT.exec(m.text);
+      if (c) {
+        post({ type: 'context', sessionId: m.sessionId, percent: Number(c[3]),
+               used: Math.round(Number(c[1]) * 1000), total: Math.round(Number(c[2]) * 1000) });
+      }
+    },
     setAppearance: m => {
       appearance.set(m.sessionId, m);
       const s = sessions.get(m.sessionId);
