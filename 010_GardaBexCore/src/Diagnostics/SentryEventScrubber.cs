@@ -346,6 +346,7 @@ public static class SentryEventScrubber
             return false;
         }
 
-        return WindowsUserSegmentRegex.IsMatch(candidate);
+        return WindowsUserSegmentRegex.IsMatch(candidate)
+            || candidate.Contains(WindowsUserSegmentReplacement, StringComparison.Ordinal);
     }
 }
