@@ -1,0 +1,175 @@
+using System.Text;
+using GardaBex.ConPty;
+using GardaBex.Core;
+using GardaBex.Core.HookChannel;
+using GardaBex.Persistence;
+using GardaBex.Persistence.Models;
+
+namespace GardaBex.Tests.Sessions;
+
+/// <summary>
+/// Sessions end to end, joined as the composition root joins them: SessionManager over the real
+/// PTY factory, the JSON state store under a temp data root, the hook settings writer, a hook pipe
+/// server per spawn, the router and the built gardabex-hook. claude.exe is the stand-in built from
+/// stubs/ClaudeCode, found on PATH. Sessions are put on the board the way the app restores it at
+/// start (state file, then LoadAsync). The hook helper's trace log goes under the temp root through
+/// XDG_DATA_HOME, which the spawned processes inherit from this one.
+/// </summary>
+public sealed class SessionJobTests : IAsyncLifetime
+{
+    // This assembly runs from tests/GardaBex.Tests/bin/<Configuration>/<tfm>; the stand-in builds to
+    // stubs/ClaudeCode/bin/<Configuration>/net10.0.
+    private static readonly string StandInDir = Path.GetFullPath(Path.Combine(
+        AppContext.BaseDirectory, "../../../../../stubs/ClaudeCode/bin",
+        Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)))!,
+        "net10.0"));
+
+    private readonly string _root = Directory.CreateTempSubdirectory("gbx-sessions-").FullName;
+    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly List<SessionManager> _managers = [];
+    private readonly List<string> _log = [];
+
+    public Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable("PATH", StandInDir + Path.PathSeparator + _path);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        foreach (var manager in _managers)
+        {
+            foreach (var session in manager.Sessions)
+            {
+                await manager.StopAsync(session.Id, TimeSpan.FromSeconds(3));
+                await manager.RemoveAsync(session.Id, TimeSpan.FromSeconds(3));
+            }
+            await manager.DisposeAsync();
+        }
+        Environment.SetEnvironmentVariable("PATH", _path);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        Directory.Delete(_root, recursive: true);
+    }
+
+    [Fact]
+    public async Task Started_session_runs_then_waits_once_claude_reports_SessionStart()
+    {
+        var (_, session) = await StartAsync();
+
+        Assert.Equal(["Starting", "Running", "Waiting"], Logged());
+        Assert.Equal(session.WorkingDirectory, session.LastClaudeSessionCwd);
+        Assert.NotNull(session.LastClaudeSessionId);
+    }
+
+    [Fact]
+    public async Task Prompt_works_then_waits_and_only_a_turn_past_the_minimum_requests_a_finish_notification()
+    {
+        var (manager, session) = await StartAsync();
+        lock (_log) _log.Clear();
+
+        manager.MinWorkingDurationForTurnEndNotification = TimeSpan.FromHours(1);
+        await TypeAsync(session, "hello");
+        manager.MinWorkingDurationForTurnEndNotification = TimeSpan.Zero;
+        await TypeAsync(session, "again");
+
+        await Until(() => Logged().Length == 5);
+        Assert.Equal(["Working", "Waiting", "Working", "Waiting", "Finish:TurnEnd"], Logged());
+    }
+
+    [Fact]
+    public async Task Stopped_session_restarts_with_resume_after_a_turn_in_the_same_folder()
+    {
+        var (manager, session) = await StartAsync();
+        var conversation = session.LastClaudeSessionId;
+        await TypeAsync(session, "hello");
+
+        await manager.StopAsync(session.Id, TimeSpan.FromSeconds(5));
+        Assert.Equal((SessionStatus.Stopped, null, null), (session.Status, session.LastError, session.PtySession));
+
+        await manager.RestartAsync(session.Id);
+        Assert.Equal(SessionStatus.Waiting, session.Status);
+        // argv of the spawned claude.exe; on Linux its arguments arrive as one string.
+        Assert.EndsWith("--resume " + conversation + "\0", File.ReadAllText($"/proc/{session.PtySession!.ProcessId}/cmdline"));
+    }
+
+    [Fact]
+    public async Task Renamed_and_removed_sessions_reach_the_state_file_a_new_manager_restores()
+    {
+        PersistedSession keep = Seed("keep", _root), drop = Seed("drop", _root);
+        var manager = await LoadAsync(keep, drop);
+
+        await manager.RenameAsync(keep.Id, "  kept ");
+        Assert.Equal(["kept", "drop"], (await LoadAsync()).Sessions.Select(s => s.Name));
+
+        await manager.RemoveAsync(drop.Id, TimeSpan.FromSeconds(5));
+        // RemoveAsync does not save by itself; the board's next save writes the removal.
+        await manager.PersistAsync();
+        Assert.Equal([(keep.Id, "kept")], (await LoadAsync()).Sessions.Select(s => (s.Id, s.Name)));
+    }
+
+    [Fact]
+    public async Task Session_whose_folder_is_gone_errors_without_spawning()
+    {
+        var missing = Path.Combine(_root, "gone");
+        var manager = await LoadAsync(Seed("lost", missing));
+        var session = manager.Sessions.Single();
+
+        await manager.SpawnAsync(session.Id, new PtySpawnOptions { CommandLine = "claude.exe", WorkingDirectory = missing });
+
+        Assert.Equal((SessionStatus.Errored, "Working directory does not exist: " + missing, null),
+            (session.Status, session.LastError, session.PtySession));
+    }
+
+    private static PersistedSession Seed(string name, string dir) =>
+        new() { Id = Guid.NewGuid(), Name = name, WorkingDirectory = dir, NotifyOnFinish = true };
+
+    /// <summary>Saves <paramref name="seed"/> (if any) as the board state and loads it into a new manager.</summary>
+    private async Task<SessionManager> LoadAsync(params PersistedSession[] seed)
+    {
+        var log = Serilog.Core.Logger.None;
+        var store = new JsonStateStore(Path.Combine(_root, "state.json"), DefaultFileSystem.Instance, log);
+        if (seed.Length > 0) await store.SaveAsync(new BoardState { Sessions = seed });
+        var manager = new SessionManager(
+            new ConPtySessionFactory(), store, SystemClock.Instance, log,
+            new HookSettingsWriter(DefaultFileSystem.Instance, log), correlator => new HookChannelServer(correlator, log),
+            new HookEventRouter(log), Path.Combine(_root, "sessions"), Path.Combine(AppContext.BaseDirectory, "gardabex-hook"),
+            claudeRootPathProvider: () => Path.Combine(_root, ".claude"));
+        manager.SessionStatusChanged += (_, e) => { lock (_log) _log.Add(e.NewStatus.ToString()); };
+        manager.SessionFinishNotificationRequested += (_, e) => { lock (_log) _log.Add("Finish:" + e.Kind); };
+        _managers.Add(manager);
+        await manager.LoadAsync();
+        return manager;
+    }
+
+    /// <summary>Spawns a session in a new folder and waits for claude's SessionStart.</summary>
+    private async Task<(SessionManager, Session)> StartAsync()
+    {
+        var manager = await LoadAsync(Seed("work", Directory.CreateDirectory(Path.Combine(_root, "work")).FullName));
+        var session = manager.Sessions.Single();
+        await manager.SpawnAsync(session.Id, new PtySpawnOptions { CommandLine = "claude.exe", WorkingDirectory = session.WorkingDirectory });
+        await Until(() => session.Status == SessionStatus.Waiting);
+        return (manager, session);
+    }
+
+    /// <summary>Types a line at claude's prompt and waits for the turn to end.</summary>
+    private async Task TypeAsync(Session session, string line)
+    {
+        var before = Logged().Length;
+        await session.PtySession!.WriteAsync(Encoding.UTF8.GetBytes(line + "\r"));
+        await Until(() => Logged().Skip(before).Contains("Waiting"));
+    }
+
+    private string[] Logged()
+    {
+        lock (_log) return [.. _log];
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition() && DateTime.UtcNow < deadline) await Task.Delay(25);
+        Assert.True(condition(), "timed out after 10 s");
+    }
+}
