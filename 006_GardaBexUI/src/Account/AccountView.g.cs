@@ -7,7 +7,7 @@
 
 namespace GardaBex.UI.Account
 {
-    public sealed partial class AccountView : global::Microsoft.UI.Xaml.Controls.UserControl, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class AccountView : global::Microsoft.UI.Xaml.Controls.UserControl
     {
         public static readonly global::Microsoft.UI.Xaml.DependencyProperty ViewModelProperty =
             global::Microsoft.UI.Xaml.DependencyProperty.Register("ViewModel", typeof(global::GardaBex.UI.Account.AccountViewModel), typeof(global::GardaBex.UI.Account.AccountView), new global::Microsoft.UI.Xaml.PropertyMetadata(default(global::GardaBex.UI.Account.AccountViewModel), global::GardaBex.UI.Account.AccountView.OnViewModelChanged));

@@ -595,7 +595,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
     private int _liveSessionCount;
 
     /// <summary>
-    /// Number of sessions not in <see cref="SessionStatus.Failed"/> or
+    /// Number of sessions not in <see cref="SessionStatus.Errored"/> or
     /// <see cref="SessionStatus.Stopped"/>.
     /// </summary>
     public int LiveSessionCount
@@ -610,7 +610,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
         var live = 0;
         foreach (var s in Sessions)
         {
-            if (s.Status != SessionStatus.Failed && s.Status != SessionStatus.Stopped)
+            if (s.Status != SessionStatus.Errored && s.Status != SessionStatus.Stopped)
                 live++;
         }
         LiveSessionCount = live;
@@ -996,16 +996,15 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
             _recentDirectoriesStore,
             _logger,
             browseFolderAsync,
-            confirmationService: null,
-            lastSkipPermissions: _settings.LastSkipPermissionsChoice,
+            initialSkipPermissions: _settings.LastSkipPermissionsChoice,
             addWorktreeAsync: AddWorktreeForNewSessionAsync,
-            warnToast: (title, body) => _toastService?.ShowError(title, body),
+            showToastError: (title, body) => _toastService?.ShowError(title, body),
             dispatcher: _dispatcher,
-            existingSessionNamesProvider: () => Sessions.Select(s => s.Name).ToArray(),
+            activeSessionNamesProvider: () => Sessions.Select(s => s.Name).ToArray(),
             modelPickerProbe: _modelPickerProbe,
             initialModelAlias: _lastSelectedModelAlias,
             initialEffortLevel: _lastSelectedEffortLevel,
-            confirmWarnAsync: WarnConfirmAsync);
+            warnConfirmAsync: WarnConfirmAsync);
         surface.Reset(_settings.LastSkipPermissionsChoice);
         return surface;
     }
@@ -1478,7 +1477,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
         CustomizeTerminalDialog dialog;
         try
         {
-            dialog = new CustomizeTerminalDialog(effectiveFg, effectiveBg, effectiveFont, effectiveSize, effectiveLh, autoSave: true) { XamlRoot = xamlRoot };
+            dialog = new CustomizeTerminalDialog(effectiveFg, effectiveBg, effectiveFont, effectiveSize, effectiveLh, showResetButton: true) { XamlRoot = xamlRoot };
             // The dialog follows the host's actual theme, not the app default.
             dialog.RequestedTheme = (xamlRoot.Content as FrameworkElement)?.ActualTheme ?? ElementTheme.Default;
             dialog.ConfigureGating(Capabilities.PersonalizationUnlocked,
@@ -1800,7 +1799,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
     private async Task RemoveAllStoppedAsync()
     {
         var stoppedIds = Sessions
-            .Where(c => c.Status is SessionStatus.Failed or SessionStatus.Stopped)
+            .Where(c => c.Status is SessionStatus.Errored or SessionStatus.Stopped)
             .Select(c => c.SessionId)
             .ToArray();
         foreach (var id in stoppedIds)
@@ -2213,8 +2212,8 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
             WhatsNewPageViewModel = new WhatsNewPageViewModel(
                 _updateService,
                 _dispatcher,
-                closeCallback: CloseWhatsNewPage,
-                restartCallback: restartCallback,
+                requestClose: CloseWhatsNewPage,
+                requestRestartForUpdate: restartCallback,
                 logger: _logger,
                 getFeedUrl: getFeedUrl,
                 setFeedUrl: setFeedUrl);
@@ -2287,7 +2286,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// Resolves the dirty-strategy for a branch switch. Returns
-    /// <see cref="DirtyStrategy.Discard"/> without asking when git is not
+    /// <see cref="DirtyStrategy.Plain"/> without asking when git is not
     /// wired or there are no tracked uncommitted changes; otherwise delegates
     /// to <paramref name="showDirtyDialog"/>.
     /// </summary>
@@ -2297,18 +2296,18 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
     {
         if (_gitService is null)
         {
-            return DirtyStrategy.Discard;
+            return DirtyStrategy.Plain;
         }
 
         var dirty = await _gitService
             .GetTrackedDirtyFilesAsync(effectiveCwd, CancellationToken.None)
             .ConfigureAwait(false);
 
-        // With no tracked dirty files, Discard is returned without asking, because there is
+        // With no tracked dirty files, Plain is returned without asking, because there is
         // nothing to lose.
         if (dirty.Count == 0)
         {
-            return DirtyStrategy.Discard;
+            return DirtyStrategy.Plain;
         }
 
         return await showDirtyDialog(dirty).ConfigureAwait(false);
@@ -2558,9 +2557,9 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
 
                 // The title warns about an interrupt only while a process may be running.
                 var hasLiveProcess = target.Status is SessionStatus.Running
-                    or SessionStatus.WaitingInput
+                    or SessionStatus.Waiting
                     or SessionStatus.Working
-                    or SessionStatus.DetectingRestoreOutcome;
+                    or SessionStatus.Starting;
                 var title = hasLiveProcess
                     ? "Interrupt and close?"
                     : "Close session?";
@@ -2934,8 +2933,8 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
         {
             Sessions.FirstOrDefault(c => c.SessionId == e.Session.Id)?.UpdateFrom(e.Session);
 
-            // The Idle transition is the turn end that the changes view reacts to.
-            if (e.NewStatus == SessionStatus.Idle)
+            // The Waiting transition is the turn end that the changes view reacts to.
+            if (e.NewStatus == SessionStatus.Waiting)
             {
                 FocusViewModel.Changes?.OnTurnEnd(e.Session.Id);
             }

@@ -51,7 +51,7 @@ public static class DirtyBranchSwitchDialog
         return result switch
         {
             ContentDialogResult.Primary => DirtyStrategy.Stash,
-            ContentDialogResult.Secondary => DirtyStrategy.Carry,
+            ContentDialogResult.Secondary => DirtyStrategy.BringWithMe,
             _ => null
         };
     }

@@ -179,11 +179,11 @@ public sealed partial class NewSessionSurface : UserControl
         var current = _viewModel.SelectedPlacement;
         // Returning early keeps an existing soft-conflict variant from being overwritten when the
         // radio is re-checked by the IsChecked binding.
-        if (current == Placement.UseExisting ||
-            current == Placement.UseExistingWithSoftConflict) return;
+        if (current == Placement.SwitchBranchInExisting ||
+            current == Placement.OpenExistingSameBranch) return;
         _viewModel.SelectedPlacement = _viewModel.HasSoftConflict
-            ? Placement.UseExistingWithSoftConflict
-            : Placement.UseExisting;
+            ? Placement.OpenExistingSameBranch
+            : Placement.SwitchBranchInExisting;
     }
 
     private void OnWorkHereRadioChecked(object sender, RoutedEventArgs e)
@@ -199,7 +199,7 @@ public sealed partial class NewSessionSurface : UserControl
     /// </summary>
     public static bool IsCreateNew(Placement p) => p == Placement.CreateNew;
     public static bool IsUseExisting(Placement p)
-        => p == Placement.UseExisting || p == Placement.UseExistingWithSoftConflict;
+        => p == Placement.SwitchBranchInExisting || p == Placement.OpenExistingSameBranch;
     public static bool IsWorkHere(Placement p) => p == Placement.WorkHere;
 
     /// <summary>

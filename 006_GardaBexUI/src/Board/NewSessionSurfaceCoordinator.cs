@@ -264,7 +264,7 @@ public sealed class NewSessionSurfaceCoordinator
                 hostingTitle,
                 hostingCount,
                 IsMain: wt.IsMain,
-                IsPathMissing: false));
+                IsPrunable: false));
         }
 
         // List.Sort is not stable, so rows with equal count and equal commit time can come out in
@@ -399,7 +399,7 @@ public sealed class NewSessionSurfaceCoordinator
     {
         // This check reads LastProbe, so the result is only meaningful after a probe of this same
         // directory has finished.
-        if (source == DirectorySource.Manual) return false;
+        if (source == DirectorySource.Typed) return false;
         if (!LastProbe.IsGitRepo) return false;
         // Any repeat hit on the same directory is suppressed so re-picking a folder doesn't re-fetch.
         if (string.Equals(_lastAutoFetchedDirectory, directory, StringComparison.OrdinalIgnoreCase)) return false;

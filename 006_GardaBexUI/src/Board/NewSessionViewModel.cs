@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using GardaBex.Core.ModelPicker;
-using GardaBex.Core.Sessions;
 using GardaBex.Git;
 using GardaBex.Persistence;
 using GardaBex.Persistence.Models;
@@ -733,7 +732,7 @@ public sealed partial class NewSessionViewModel : ObservableObject
         OnUi(() => { IsFetchInFlight = true; OnPropertyChanged(nameof(CanFetch)); });
         try
         {
-            var result = await _coordinator.FetchAsync(WorkingDirectory, isAutoFetch: isAuto, ct).ConfigureAwait(false);
+            var result = await _coordinator.FetchAsync(WorkingDirectory, isAuto: isAuto, ct).ConfigureAwait(false);
             await RunOnUiAsync(() =>
             {
                 IsFetchStale = result.ExitCode != 0;
@@ -963,12 +962,12 @@ public sealed partial class NewSessionViewModel : ObservableObject
                 WorkingDirectory: WorkingDirectory.Trim(),
                 WorktreePath: null,
                 Placement: Placement.CreateNew,
-                BranchName: null,
+                Branch: null,
                 SkipPermissions: SkipPermissions,
                 StartPoint: null,
                 MainRepoPath: null,
-                ModelAlias: SelectedModelAlias,
-                EffortLevel: SelectedEffortLevel);
+                Model: SelectedModelAlias,
+                Effort: SelectedEffortLevel);
 
             await RecordWorkingDirectoryToRecentsAsync(WorkingDirectory.Trim()).ConfigureAwait(false);
             _completion.TrySetResult(quickResult);
@@ -1030,12 +1029,12 @@ public sealed partial class NewSessionViewModel : ObservableObject
             WorkingDirectory: WorkingDirectory.Trim(),
             WorktreePath: target.Path,
             Placement: Placement.SwitchBranchInExisting,
-            BranchName: branchName,
+            Branch: branchName,
             SkipPermissions: SkipPermissions,
             StartPoint: startPoint,
             MainRepoPath: _coordinator.LastProbe.MainRepoPath,
-            ModelAlias: SelectedModelAlias,
-            EffortLevel: SelectedEffortLevel);
+            Model: SelectedModelAlias,
+            Effort: SelectedEffortLevel);
 
         await RecordWorkingDirectoryToRecentsAsync(WorkingDirectory.Trim()).ConfigureAwait(false);
         _completion.TrySetResult(result);
@@ -1050,12 +1049,12 @@ public sealed partial class NewSessionViewModel : ObservableObject
             WorkingDirectory: WorkingDirectory.Trim(),
             WorktreePath: worktreePath,
             Placement: Placement.OpenExistingSameBranch,
-            BranchName: branchName,
+            Branch: branchName,
             SkipPermissions: SkipPermissions,
             StartPoint: startPoint,
             MainRepoPath: _coordinator.LastProbe.MainRepoPath,
-            ModelAlias: SelectedModelAlias,
-            EffortLevel: SelectedEffortLevel);
+            Model: SelectedModelAlias,
+            Effort: SelectedEffortLevel);
 
         await RecordWorkingDirectoryToRecentsAsync(WorkingDirectory.Trim()).ConfigureAwait(false);
         _completion.TrySetResult(result);
@@ -1097,12 +1096,12 @@ public sealed partial class NewSessionViewModel : ObservableObject
             WorkingDirectory: pickedDirectory,
             WorktreePath: worktreePath,
             Placement: Placement.WorkHere,
-            BranchName: branchName,
+            Branch: branchName,
             SkipPermissions: SkipPermissions,
             StartPoint: startPoint,
             MainRepoPath: null,
-            ModelAlias: SelectedModelAlias,
-            EffortLevel: SelectedEffortLevel);
+            Model: SelectedModelAlias,
+            Effort: SelectedEffortLevel);
 
         await RecordWorkingDirectoryToRecentsAsync(pickedDirectory).ConfigureAwait(false);
         _completion.TrySetResult(result);
@@ -1121,12 +1120,12 @@ public sealed partial class NewSessionViewModel : ObservableObject
             WorkingDirectory: WorkingDirectory.Trim(),
             WorktreePath: worktreePath,
             Placement: Placement.CreateNew,
-            BranchName: branchName,
+            Branch: branchName,
             SkipPermissions: SkipPermissions,
             StartPoint: startPoint,
             MainRepoPath: _coordinator.LastProbe.MainRepoPath,
-            ModelAlias: SelectedModelAlias,
-            EffortLevel: SelectedEffortLevel);
+            Model: SelectedModelAlias,
+            Effort: SelectedEffortLevel);
 
         // The worktree is created before the result is returned, so a git failure keeps the dialog
         // open with an error banner and a toast instead of completing.

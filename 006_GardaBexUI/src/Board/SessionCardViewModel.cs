@@ -276,8 +276,8 @@ public sealed partial class SessionCardViewModel : ObservableObject, IDisposable
         SessionStatus.Starting => "Starting…",
         SessionStatus.Stopped => "Stopped",
         SessionStatus.Working => "Working",
-        SessionStatus.Permission => "Permission",
-        SessionStatus.Error => "Error",
+        SessionStatus.WaitingForPermission => "Permission",
+        SessionStatus.Errored => "Error",
         SessionStatus.Waiting => "Waiting",
         SessionStatus.Running => "Running",
         _ => "Stopped"

@@ -33,7 +33,7 @@ public static class SessionContractMapper
         // Empty strings for branch, worktree, model, effort and accent are normalised to null, so
         // skins only need to test for null.
         return new SessionContractV1(
-            SessionId: sessionId,
+            Id: sessionId,
             ColorHue: colorHue,
             Name: card.Name,
             Status: card.Status.ToString(),
@@ -41,19 +41,19 @@ public static class SessionContractMapper
             WorkingDirectory: card.WorkingDirectoryFull,
             WorkingDirectoryDisplay: card.WorkingDirectoryDisplay,
             Branch: string.IsNullOrEmpty(card.Branch) ? null : card.Branch,
-            WorktreePath: string.IsNullOrEmpty(card.WorktreePath) ? null : card.WorktreePath,
+            Worktree: string.IsNullOrEmpty(card.WorktreePath) ? null : card.WorktreePath,
             Context: context,
             PermissionMode: permissionMode,
-            IsJustCleared: card.IsJustCleared,
+            JustCleared: card.IsJustCleared,
             NotifyOnFinish: card.NotifyOnFinish,
-            HotkeyHint: hotkeyHint,
+            SlotChord: hotkeyHint ?? string.Empty,
             BranchReconciling: card.BranchReconciling,
             BranchLookupFailed: card.BranchLookupFailed,
             Model: string.IsNullOrEmpty(card.Model) ? null : card.Model,
             Effort: string.IsNullOrEmpty(card.Effort) ? null : card.Effort,
             AccentColor: string.IsNullOrEmpty(card.AccentColor) ? null : card.AccentColor,
             BackgroundTaskCount: card.BackgroundTaskCount,
-            IsUnseen: showUnseenMarker && card.IsUnseen);
+            Unseen: showUnseenMarker && card.IsUnseen);
     }
 
     private static SessionContractContext BuildContext(SessionCardViewModel card)

@@ -145,9 +145,9 @@ public sealed partial class SoundsSectionViewModel : ObservableObject
 
     private static IEnumerable<FinishNotificationKind> OrderedKinds()
     {
-        yield return FinishNotificationKind.Done;
-        yield return FinishNotificationKind.Fatal;
-        yield return FinishNotificationKind.UserInterruption;
+        yield return FinishNotificationKind.TurnEnd;
+        yield return FinishNotificationKind.Errored;
+        yield return FinishNotificationKind.PermissionGate;
     }
 
     partial void OnMasterVolumeChanged(int value)

@@ -12,16 +12,16 @@ public sealed class StatusToBrushConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, string language)
     {
-        // WrapperIdle shares the Starting colour; unknown enum values and non-status inputs such
+        // Running shares the Starting colour; unknown enum values and non-status inputs such
         // as null all fall back to the Stopped key.
         var key = value is SessionStatus s ? s switch
         {
             SessionStatus.Stopped    => "StatusStoppedBrush",
             SessionStatus.Starting   => "StatusStartingBrush",
-            SessionStatus.WrapperIdle => "StatusStartingBrush",
+            SessionStatus.Running    => "StatusStartingBrush",
             SessionStatus.Working    => "StatusWorkingBrush",
             SessionStatus.Waiting    => "StatusWaitingBrush",
-            SessionStatus.Permission => "StatusPermissionBrush",
+            SessionStatus.WaitingForPermission => "StatusPermissionBrush",
             SessionStatus.Errored    => "StatusErroredBrush",
             _ => "StatusStoppedBrush",
         } : "StatusStoppedBrush";

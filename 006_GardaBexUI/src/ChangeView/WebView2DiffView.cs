@@ -338,8 +338,8 @@ internal sealed class WebView2DiffView : UserControl, IDisposable
             {
                 kind = l.Kind switch
                 {
-                    DiffLineKind.Add => "add",
-                    DiffLineKind.Remove => "remove",
+                    DiffLineKind.Added => "add",
+                    DiffLineKind.Deleted => "remove",
                     _ => "context",
                 },
                 text = l.Content,

@@ -13,10 +13,10 @@ internal sealed class QuitGuard
     {
         ArgumentNullException.ThrowIfNull(sessions);
 
-        // Only Disconnected and Missing count as inactive; every other status, including ones
+        // Only Stopped and Errored count as inactive; every other status, including ones
         // added later, counts as active.
         var activeCount = sessions.Count(
-            static s => s.Status is not SessionStatus.Disconnected and not SessionStatus.Missing);
+            static s => s.Status is not SessionStatus.Stopped and not SessionStatus.Errored);
         // The count is returned even when the dialog is turned off, so callers can still show it.
         return new Decision(confirmBeforeQuit && activeCount > 0, activeCount);
     }

@@ -103,12 +103,12 @@ internal sealed class WebView2TerminalView : UserControl, ITerminalView, IDispos
 
     // ---------- ITerminalView implementation --------------------------------
 
-    public void SetContextRouting(Guid sessionId, IContextRouter router)
+    public void SetContextRouting(Guid sessionId, IContextRouter? contextRouter)
     {
         // Attach reads this id, so routing has to be set first. Calling it again rebinds this view
         // to another session.
         _attachedSessionId = sessionId;
-        _contextRouter = router;
+        _contextRouter = contextRouter;
     }
 
     public void Attach(IPtySession session)

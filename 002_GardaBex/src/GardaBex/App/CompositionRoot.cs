@@ -130,9 +130,9 @@ internal static class CompositionRoot
         // falling back to the initial snapshot, so a feed URL saved in-app feeds the
         // next check without an app restart.
         var updateService = new GardaBex.App.Updates.VelopackUpdateService(
-            feedUrlResolver: () => BoardViewModel?.Settings.UpdateFeedUrl
+            getFeedUrl: () => BoardViewModel?.Settings.UpdateFeedUrl
                                     ?? initialSettingsSnapshot.UpdateFeedUrl,
-            log: log);
+            logger: log);
         UpdateService = updateService;
 
         // Sprint 18: identity + billing wiring. Identity is live when ClerkBuildConfig.IsConfigured;
@@ -144,9 +144,9 @@ internal static class CompositionRoot
         if (ClerkBuildConfig.IsConfigured)
         {
             var clerkSettings = new ClerkSettings(
-                AuthorizeEndpoint: "https://auth.vendor.example/oauth/authorize",
-                TokenEndpoint: "https://auth.vendor.example/oauth/token",
-                ClientId: "YOUR_CLERK_CLIENT_ID",
+                OAuthAuthorizeUrl: ClerkBuildConfig.AuthorizeEndpoint,
+                OAuthTokenUrl: ClerkBuildConfig.TokenEndpoint,
+                ClientId: ClerkBuildConfig.ClientId,
                 "openid profile email offline_access public_metadata");
             var cache = new IdentityCache();
             var stateMachine = new IdentityStateMachine(cache, GardaBex.Identity.SystemClock.Instance);
@@ -158,12 +158,12 @@ internal static class CompositionRoot
                 cache: cache,
                 stateMachine: stateMachine,
                 clock: GardaBex.Identity.SystemClock.Instance,
-                log: log);
+                logger: log);
             var refreshScheduler = new RefreshScheduler(
                 stateMachine: stateMachine,
                 oauthClient: oauthClient,
                 cache: cache,
-                log: log,
+                logger: log,
                 clock: GardaBex.Identity.SystemClock.Instance);
 
             IdentityService = identityService;
@@ -185,30 +185,30 @@ internal static class CompositionRoot
             if (PaddleBuildConfig.IsConfigured)
             {
                 var paddleSettings = new PaddleSettings(
-                    WorkerBaseUrl: "https://billing.vendor.example");
+                    WorkerUrl: PaddleBuildConfig.WorkerUrl);
                 _billingHttpClient = new System.Net.Http.HttpClient();
                 var portalLauncher = new PortalLauncher(paddleSettings, _billingHttpClient, browserLauncher: null, log);
                 var deviceIdProvider = new DeviceIdProvider(
                     fileSystem: fileSystem,
-                    deviceFilePath: GardaBex.Persistence.PersistencePaths.DeviceFilePath,
-                    log: log);
+                    filePath: GardaBex.Persistence.PersistencePaths.DeviceFilePath,
+                    logger: log);
                 BillingService = new BillingService(
                     stateMachine: stateMachine,
                     portalLauncher: portalLauncher,
                     settings: paddleSettings,
                     httpClient: _billingHttpClient,
-                    log: log,
+                    logger: log,
                     deviceIdProvider: deviceIdProvider);
 
                 EntitlementService = new GardaBex.Core.Entitlement.EntitlementService(
                     stateMachine: stateMachine,
-                    billing: BillingService,
+                    billingService: BillingService,
                     clock: GardaBex.Core.SystemClock.Instance,
-                    log: log);
+                    logger: log);
 
                 log.Information(
                     "Billing + entitlement wired against Worker {WorkerUrl}.",
-                    "https://billing.vendor.example");
+                    PaddleBuildConfig.WorkerUrl);
             }
             else
             {
@@ -265,25 +265,24 @@ internal static class CompositionRoot
             ptyFactory: ptyFactory,
             settingsStore: settingsStore,
             clock: clock,
-            log: log,
+            logger: log,
             dispatcher: dispatcherAdapter);
         ModelPickerProbeService = modelPickerProbeService;
         // The probe service is started without awaiting, so startup continues while it runs.
-        _ = modelPickerProbeService.StartAsync();
+        _ = modelPickerProbeService.StartAsync(CancellationToken.None);
 
         SessionManager = new SessionManager(
             ptyFactory: ptyFactory,
             stateStore: stateStore,
             clock: clock,
-            log: log,
+            logger: log,
             hookSettingsWriter: hookSettingsWriter,
-            hookChannelServerFactory: correlator => new HookChannelServer(correlator, log),
+            pipeServerFactory: correlator => new HookChannelServer(correlator, log),
             hookEventRouter: hookEventRouter,
             sessionsRoot: sessionsRoot,
             helperExePath: helperExePath,
             gitService: gitService,
             toastService: null,
-            pipeBroker: null,
             headWatcherFactory: null,
             modelPickerProbe: modelPickerProbeService);
         // Settings.TurnEndMinSeconds is the single user-facing knob for both the Done
@@ -310,7 +309,7 @@ internal static class CompositionRoot
         // boardVmRef, which is set once the view model exists.
         var contextRouter = new ContextRouter(
             clock,
-            resolveCard: id => boardVmRef?.Sessions.FirstOrDefault(c => c.SessionId == id),
+            sessionLookup: id => boardVmRef?.Sessions.FirstOrDefault(c => c.SessionId == id),
             log,
             dispatcherAdapter);
 
@@ -345,7 +344,7 @@ internal static class CompositionRoot
                     entitlementService: EntitlementService,
                     modelPickerProbe: modelPickerProbeService,
                     themeService: themeServiceImpl,
-                    subscribeUrl: "https://vendor.example/subscribe",
+                    upgradeUrl: IxberixWebConfig.SubscribeUrl,
                     browserLauncher: new DefaultBrowserLauncher(),
                     refreshScheduler: RefreshScheduler,
                     manuallyAddedReposStore: manuallyAddedReposStore,
@@ -389,7 +388,7 @@ internal static class CompositionRoot
                     ptyFactory: ptyFactory,
                     settingsStore: settingsStore,
                     clock: clock,
-                    log: log,
+                    logger: log,
                     dispatcher: dispatcherAdapter);
 
                 // Each usage snapshot ticks the identity refresh scheduler and re-evaluates
@@ -432,9 +431,9 @@ internal static class CompositionRoot
                         {
                             return new GardaBex.Sound.WasapiSoundCueService(
                                 mixer,
-                                activeSkinAccessor: () => BoardViewModel?.ActiveSkin,
-                                settingsAccessor: () => BoardViewModel?.Settings ?? settings,
-                                log: log);
+                                activeSkinProvider: () => BoardViewModel?.ActiveSkin,
+                                settingsProvider: () => BoardViewModel?.Settings ?? settings,
+                                logger: log);
                         }
                         catch
                         {
@@ -694,10 +693,10 @@ internal static class CompositionRoot
             {
                 foreach (var session in SessionManager.Sessions)
                 {
-                    // Sessions already Stopped or Ended are skipped, so only live ones spend the
+                    // Sessions already Stopped or Errored are skipped, so only live ones spend the
                     // budget.
                     if (session.Status != SessionStatus.Stopped
-                        && session.Status != SessionStatus.Ended)
+                        && session.Status != SessionStatus.Errored)
                     {
                         await SessionManager.StopAsync(session.Id, TimeSpan.FromSeconds(5), shutdownCts.Token);
                     }

@@ -32,8 +32,7 @@ internal static class SentryBootstrap
         // Sentry uninitialized.
         ArgumentNullException.ThrowIfNull(settings);
 
-        // Guarding here keeps the hardcoded all-placeholder DSN below from ever reaching
-        // SentrySdk.Init.
+        // Guarding here keeps the all-placeholder DSN from ever reaching SentrySdk.Init.
         if (!SentryBuildConfig.IsConfigured)
         {
             throw new InvalidOperationException(
@@ -63,7 +62,7 @@ internal static class SentryBootstrap
 
         SentrySdk.Init(o =>
         {
-            o.Dsn = "https://00000000000000000000000000000000@o0.ingest.sentry.io/0";
+            o.Dsn = SentryBuildConfig.Dsn;
             o.Release = release;
             o.Environment = ProductionEnvironment;
             // Keeping default PII off, and routing every event through the scrubber, are the two

@@ -415,7 +415,7 @@ public sealed class VelopackUpdateService : IUpdateService, IDisposable
     /// <inheritdoc />
     /// <remarks>
     /// Calls <c>DownloadUpdatesAsync</c> then
-    /// <c>WaitExitThenApplyUpdatesAsync</c> with <c>silent: false, restart: true</c>
+    /// <c>WaitExitThenApplyUpdates</c> with <c>silent: false, restart: true</c>
     /// and no restart arguments.
     /// </remarks>
     public async Task ApplyAndRestartAsync(CancellationToken ct)
@@ -423,7 +423,7 @@ public sealed class VelopackUpdateService : IUpdateService, IDisposable
         if (IsMockUpdatesMode)
         {
             // Hard block on the apply path. Falling through would call
-            // WaitExitThenApplyUpdatesAsync with silent:false,restart:true and exit
+            // WaitExitThenApplyUpdates with silent:false,restart:true and exit
             // the running mock — exactly the wrong behavior in a preview harness.
             // Log loudly so a misconfigured call site is visible in the Dev log.
             _logger.Warning("Velopack DEV MOCK: ApplyAndRestartAsync intercepted — no install performed, app stays alive.");
@@ -454,12 +454,11 @@ public sealed class VelopackUpdateService : IUpdateService, IDisposable
         await mgr.DownloadUpdatesAsync(info, progress: null, ct).ConfigureAwait(false);
         // The updater waits for this process to exit, applies the update and relaunches with no
         // arguments; the caller is expected to shut the app down afterwards.
-        await mgr.WaitExitThenApplyUpdatesAsync(
+        mgr.WaitExitThenApplyUpdates(
                 info.TargetFullRelease,
                 silent: false,
                 restart: true,
-                restartArgs: Array.Empty<string>())
-            .ConfigureAwait(false);
+                restartArgs: Array.Empty<string>());
     }
 
     /// <inheritdoc />
