@@ -17,6 +17,8 @@ public static class SessionCardMenuBuilder
     public const string Rename = "Rename…";
     public const string SwitchBranch = "Switch branch…";
     public const string SwitchWorkingDirectory = "Switch working directory…";
+    public const string SwitchWorktree = "Switch worktree";
+    public const string NewWorktree = "New worktree…";
     public const string RefreshBranch = "Refresh branch";
     public const string CloseSession = "Close session";
 
@@ -37,6 +39,8 @@ public static class SessionCardMenuBuilder
         items.Add(Rename);
         items.Add(SwitchBranch);
         items.Add(SwitchWorkingDirectory);
+        items.Add(SwitchWorktree);
+        items.Add(NewWorktree);
         if (branchLookupFailed)
         {
             items.Add(RefreshBranch);
@@ -150,6 +154,30 @@ public static class SessionCardMenuBuilder
                     }
                     switchCwdItem.Click += async (_, _) => await boardVm.ChangeWorkingDirectoryAsync(card, xamlRoot);
                     flyout.Items.Add(switchCwdItem);
+                    break;
+
+                case SwitchWorktree:
+                    // Filled with the repository's worktrees each time the menu opens.
+                    var switchWorktreeItem = new MenuFlyoutSubItem { Text = SwitchWorktree, IsEnabled = card.IsBindingChangeEnabled };
+                    flyout.Opened += async (_, _) =>
+                    {
+                        switchWorktreeItem.Items.Clear();
+                        foreach (var worktree in await card.LoadWorktreesAsync(CancellationToken.None))
+                        {
+                            // "main" is how the rebind names the main checkout.
+                            var target = worktree.IsMain ? "main" : worktree.Path;
+                            var worktreeItem = new MenuFlyoutItem { Text = $"{(worktree.IsMain ? "main checkout" : worktree.Path)} ({worktree.Branch})" };
+                            worktreeItem.Click += async (_, _) => await boardVm.SwitchWorktreeAsync(card, target);
+                            switchWorktreeItem.Items.Add(worktreeItem);
+                        }
+                    };
+                    flyout.Items.Add(switchWorktreeItem);
+                    break;
+
+                case NewWorktree:
+                    var newWorktreeItem = new MenuFlyoutItem { Text = NewWorktree, IsEnabled = card.IsBindingChangeEnabled && xamlRoot is not null };
+                    newWorktreeItem.Click += async (_, _) => await boardVm.CreateAndSwitchWorktreeAsync(card, xamlRoot!);
+                    flyout.Items.Add(newWorktreeItem);
                     break;
 
                 case RefreshBranch:
