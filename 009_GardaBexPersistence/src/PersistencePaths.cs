@@ -257,9 +257,10 @@ public static class PersistencePaths
             string? current;
             using (var doc = System.Text.Json.JsonDocument.Parse(content))
             {
-                // The key name comes from nameof, so renaming the Settings property changes which
-                // key is read. TryGetProperty matches case-sensitively.
-                if (!doc.RootElement.TryGetProperty(nameof(GardaBex.Persistence.Models.Settings.UpdateFeedUrl), out var el))
+                // The key name comes from nameof, camelCased as the settings store writes it, so
+                // renaming the Settings property changes which key is read. TryGetProperty matches
+                // case-sensitively.
+                if (!doc.RootElement.TryGetProperty(System.Text.Json.JsonNamingPolicy.CamelCase.ConvertName(nameof(GardaBex.Persistence.Models.Settings.UpdateFeedUrl)), out var el))
                 {
                     return false;
                 }
