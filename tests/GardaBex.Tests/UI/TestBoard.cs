@@ -35,7 +35,11 @@ internal sealed class TestBoard : IAsyncDisposable
             gitService: git, claudeRootPathProvider: () => Path.Combine(Root, ".claude"));
     }
 
-    public static async Task<TestBoard> CreateAsync(IGitService git, params PersistedSession[] seed)
+    public static Task<TestBoard> CreateAsync(IGitService git, params PersistedSession[] seed) =>
+        CreateAsync(git, null, null, seed);
+
+    public static async Task<TestBoard> CreateAsync(
+        IGitService git, ISettingsStore? settingsStore, GardaBex.Core.Updates.IUpdateService? updateService, params PersistedSession[] seed)
     {
         var board = new TestBoard(git);
         var state = new JsonStateStore(Path.Combine(board.Root, "state.json"), DefaultFileSystem.Instance, Log);
@@ -43,7 +47,8 @@ internal sealed class TestBoard : IAsyncDisposable
         await board.Manager.LoadAsync();
         board.Board = new BoardViewModel(
             board.Manager, new NoTerminalViews(), new InlineDispatcher(), state, Log,
-            gitService: git, isGitAvailable: true, recentDirectoriesStore: board.Recents);
+            settingsStore: settingsStore, gitService: git, isGitAvailable: true,
+            recentDirectoriesStore: board.Recents, updateService: updateService);
         return board;
     }
 
