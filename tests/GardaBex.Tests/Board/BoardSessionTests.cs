@@ -4,6 +4,7 @@ using GardaBex.Core.HookChannel;
 using GardaBex.Persistence;
 using GardaBex.Persistence.Models;
 using GardaBex.Tests.App;
+using GardaBex.Tests.Sessions;
 using GardaBex.UI;
 using GardaBex.UI.Board;
 using GardaBex.UI.Terminal;
@@ -17,13 +18,8 @@ namespace GardaBex.Tests.Board;
 /// are process-wide, hence the non-parallel collection.
 /// </summary>
 [Collection(ProcessEnvironmentCollection.Name)]
-public sealed class BoardSessionTests : IAsyncLifetime
+public sealed class BoardSessionTests : StandInSessionsBase
 {
-    private static readonly string StandInDir = Path.GetFullPath(Path.Combine(
-        AppContext.BaseDirectory, "../../../../../stubs/ClaudeCode/bin",
-        Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)))!,
-        "net10.0"));
-
     /// <summary>The window's parts the board needs: a terminal that shows nothing and a dispatcher that runs at once.</summary>
     private sealed class Window : ITerminalViewFactory, ITerminalView, IDispatcher
     {
@@ -46,37 +42,10 @@ public sealed class BoardSessionTests : IAsyncLifetime
         public void Dispose() { }
     }
 
-    private readonly string _root = Directory.CreateTempSubdirectory("gbx-board-").FullName;
-    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
-    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly List<SessionManager> _managers = [];
-
-    public Task InitializeAsync()
-    {
-        Environment.SetEnvironmentVariable("PATH", StandInDir + Path.PathSeparator + _path);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        foreach (var manager in _managers)
-        {
-            foreach (var session in manager.Sessions)
-            {
-                await manager.StopAsync(session.Id, TimeSpan.FromSeconds(3));
-            }
-            await manager.DisposeAsync();
-        }
-        Environment.SetEnvironmentVariable("PATH", _path);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-        Directory.Delete(_root, recursive: true);
-    }
-
     [Fact]
     public async Task Restored_cards_are_spread_apart_with_one_holder_per_slot_and_a_rename_reaches_the_next_start()
     {
-        var (_, board) = await BoardAsync(Seed("a", _root, slot: 1), Seed("b", _root, slot: 1));
+        var (_, board) = await BoardAsync(Seed("a", Root, slot: 1), Seed("b", Root, slot: 1));
         var (a, b) = (board.Sessions[0], board.Sessions[1]);
         Assert.Equal([("a", 1), ("b", null)], board.Sessions.Select(c => (c.Name, c.SlotNumber)));
         Assert.NotEqual((a.X, a.Y), (b.X, b.Y));
@@ -92,7 +61,7 @@ public sealed class BoardSessionTests : IAsyncLifetime
     public async Task Remove_all_stopped_removes_stopped_and_errored_sessions_and_keeps_a_restarted_one()
     {
         var (manager, board) = await BoardAsync(
-            Seed("live", _root), Seed("lost", Path.Combine(_root, "gone")), Seed("idle", _root));
+            Seed("live", Root), Seed("lost", Path.Combine(Root, "gone")), Seed("idle", Root));
         await board.RestartSessionAsync(board.Sessions[0]);
         await board.RestartSessionAsync(board.Sessions[1]);
         Assert.Equal([SessionStatus.Running, SessionStatus.Errored, SessionStatus.Stopped],
@@ -110,17 +79,8 @@ public sealed class BoardSessionTests : IAsyncLifetime
     /// <summary>Saves <paramref name="seed"/> (if any) as the board state, then restores a manager and its board from it.</summary>
     private async Task<(SessionManager Manager, BoardViewModel Board)> BoardAsync(params PersistedSession[] seed)
     {
-        var log = Serilog.Core.Logger.None;
-        var store = new JsonStateStore(Path.Combine(_root, "state.json"), DefaultFileSystem.Instance, log);
-        if (seed.Length > 0) await store.SaveAsync(new BoardState { Sessions = seed });
-        var manager = new SessionManager(
-            new ConPtySessionFactory(), store, SystemClock.Instance, log,
-            new HookSettingsWriter(DefaultFileSystem.Instance, log), correlator => new HookChannelServer(correlator, log),
-            new HookEventRouter(log), Path.Combine(_root, "sessions"), Path.Combine(AppContext.BaseDirectory, "gardabex-hook"),
-            claudeRootPathProvider: () => Path.Combine(_root, ".claude"));
-        _managers.Add(manager);
-        await manager.LoadAsync();
+        var (manager, store) = await RestoreAsync(null, seed);
         var window = new Window();
-        return (manager, new BoardViewModel(manager, window, window, store, log));
+        return (manager, new BoardViewModel(manager, window, window, store, Serilog.Core.Logger.None));
     }
 }

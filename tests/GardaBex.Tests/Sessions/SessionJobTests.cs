@@ -15,43 +15,9 @@ namespace GardaBex.Tests.Sessions;
 /// start (state file, then LoadAsync). The hook helper's trace log goes under the temp root through
 /// XDG_DATA_HOME, which the spawned processes inherit from this one.
 /// </summary>
-public sealed class SessionJobTests : IAsyncLifetime
+public sealed class SessionJobTests : StandInSessionsBase
 {
-    // This assembly runs from tests/GardaBex.Tests/bin/<Configuration>/<tfm>; the stand-in builds to
-    // stubs/ClaudeCode/bin/<Configuration>/net10.0.
-    private static readonly string StandInDir = Path.GetFullPath(Path.Combine(
-        AppContext.BaseDirectory, "../../../../../stubs/ClaudeCode/bin",
-        Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)))!,
-        "net10.0"));
-
-    private readonly string _root = Directory.CreateTempSubdirectory("gbx-sessions-").FullName;
-    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
-    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly List<SessionManager> _managers = [];
     private readonly List<string> _log = [];
-
-    public Task InitializeAsync()
-    {
-        Environment.SetEnvironmentVariable("PATH", StandInDir + Path.PathSeparator + _path);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        foreach (var manager in _managers)
-        {
-            foreach (var session in manager.Sessions)
-            {
-                await manager.StopAsync(session.Id, TimeSpan.FromSeconds(3));
-                await manager.RemoveAsync(session.Id, TimeSpan.FromSeconds(3));
-            }
-            await manager.DisposeAsync();
-        }
-        Environment.SetEnvironmentVariable("PATH", _path);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-        Directory.Delete(_root, recursive: true);
-    }
 
     [Fact]
     public async Task Started_session_runs_then_waits_once_claude_reports_SessionStart()
@@ -97,7 +63,7 @@ public sealed class SessionJobTests : IAsyncLifetime
     [Fact]
     public async Task Renamed_and_removed_sessions_reach_the_state_file_a_new_manager_restores()
     {
-        PersistedSession keep = Seed("keep", _root), drop = Seed("drop", _root);
+        PersistedSession keep = Seed("keep", Root), drop = Seed("drop", Root);
         var manager = await LoadAsync(keep, drop);
 
         await manager.RenameAsync(keep.Id, "  kept ");
@@ -112,7 +78,7 @@ public sealed class SessionJobTests : IAsyncLifetime
     [Fact]
     public async Task Session_whose_folder_is_gone_errors_without_spawning()
     {
-        var missing = Path.Combine(_root, "gone");
+        var missing = Path.Combine(Root, "gone");
         var manager = await LoadAsync(Seed("lost", missing));
         var session = manager.Sessions.Single();
 
@@ -126,27 +92,17 @@ public sealed class SessionJobTests : IAsyncLifetime
         new() { Id = Guid.NewGuid(), Name = name, WorkingDirectory = dir, NotifyOnFinish = true };
 
     /// <summary>Saves <paramref name="seed"/> (if any) as the board state and loads it into a new manager.</summary>
-    private async Task<SessionManager> LoadAsync(params PersistedSession[] seed)
-    {
-        var log = Serilog.Core.Logger.None;
-        var store = new JsonStateStore(Path.Combine(_root, "state.json"), DefaultFileSystem.Instance, log);
-        if (seed.Length > 0) await store.SaveAsync(new BoardState { Sessions = seed });
-        var manager = new SessionManager(
-            new ConPtySessionFactory(), store, SystemClock.Instance, log,
-            new HookSettingsWriter(DefaultFileSystem.Instance, log), correlator => new HookChannelServer(correlator, log),
-            new HookEventRouter(log), Path.Combine(_root, "sessions"), Path.Combine(AppContext.BaseDirectory, "gardabex-hook"),
-            claudeRootPathProvider: () => Path.Combine(_root, ".claude"));
-        manager.SessionStatusChanged += (_, e) => { lock (_log) _log.Add(e.NewStatus.ToString()); };
-        manager.SessionFinishNotificationRequested += (_, e) => { lock (_log) _log.Add("Finish:" + e.Kind); };
-        _managers.Add(manager);
-        await manager.LoadAsync();
-        return manager;
-    }
+    private async Task<SessionManager> LoadAsync(params PersistedSession[] seed) =>
+        (await RestoreAsync(manager =>
+        {
+            manager.SessionStatusChanged += (_, e) => { lock (_log) _log.Add(e.NewStatus.ToString()); };
+            manager.SessionFinishNotificationRequested += (_, e) => { lock (_log) _log.Add("Finish:" + e.Kind); };
+        }, seed)).Manager;
 
     /// <summary>Spawns a session in a new folder and waits for claude's SessionStart.</summary>
     private async Task<(SessionManager, Session)> StartAsync()
     {
-        var manager = await LoadAsync(Seed("work", Directory.CreateDirectory(Path.Combine(_root, "work")).FullName));
+        var manager = await LoadAsync(Seed("work", Directory.CreateDirectory(Path.Combine(Root, "work")).FullName));
         var session = manager.Sessions.Single();
         await manager.SpawnAsync(session.Id, new PtySpawnOptions { CommandLine = "claude.exe", WorkingDirectory = session.WorkingDirectory });
         await Until(() => session.Status == SessionStatus.Waiting);
