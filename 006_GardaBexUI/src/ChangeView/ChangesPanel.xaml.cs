@@ -35,8 +35,9 @@ public sealed partial class ChangesPanel : UserControl
         }
 
         this.vm = vm;
-        DataContext = vm;
+        // The items come before the DataContext, so the bound ContextWidth finds its item.
         ContextCombo.ItemsSource = ChangesViewModel.ContextWidths;
+        DataContext = vm;
 
         diffView = new WebView2DiffView(logger);
         WebHost.Children.Add(diffView);

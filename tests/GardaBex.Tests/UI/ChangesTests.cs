@@ -41,6 +41,29 @@ public sealed class ChangesTests
         Assert.Equal([("three", DiffOrigin.Uncommitted)], Added(shown!));
     }
 
+    [Fact]
+    public async Task Choosing_a_wider_context_width_refetches_the_diff_with_larger_hunks()
+    {
+        using var repo = new GitTestRepo();
+        repo.Write("b.txt", string.Concat(Enumerable.Range(1, 30).Select(i => $"{i}\n")));
+        repo.Commit("add b");
+        repo.Write("b.txt", repo.Read("b.txt").Replace("15\n", "fifteen\n"));
+        await using var board = await TestBoard.CreateAsync(repo.Service,
+            new PersistedSession { Id = Guid.NewGuid(), Name = "work", WorkingDirectory = repo.Dir });
+        DiffModel? shown = null;
+        var changes = new ChangesViewModel(repo.Service, DefaultFileSystem.Instance, Path.Combine(board.Root, "sessions"),
+            () => "Comments:", new InlineDispatcher(), TestBoard.Log) { DiffProduced = (model, _, _, _) => shown = model };
+
+        await changes.ActivateAsync(board.Manager.Sessions.Single());
+        await TestBoard.Until(() => shown is not null && !changes.IsBusy);
+        Assert.Equal(3 + 2 + 3, Assert.Single(Assert.Single(shown!.Files).Hunks).Lines.Count);
+
+        shown = null;
+        changes.ContextWidth = 10;
+        await TestBoard.Until(() => shown is not null && !changes.IsBusy);
+        Assert.Equal(10 + 2 + 10, Assert.Single(Assert.Single(shown!.Files).Hunks).Lines.Count);
+    }
+
     private static IEnumerable<(string, DiffOrigin)> Added(DiffModel model) =>
         Assert.Single(model.Files).Hunks.SelectMany(h => h.Lines).Where(l => l.Kind == DiffLineKind.Added).Select(l => (l.Content, l.Origin));
 }
