@@ -19,7 +19,7 @@ public interface IAudioDeviceCatalog
     /// <summary>
     /// Open an endpoint for audio by id.
     /// </summary>
-    MMDevice? OpenDevice(string id);
+    MMDevice OpenDevice(string id);
 }
 
 /// <summary>

@@ -11,7 +11,7 @@ public sealed class WasapiSoundCueService : GardaBex.Core.Notifications.ISoundCu
 {
     private readonly ISoundMixer _mixer;
 
-    private readonly System.Func<LoadedSkin?> _activeSkinProvider;
+    private readonly System.Func<LoadedSkin> _activeSkinProvider;
 
     private readonly System.Func<GardaBex.Persistence.Models.Settings> _settingsProvider;
 
@@ -25,7 +25,7 @@ public sealed class WasapiSoundCueService : GardaBex.Core.Notifications.ISoundCu
     /// </summary>
     private readonly System.Collections.Concurrent.ConcurrentDictionary<System.Guid, SessionSlot> _sessionInputs = new();
 
-    public WasapiSoundCueService(ISoundMixer mixer, System.Func<LoadedSkin?> activeSkinProvider, System.Func<GardaBex.Persistence.Models.Settings> settingsProvider, Serilog.ILogger logger)
+    public WasapiSoundCueService(ISoundMixer mixer, System.Func<LoadedSkin> activeSkinProvider, System.Func<GardaBex.Persistence.Models.Settings> settingsProvider, Serilog.ILogger logger)
     {
         ArgumentNullException.ThrowIfNull(mixer);
         ArgumentNullException.ThrowIfNull(activeSkinProvider);

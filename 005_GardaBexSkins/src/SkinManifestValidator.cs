@@ -909,7 +909,7 @@ public static class SkinManifestValidator
             return false;
         }
 
-        tweak = new TweakSchema.SliderTweak(entry.Key!, entry.Label!, min, max, defaultValue, step, entry.Unit ?? "");
+        tweak = new TweakSchema.SliderTweak(entry.Key!, entry.Label!, min, max, defaultValue, step, entry.Unit);
         error = null;
         return true;
     }

@@ -58,7 +58,7 @@ public interface IGitService
     /// For the main worktree:   {cwd}/.git (directory).
     /// For a linked worktree:   the path stored in the .git file, e.g. /repo/.git/worktrees/foo.
     /// </summary>
-    Task<String?> GetGitDirAsync(String workingDirectory, CancellationToken ct = default);
+    Task<String> GetGitDirAsync(String workingDirectory, CancellationToken ct = default);
 
     /// <summary>
     /// Runs <c>git worktree add</c>. If <paramref name="createBranch"/> is true, the branch is

@@ -2261,9 +2261,9 @@ public class SessionManager : IAsyncDisposable
             Raise(
                 SessionBranchChanged,
                 new SessionBranchChangedEventArgs(
-                    session,
-                    previous,
-                    branchRead));
+                    session: session,
+                    oldBranch: previous,
+                    newBranch: branchRead));
         }
     }
 
@@ -2389,8 +2389,8 @@ public class SessionManager : IAsyncDisposable
             Raise(
                 SessionBranchLookupFailed,
                 new SessionBranchLookupFailedEventArgs(
-                    session,
-                    failureMessage));
+                    session: session,
+                    message: failureMessage));
         }
 
         if (branchChanged)
@@ -2398,9 +2398,9 @@ public class SessionManager : IAsyncDisposable
             Raise(
                 SessionBranchChanged,
                 new SessionBranchChangedEventArgs(
-                    session,
-                    oldBranchValue,
-                    newBranch));
+                    session: session,
+                    oldBranch: oldBranchValue,
+                    newBranch: newBranch));
 
             // Best-effort persist of the new branch value. PersistAsync
             // re-acquires the same SemaphoreSlim(1,1) gate, so this stays

@@ -6,11 +6,11 @@ namespace GardaBex.UI.Board;
 public sealed record NewSessionResult(
     string Name,
     string WorkingDirectory,
-    string? WorktreePath,
+    string WorktreePath,
     Placement Placement,
-    string? Branch,
+    string Branch,
     bool SkipPermissions,
-    string? StartPoint,
-    string? MainRepoPath,
+    string StartPoint,
+    string MainRepoPath,
     string? Model = null,
     string? Effort = null);

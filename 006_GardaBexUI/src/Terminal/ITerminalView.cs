@@ -41,7 +41,7 @@ public interface ITerminalView : IDisposable
     /// <summary>
     /// Registers the context-percent router and the session's id (spec §3.10).
     /// </summary>
-    void SetContextRouting(Guid sessionId, IContextRouter? contextRouter);
+    void SetContextRouting(Guid sessionId, IContextRouter contextRouter);
 
     /// <summary>
     /// Applies the submit-mode chord inversion (spec §3.3/§3.4) to the live

@@ -2,6 +2,13 @@ using GardaBex.Billing;
 
 namespace GardaBex.Core.Entitlement;
 
+public enum LockedReason
+{
+    NotSignedIn,
+    NoSubscription,
+    PaymentLapsed,
+}
+
 /// <summary>
 /// Closed set of states: Entitled is a singleton, while SoftWarn and Locked compare by value, which
 /// is how RecomputeAndRaise skips no-op changes.

@@ -1,4 +1,3 @@
-
 namespace GardaBex.Core.Events;
 
 /// <summary>

@@ -34,17 +34,17 @@ public interface IAudioOutputController
     /// <summary>
     /// The last user-selected render-endpoint id; empty means the Windows-default device.
     /// </summary>
-    string? SavedDeviceId { get; }
+    string SavedDeviceId { get; }
 
     /// <summary>
     /// The render-endpoint id in use; empty means the Windows-default device.
     /// </summary>
-    string? ActiveDeviceId { get; }
+    string ActiveDeviceId { get; }
 
     /// <summary>
     /// Human-readable name of the endpoint in use.
     /// </summary>
-    string? ActiveDeviceName { get; }
+    string ActiveDeviceName { get; }
 
     /// <summary>Raised whenever the saved/active device state changes.</summary>
     event EventHandler StateChanged;

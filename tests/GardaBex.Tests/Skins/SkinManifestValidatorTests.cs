@@ -73,7 +73,7 @@ public sealed class SkinManifestValidatorTests
         Assert.Equal((CycleMode.Timed, 4, true), (running.Cycle, running.Interval, running.Random));
         Assert.Equal(["model", "name"], m.Overlay!.Fields.ToArray());
         Assert.Equal(OverlayPosition.Bottom, m.Overlay.Position);
-        Assert.Equal(new TweakSchema.SliderTweak("speed", "Speed", 0, 2, 1, 1, ""), m.Tweaks[0]);
+        Assert.Equal(new TweakSchema.SliderTweak("speed", "Speed", 0, 2, 1, 1, null!), m.Tweaks[0]);
         Assert.Equal(new TweakSchema.ToggleTweak("glow", "Glow", true), m.Tweaks[1]);
         var segment = Assert.IsType<TweakSchema.SegmentTweak>(m.Tweaks[2]);
         Assert.Equal(["calm", "wild"], segment.Options.ToArray());
