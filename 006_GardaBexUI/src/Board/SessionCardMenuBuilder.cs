@@ -162,13 +162,22 @@ public static class SessionCardMenuBuilder
                     flyout.Opened += async (_, _) =>
                     {
                         switchWorktreeItem.Items.Clear();
-                        foreach (var worktree in await card.LoadWorktreesAsync(CancellationToken.None))
+                        if (!switchWorktreeItem.IsEnabled) return;
+                        try
                         {
-                            // "main" is how the rebind names the main checkout.
-                            var target = worktree.IsMain ? "main" : worktree.Path;
-                            var worktreeItem = new MenuFlyoutItem { Text = $"{(worktree.IsMain ? "main checkout" : worktree.Path)} ({worktree.Branch})" };
-                            worktreeItem.Click += async (_, _) => await boardVm.SwitchWorktreeAsync(card, target);
-                            switchWorktreeItem.Items.Add(worktreeItem);
+                            foreach (var worktree in await card.LoadWorktreesAsync(CancellationToken.None))
+                            {
+                                // "main" is how the rebind names the main checkout.
+                                var target = worktree.IsMain ? "main" : worktree.Path;
+                                var worktreeItem = new MenuFlyoutItem { Text = $"{(worktree.IsMain ? "main checkout" : worktree.Path)} ({worktree.Branch})" };
+                                worktreeItem.Click += async (_, _) => await boardVm.SwitchWorktreeAsync(card, target);
+                                switchWorktreeItem.Items.Add(worktreeItem);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            // Git fails when the session's folder is gone; the submenu then stays empty.
+                            Serilog.Log.Warning(ex, "Session card menu: listing the worktrees failed.");
                         }
                     };
                     flyout.Items.Add(switchWorktreeItem);

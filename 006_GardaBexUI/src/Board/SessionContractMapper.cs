@@ -46,7 +46,7 @@ public static class SessionContractMapper
             PermissionMode: permissionMode,
             JustCleared: card.IsJustCleared,
             NotifyOnFinish: card.NotifyOnFinish,
-            SlotChord: hotkeyHint ?? string.Empty,
+            SlotChord: hotkeyHint,
             BranchReconciling: card.BranchReconciling,
             BranchLookupFailed: card.BranchLookupFailed,
             Model: string.IsNullOrEmpty(card.Model) ? null : card.Model,
