@@ -10,10 +10,6 @@ namespace GardaBex.UI.Controls;
 /// </summary>
 public sealed partial class QuotaMeterViewModel : ObservableObject
 {
-    /// <summary>Primary label, e.g. "5-Hour Window".</summary>
-    [ObservableProperty]
-    private string _label = string.Empty;
-
     /// <summary>0..1 fill fraction; values outside the range are clamped by the control.</summary>
     [ObservableProperty]
     private double _percent;

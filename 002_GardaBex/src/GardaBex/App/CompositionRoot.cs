@@ -69,7 +69,6 @@ internal static class CompositionRoot
         var log = LoggingFactory.CreateLogger(Serilog.Events.LogEventLevel.Information, true);
         Logger = log;
         Serilog.Log.Logger = log;
-        log.Information("Starting on Windows App SDK {MajorMinor:X}.", WindowsAppSdkVersion.MajorMinor);
 
         // Two different migrations ran in Program.Main: one-shot Core move, then
         // in-root "Ixberix-Data" migration. Each emitted startup breadcrumbs;
