@@ -100,7 +100,7 @@ public interface IGitService
     Task<Boolean> HasUpstreamAsync(String workingDirectory, CancellationToken ct = default);
 
     /// <summary>
-    /// Returns dirty/ahead status for a worktree by running <c>git status --porcelain --branch</c>.
+    /// Returns the dirty flag and the dirty-file count of a worktree by running <c>git status --porcelain --branch</c>.
     /// </summary>
     Task<(Boolean HasUncommittedChanges, Int32 DirtyFileCount)> GetWorktreeStatusAsync(String worktreePath, CancellationToken ct = default);
 

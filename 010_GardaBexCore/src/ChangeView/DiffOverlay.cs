@@ -48,7 +48,7 @@ public static class DiffOverlay
                 continue;
             }
             // A path with no committed lines leaves the bag null, so every add or delete there
-            // becomes Worktree.
+            // becomes Uncommitted.
             committedAdds.TryGetValue(file.Path, out var addBag);
             committedDeletes.TryGetValue(file.Path, out var deleteBag);
             var hunks = new List<DiffHunk>(file.Hunks.Count);
@@ -59,7 +59,7 @@ public static class DiffOverlay
                 {
                     // Matching is by content only, not position; each committed copy tags at most
                     // one line. Example: two committed "}" adds and three in full give Committed,
-                    // Committed, Worktree in file order.
+                    // Committed, Uncommitted in file order.
                     var origin = line.Kind switch
                     {
                         DiffLineKind.Added => Consume(addBag, line.Content) ? DiffOrigin.Committed : DiffOrigin.Uncommitted,

@@ -303,8 +303,8 @@ public static class SentryEventScrubber
     // names a user-directory path (e.g. an empty exception whose only frame is
     // `[C:\Users\<name>\…]`) is dropped, per the architecture spec's
     // honest-limit wording: "drop rather than send PII. Surface raw mode in
-    // settings for support". A frame path with no WindowsUserSegmentRegex hit
-    // never triggers the drop.
+    // settings for support". Only a frame path with a WindowsUserSegmentRegex hit,
+    // or one already scrubbed to WindowsUserSegmentReplacement, triggers the drop.
     private static bool IsMalformedAfterScrub(SentryEvent evt)
     {
         var hasMessage = !string.IsNullOrWhiteSpace(evt.Message?.Message)

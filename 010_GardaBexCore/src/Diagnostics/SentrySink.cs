@@ -1,3 +1,5 @@
+// Stand-in for WriteTo.Sentry of the Sentry.Serilog package, which the package feed doesn't serve.
+// SentrySinkOptions.InitializeSdk is ignored: the sink never initializes the SDK.
 using Sentry;
 using Serilog;
 using Serilog.Configuration;
