@@ -15,9 +15,11 @@
   let shown = null; // the state on the stage
   let timer = 0;
 
-  // "theme.foreground", "tweaks.overlay-color", "name", "context.percent", ...
+  // "theme.foreground", "tweaks.overlay-color", "name", "context.percent", ...; a skin field reads
+  // the contract key SkinFieldVocabulary aliases it to ("project" is workingDirectoryDisplay).
+  const aliases = { project: 'workingDirectoryDisplay' };
   const read = path => path.split('.')
-    .reduce((o, k) => (o == null ? undefined : o[k]), { ...session, theme, tweaks });
+    .reduce((o, k, i) => (o == null ? undefined : o[(i === 0 && aliases[k]) || k]), { ...session, theme, tweaks });
 
   function bind() {
     document.querySelectorAll('[data-bind]').forEach(el => {
