@@ -25,7 +25,7 @@ namespace GardaBex.UI;
 
 /// <summary>
 /// The board window: the command row (new session, back to board, worktrees, remove stopped,
-/// usage meters, what's new, theme, settings, account), the payment soft-warn banner, the
+/// usage meters, what's new, settings, design, account), the payment soft-warn banner, the
 /// sidebar beside the board canvas with the focused session, the New Session surface and the
 /// release notes laid over the canvas while open, and the toast bar. It does the wiring only
 /// the window can do (XAML root, HWND, folder picker, toast bar, restart for update, slot
@@ -107,7 +107,6 @@ public sealed partial class MainWindow : Window
 
         // Theme: the resolved theme drives the whole tree; changes arrive off the UI thread.
         ApplyTheme(themeService.Current);
-        CheckThemeItem(themeService.Mode);
         themeService.ThemeChanged += (_, theme) => DispatcherQueue.TryEnqueue(() =>
         {
             ApplyTheme(theme);
@@ -222,23 +221,6 @@ public sealed partial class MainWindow : Window
         RootGrid.RequestedTheme = theme == ResolvedTheme.Light ? ElementTheme.Light : ElementTheme.Dark;
     }
 
-    private void CheckThemeItem(ThemeMode mode)
-    {
-        ThemeSystemItem.IsChecked = mode == ThemeMode.System;
-        ThemeLightItem.IsChecked = mode == ThemeMode.Light;
-        ThemeDarkItem.IsChecked = mode == ThemeMode.Dark;
-    }
-
-    private async void OnThemeItemClick(object sender, RoutedEventArgs e)
-    {
-        var mode = ReferenceEquals(sender, ThemeLightItem) ? ThemeMode.Light
-            : ReferenceEquals(sender, ThemeDarkItem) ? ThemeMode.Dark
-            : ThemeMode.System;
-        // The service raises ThemeChanged (applied above); the board persists the choice.
-        _themeService.SetMode(mode);
-        await ViewModel.SaveThemeAsync(mode);
-    }
-
     private static async Task StartUsageProbeAsync(UsageProbeServiceContainer usageContainer)
     {
         try
@@ -269,7 +251,7 @@ public sealed partial class MainWindow : Window
         Activate();
     }
 
-    // ------- Settings and account --------------------------------------
+    // ------- Settings, design and account ------------------------------
 
     private async void OnSettingsClick(object sender, RoutedEventArgs e)
     {
@@ -366,6 +348,48 @@ public sealed partial class MainWindow : Window
             soundOutputDeviceId: sounds.SelectedDeviceId,
             commentIntro: dialog.CommentIntro,
             shellCommand: dialog.ShellCommand);
+    }
+
+    private async void OnDesignClick(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            await OpenDesignAsync();
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "Design dialog failed.");
+        }
+    }
+
+    /// <summary>
+    /// The board-wide appearance: the default terminal appearance, the theme and the skin. The
+    /// dialog applies the theme and the skin tweaks itself; the rest is saved on Apply.
+    /// </summary>
+    private async Task OpenDesignAsync()
+    {
+        var board = ViewModel;
+        var current = board.Settings;
+        var dialog = new CustomizeTerminalDialog(current.TerminalForeground, current.TerminalBackground,
+            current.TerminalFontFamily, current.TerminalFontSize, current.TerminalLineHeight, showResetButton: false)
+        {
+            XamlRoot = RootGrid.XamlRoot,
+            RequestedTheme = RootGrid.ActualTheme,
+        };
+        dialog.ConfigureGating(board.Capabilities.PersonalizationUnlocked, () => board.BrowserLauncher.Launch(board.UpgradeUrl));
+        dialog.ConfigureTheme(_themeService.Mode, _themeService, board.SaveThemeAsync);
+        dialog.ConfigureSkins(board);
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary)
+        {
+            return;
+        }
+
+        await board.SaveDefaultTerminalAppearanceAsync(dialog.SelectedForeground, dialog.SelectedBackground,
+            dialog.SelectedFontFamily, dialog.SelectedFontSize, dialog.SelectedLineHeight);
+        if (dialog.SelectedSkinId is { } skinId && skinId != current.ActiveSkinId)
+        {
+            await board.ApplySkinAsync(skinId);
+        }
     }
 
     /// <summary>The sound upsell: the account dialog when sign-in exists, else the upgrade page.</summary>
