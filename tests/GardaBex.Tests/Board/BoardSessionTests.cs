@@ -12,10 +12,11 @@ using GardaBex.UI.Terminal;
 namespace GardaBex.Tests.Board;
 
 /// <summary>
-/// The board's session rules through BoardViewModel over a real SessionManager, restored from a
-/// state file as the app does at start. Restarts spawn the Claude Code stand-in (stubs/ClaudeCode),
-/// found on PATH; the hook helper's trace log goes under the temp root through XDG_DATA_HOME. Both
-/// are process-wide, hence the non-parallel collection.
+/// The board's session rules and board-wide appearance through BoardViewModel over a real
+/// SessionManager, restored from a state file as the app does at start. Restarts spawn the Claude
+/// Code stand-in (stubs/ClaudeCode), found on PATH; the hook helper's trace log goes under the temp
+/// root through XDG_DATA_HOME, the settings and user skins through XDG_CONFIG_HOME. All are
+/// process-wide, hence the non-parallel collection.
 /// </summary>
 [Collection(ProcessEnvironmentCollection.Name)]
 public sealed class BoardSessionTests : StandInSessionsBase
@@ -71,6 +72,29 @@ public sealed class BoardSessionTests : StandInSessionsBase
 
         Assert.Equal(["live"], board.Sessions.Select(c => c.Name));
         Assert.Equal(["live"], manager.Sessions.Select(s => s.Name));
+    }
+
+    [Fact]
+    public async Task An_installed_skin_becomes_the_board_skin_and_a_default_appearance_reaches_settings_and_inheriting_sessions()
+    {
+        var neon = Directory.CreateDirectory(Path.Combine(PersistencePaths.UserSkinsFolderPath, "neon")).FullName;
+        File.WriteAllText(Path.Combine(neon, "index.html"), "<html></html>");
+        File.WriteAllText(Path.Combine(neon, "manifest.json"), """{"schema":"gardabex-skin/1","id":"neon","name":"Neon","version":"1.0.0","size":{"width":100,"height":100},"renders":["Running"],"fallback":"default-card"}""");
+        var (manager, store) = await RestoreAsync(null, Seed("inherits", Root), Seed("own", Root) with
+        {
+            TerminalForeground = "#ffffff", TerminalBackground = "#000000", TerminalFontFamily = "monospace", TerminalFontSize = 12, TerminalLineHeight = 1.0,
+        });
+        var settings = new JsonSettingsStore(DefaultFileSystem.Instance, Serilog.Core.Logger.None);
+        var window = new Window();
+        var board = new BoardViewModel(manager, window, window, store, Serilog.Core.Logger.None, settingsStore: settings);
+
+        await board.ApplySkinAsync("neon");
+        await board.SaveDefaultTerminalAppearanceAsync("#eeeeee", "#101010", "monospace", 14, 1.2);
+
+        var saved = await settings.LoadAsync();
+        Assert.Equal("neon", board.ActiveSkin.Manifest.Id);
+        Assert.Equal(("neon", "#101010", 14), (saved.ActiveSkinId, saved.TerminalBackground, saved.TerminalFontSize));
+        Assert.Equal(["#101010", null], manager.Sessions.Select(s => s.EffectiveTerminalBackground));
     }
 
     private static PersistedSession Seed(string name, string dir, int? slot = null) =>

@@ -10,8 +10,9 @@ namespace GardaBex.Tests.Sessions;
 /// Session managers joined as the composition root joins them, under a temp data root: the real PTY
 /// factory, the JSON state store, the hook settings writer, a hook pipe server per spawn, the router
 /// and the built gardabex-hook. claude.exe is the stand-in built from stubs/ClaudeCode, put first on
-/// PATH; the hook helper's trace log goes under the temp root through XDG_DATA_HOME. Both variables
-/// are process-wide and inherited by the spawned processes.
+/// PATH; the hook helper's trace log goes under the temp root through XDG_DATA_HOME, and the settings
+/// and user skins (ApplicationData) through XDG_CONFIG_HOME. The variables are process-wide and
+/// inherited by the spawned processes.
 /// </summary>
 public abstract class StandInSessionsBase : IAsyncLifetime
 {
@@ -25,12 +26,14 @@ public abstract class StandInSessionsBase : IAsyncLifetime
     protected readonly string Root = Directory.CreateTempSubdirectory("gbx-sessions-").FullName;
     private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
     private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string? _configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly List<SessionManager> _managers = [];
 
     public Task InitializeAsync()
     {
         Environment.SetEnvironmentVariable("PATH", StandInDir + Path.PathSeparator + _path);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
         return Task.CompletedTask;
     }
 
@@ -47,6 +50,7 @@ public abstract class StandInSessionsBase : IAsyncLifetime
         }
         Environment.SetEnvironmentVariable("PATH", _path);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
         Directory.Delete(Root, recursive: true);
     }
 
