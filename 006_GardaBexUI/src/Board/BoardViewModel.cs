@@ -1941,10 +1941,13 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
                 TerminalLineHeight = s.TerminalLineHeight,
                 AccentColor = s.AccentColor,
                 SkinId = s.SkinId,
+                NotifyOnFinish = s.NotifyOnFinish,
                 IsUnseen = s.IsUnseen,
                 LastClaudeSessionId = s.LastClaudeSessionId,
                 LastClaudeSessionCwd = s.LastClaudeSessionCwd,
                 LastClaudeSessionHasTurn = s.LastClaudeSessionHasTurn,
+                Model = s.Model,
+                Effort = s.Effort,
             }).ToArray(),
         };
     }

@@ -59,6 +59,17 @@ public sealed class BoardSessionTests : StandInSessionsBase
     }
 
     [Fact]
+    public async Task The_layout_save_keeps_notify_on_finish_model_and_effort_for_the_next_start()
+    {
+        var (_, board) = await BoardAsync(Seed("a", Root) with { NotifyOnFinish = true, Model = "opus", Effort = "high" });
+
+        await board.PersistLayoutCommand.ExecuteAsync(null);
+
+        var session = (await BoardAsync()).Manager.Sessions.Single();
+        Assert.Equal((true, "opus", "high"), (session.NotifyOnFinish, session.Model, session.Effort));
+    }
+
+    [Fact]
     public async Task Remove_all_stopped_removes_stopped_and_errored_sessions_and_keeps_a_restarted_one()
     {
         var (manager, board) = await BoardAsync(

@@ -292,6 +292,7 @@ internal static class CompositionRoot
         SessionManager.MinWorkingDurationForTurnEndNotification =
             TimeSpan.FromSeconds(Math.Clamp(initialSettingsSnapshot.TurnEndMinSeconds, 0, 120));
         SessionManager.UnseenMarkerEnabled = initialSettingsSnapshot.ShowUnseenMarker;
+        await SessionManager.LoadAsync();
         // The handler runs on whatever thread raises the event. Only the card pulse is marshalled
         // to the UI thread; the notification and sound fan-out run in place.
         SessionManager.SessionFinishNotificationRequested += (_, e) =>
