@@ -13,6 +13,7 @@ public static class SessionCardMenuBuilder
     public const string Appearance = "Appearance";
     public const string RestartSession = "Restart session";
     public const string NotifyOnFinish = "Notify on finish";
+    public const string Shortcut = "Shortcut";
     public const string MarkSeen = "Mark seen";
     public const string Rename = "Rename…";
     public const string SwitchBranch = "Switch branch…";
@@ -30,7 +31,7 @@ public static class SessionCardMenuBuilder
     {
         var items = new List<string>
         {
-            RestartSession, Appearance, NotifyOnFinish,
+            RestartSession, Appearance, NotifyOnFinish, Shortcut,
         };
         if (showUnseenMarker)
         {
@@ -120,6 +121,23 @@ public static class SessionCardMenuBuilder
                         card.NotifyOnFinish = (s as ToggleMenuFlyoutItem)?.IsChecked ?? false;
                     };
                     flyout.Items.Add(notifyItem);
+                    break;
+
+                case Shortcut:
+                    // Ctrl+1..9 recall the bound session (BoardViewModel.RecallSlot).
+                    var shortcutItem = new MenuFlyoutSubItem { Text = Shortcut };
+                    for (var slot = 1; slot <= 9; slot++)
+                    {
+                        var bound = slot;
+                        var slotItem = new MenuFlyoutItem { Text = $"Ctrl+{slot}" };
+                        slotItem.Click += (_, _) => boardVm.BindSlot(bound, card);
+                        shortcutItem.Items.Add(slotItem);
+                    }
+                    var noSlotItem = new MenuFlyoutItem { Text = "None" };
+                    // No slot is 0, so None on a card without a slot does nothing.
+                    noSlotItem.Click += (_, _) => boardVm.UnbindSlot(card.SlotNumber ?? 0);
+                    shortcutItem.Items.Add(noSlotItem);
+                    flyout.Items.Add(shortcutItem);
                     break;
 
                 case MarkSeen:

@@ -46,7 +46,7 @@ public sealed class BoardSessionTests : StandInSessionsBase
     [Fact]
     public async Task Restored_cards_are_spread_apart_with_one_holder_per_slot_and_a_rename_reaches_the_next_start()
     {
-        var (_, board) = await BoardAsync(Seed("a", Root, slot: 1), Seed("b", Root, slot: 1));
+        var (_, board, _) = await BoardAsync(Seed("a", Root, slot: 1), Seed("b", Root, slot: 1));
         var (a, b) = (board.Sessions[0], board.Sessions[1]);
         Assert.Equal([("a", 1), ("b", null)], board.Sessions.Select(c => (c.Name, c.SlotNumber)));
         Assert.NotEqual((a.X, a.Y), (b.X, b.Y));
@@ -61,7 +61,7 @@ public sealed class BoardSessionTests : StandInSessionsBase
     [Fact]
     public async Task The_layout_save_keeps_notify_on_finish_model_and_effort_for_the_next_start()
     {
-        var (_, board) = await BoardAsync(Seed("a", Root) with { NotifyOnFinish = true, Model = "opus", Effort = "high" });
+        var (_, board, _) = await BoardAsync(Seed("a", Root) with { NotifyOnFinish = true, Model = "opus", Effort = "high" });
 
         await board.PersistLayoutCommand.ExecuteAsync(null);
 
@@ -70,9 +70,30 @@ public sealed class BoardSessionTests : StandInSessionsBase
     }
 
     [Fact]
+    public async Task A_slot_has_one_holder_recall_focuses_it_and_the_binding_reaches_the_next_start()
+    {
+        var (_, board, store) = await BoardAsync(Seed("a", Root), Seed("b", Root));
+        var (a, b) = (board.Sessions[0], board.Sessions[1]);
+
+        board.BindSlot(1, a);
+        board.BindSlot(2, b);
+        board.UnbindSlot(2);
+        board.RecallSlot(2);
+        Assert.Null(board.FocusedSession);
+        board.BindSlot(1, b);
+        board.RecallSlot(1);
+
+        Assert.Equal([null, 1], board.Sessions.Select(c => c.SlotNumber));
+        Assert.Equal(b.SessionId, board.FocusedSession?.Id);
+        // The board's saves are not awaited; an update that changes nothing waits for them on the store's lock.
+        await store.UpdateAsync(s => s);
+        Assert.Equal([null, 1], (await BoardAsync()).Board.Sessions.Select(c => c.SlotNumber));
+    }
+
+    [Fact]
     public async Task Remove_all_stopped_removes_stopped_and_errored_sessions_and_keeps_a_restarted_one()
     {
-        var (manager, board) = await BoardAsync(
+        var (manager, board, _) = await BoardAsync(
             Seed("live", Root), Seed("lost", Path.Combine(Root, "gone")), Seed("idle", Root));
         await board.RestartSessionAsync(board.Sessions[0]);
         await board.RestartSessionAsync(board.Sessions[1]);
@@ -112,10 +133,10 @@ public sealed class BoardSessionTests : StandInSessionsBase
         new() { Id = Guid.NewGuid(), Name = name, WorkingDirectory = dir, SlotNumber = slot };
 
     /// <summary>Saves <paramref name="seed"/> (if any) as the board state, then restores a manager and its board from it.</summary>
-    private async Task<(SessionManager Manager, BoardViewModel Board)> BoardAsync(params PersistedSession[] seed)
+    private async Task<(SessionManager Manager, BoardViewModel Board, JsonStateStore Store)> BoardAsync(params PersistedSession[] seed)
     {
         var (manager, store) = await RestoreAsync(null, seed);
         var window = new Window();
-        return (manager, new BoardViewModel(manager, window, window, store, Serilog.Core.Logger.None));
+        return (manager, new BoardViewModel(manager, window, window, store, Serilog.Core.Logger.None), store);
     }
 }
