@@ -14,6 +14,6 @@ public interface IGitProcessRunner
     Task<GitResult> RunAsync(
         String workingDirectory,
         IReadOnlyList<String> arguments,
-        IReadOnlyDictionary<String, String?>? environmentVariables = null,
+        IReadOnlyDictionary<String, String>? environmentVariables = null,
         CancellationToken ct = default);
 }

@@ -46,7 +46,7 @@ internal sealed class GitTestRepo : IDisposable
     public void Commit(String message, String date = "2024-01-01T00:00:00Z")
     {
         Git("add", "-A");
-        var env = new Dictionary<String, String?> { ["GIT_COMMITTER_DATE"] = date, ["GIT_AUTHOR_DATE"] = date };
+        var env = new Dictionary<String, String> { ["GIT_COMMITTER_DATE"] = date, ["GIT_AUTHOR_DATE"] = date };
         var result = Runner.RunAsync(Dir, new[] { "commit", "-q", "-m", message }, env).GetAwaiter().GetResult();
         Assert.True(result.ExitCode == 0, result.StdErr);
     }
