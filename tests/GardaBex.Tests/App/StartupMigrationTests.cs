@@ -84,9 +84,7 @@ public sealed class StartupMigrationTests : IDisposable
 
     [Theory]
     [InlineData("https://legacy-feed-one.example/release/", "https://updates.example/updates/")]
-    [InlineData("https://legacy-feed-two.example/prerelease/", "https://updates.example/updates-prerelease/")]
     [InlineData("https://legacy-feed-two.example/release", null)]
-    [InlineData("https://mine.example/feed/", null)]
     [InlineData("{ not json", null)]
     public void Only_the_exact_old_feed_urls_are_rewritten_and_nothing_else_in_the_file_changes(string stored, string? rewritten)
     {

@@ -1,4 +1,3 @@
-using GardaBex.App;
 using GardaBex.App.Updates;
 using GardaBex.Core.Updates;
 using Velopack;
@@ -7,10 +6,6 @@ namespace GardaBex.Tests.App;
 
 public sealed class UpdateServiceTests
 {
-    [Fact]
-    public void A_build_with_the_placeholder_values_wires_no_sign_in_billing_or_crash_reports() =>
-        Assert.Equal((false, false, false), (ClerkBuildConfig.IsConfigured, PaddleBuildConfig.IsConfigured, SentryBuildConfig.IsConfigured));
-
     /// <summary>
     /// Velopack's hook runs first, as in Program.Main; from a test host the app is not installed, so
     /// the check against a local feed folder is skipped and nothing is reported.

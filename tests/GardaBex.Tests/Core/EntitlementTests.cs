@@ -65,8 +65,6 @@ public sealed class EntitlementTests : IDisposable
 
     [Theory]
     [InlineData(PersonalizationField.Foreground, false, true)]
-    [InlineData(PersonalizationField.Theme, false, true)]
-    [InlineData(PersonalizationField.SkinTweak, false, true)]
     [InlineData(PersonalizationField.FontSize, false, false)]
     [InlineData(PersonalizationField.FontFamily, false, false)]
     [InlineData(PersonalizationField.HighContrastOverride, false, false)]

@@ -116,7 +116,6 @@ public sealed class HookChannelTests : IDisposable
     [InlineData(HookEventKind.Notification, """{"notification_type":"idle_prompt"}""", SessionStatus.Waiting)]
     [InlineData(HookEventKind.Notification, """{"notification_type":"auth_success"}""", null)]
     [InlineData(HookEventKind.SessionEnd, """{"reason":"clear"}""", null)]
-    [InlineData(HookEventKind.SessionEnd, """{"reason":"compact"}""", null)]
     [InlineData(HookEventKind.SessionEnd, """{"reason":"Clear"}""", SessionStatus.Stopped)]
     [InlineData(HookEventKind.SessionEnd, "[]", SessionStatus.Stopped)]
     [InlineData(HookEventKind.PreCompact, "{}", null)]

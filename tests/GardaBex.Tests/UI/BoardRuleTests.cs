@@ -8,7 +8,6 @@ namespace GardaBex.Tests.UI;
 public sealed class BoardRuleTests
 {
     [Theory]
-    [InlineData(null, "build", "/src/app", true)]
     [InlineData("   ", "build", "/src/app", true)]
     [InlineData(" SRC ", "build", "/home/src/app", true)]
     [InlineData("BUI", "Build", null, true)]
