@@ -4,6 +4,7 @@ using GardaBex.Core;
 using GardaBex.Core.HookChannel;
 using GardaBex.Persistence;
 using GardaBex.Persistence.Models;
+using GardaBex.Tests.App;
 
 namespace GardaBex.Tests.Sessions;
 
@@ -15,6 +16,7 @@ namespace GardaBex.Tests.Sessions;
 /// start (state file, then LoadAsync). The hook helper's trace log goes under the temp root through
 /// XDG_DATA_HOME, which the spawned processes inherit from this one.
 /// </summary>
+[Collection(ProcessEnvironmentCollection.Name)]
 public sealed class SessionJobTests : StandInSessionsBase
 {
     private readonly List<string> _log = [];
