@@ -2,10 +2,10 @@ using GardaBex.Git;
 
 namespace GardaBex.Tests.Git;
 
-public class GitServiceTests
+public sealed class GitServiceTests
 {
     [Fact]
-    public async Task ListsLocalAndRemoteOnlyBranchesNewestFirst_AndChecksOutARemoteOneAsTracking()
+    public async Task Lists_local_and_remote_only_branches_newest_first_and_checks_out_a_remote_one_as_tracking()
     {
         using var repo = new GitTestRepo();
         repo.GitIn(repo.Root, "init", "-q", "--bare", "-b", "main", "origin.git");
@@ -36,7 +36,7 @@ public class GitServiceTests
     }
 
     [Fact]
-    public async Task AddsListsRemovesAndPrunesWorktrees()
+    public async Task Adds_lists_removes_and_prunes_worktrees()
     {
         using var repo = new GitTestRepo();
         var git = repo.Service;
@@ -62,7 +62,7 @@ public class GitServiceTests
     }
 
     [Fact]
-    public async Task SwitchesBranchPlain_CarryingChanges_AndWithStash()
+    public async Task Switches_branch_plain_carrying_changes_and_with_stash()
     {
         using var repo = new GitTestRepo();
         var git = repo.Service;
@@ -97,17 +97,17 @@ public class GitServiceTests
     }
 
     [Fact]
-    public async Task CommittedAndWorkingTreeDiffsComeBackParsed_AndCommitsSinceBase()
+    public async Task Committed_and_working_tree_diffs_come_back_parsed_and_commits_since_base()
     {
         using var repo = new GitTestRepo();
         var git = repo.Service;
-        repo.Write("mod.txt", "1\n2\n3\n");
+        repo.Write("mod.txt", "1\r\n2\r\n3\r\n");
         repo.Write("del.txt", "bye\n");
         repo.Write("old.txt", "same\nsame\nsame\nsame\n");
         File.WriteAllBytes(Path.Combine(repo.Dir, "bin.dat"), new byte[] { 0, 1, 2 });
         repo.Commit("base");
         var baseSha = repo.Git("rev-parse", "HEAD").Trim();
-        repo.Write("mod.txt", "1\nTWO\n3\n");
+        repo.Write("mod.txt", "1\r\nTWO\r\n3\r\n");
         File.Delete(Path.Combine(repo.Dir, "del.txt"));
         File.Move(Path.Combine(repo.Dir, "old.txt"), Path.Combine(repo.Dir, "new.txt"));
         repo.Write("add me.txt", "hi\n");
@@ -138,13 +138,44 @@ public class GitServiceTests
             },
             hunk.Lines.Select(l => (l.Kind, l.Content, l.OldLineNumber, l.NewLineNumber, l.Origin)));
 
-        repo.Write("mod.txt", "1\nTWO\n3\n4\n");
-        var working = await git.GetWorkingTreeDiffAsync(repo.Dir);
-        var added = Assert.Single(Assert.Single(working.Files).Hunks).Lines[^1];
+        // Without context the two edits are two hunks, each numbered from its own header; the
+        // "\ No newline at end of file" after the last line is no line.
+        repo.Write("mod.txt", "one\r\nTWO\r\n3\r\n4");
+        var working = await git.GetWorkingTreeDiffAsync(repo.Dir, contextLines: 0);
+        var added = Assert.Single(working.Files).Hunks[^1].Lines[^1];
         Assert.Equal((DiffLineKind.Added, "4", (Int32?)null, (Int32?)4, DiffOrigin.Uncommitted),
             (added.Kind, added.Content, added.OldLineNumber, added.NewLineNumber, added.Origin));
 
         var commit = Assert.Single(await git.ListCommitsAsync(repo.Dir, baseSha));
         Assert.Equal((repo.Git("rev-parse", "HEAD").Trim(), "change"), (commit.Hash, commit.Subject));
+    }
+
+    [Fact]
+    public async Task A_refused_switch_is_explained_from_gits_own_message()
+    {
+        using var repo = new GitTestRepo();
+        repo.Git("branch", "free");
+        Assert.Equal(0, (await repo.Service.AddWorktreeAsync(repo.Dir, Path.Combine(repo.Root, "wt"), "busy", createBranch: true)).ExitCode);
+        async Task<String> Explain(String dir, String branch) =>
+            GitCheckoutFailure.Explain(branch, (await repo.Service.CheckoutBranchAsync(dir, branch)).StdErr);
+
+        Assert.Equal("Branch 'nope' was not found.", await Explain(repo.Dir, "nope"));
+        Assert.Equal("Branch 'busy' is already checked out in another worktree.", await Explain(repo.Dir, "busy"));
+        Assert.StartsWith("fatal: not a git repository", await Explain(repo.Root, "free"));
+        File.WriteAllText(Path.Combine(repo.Dir, ".git", "index.lock"), "");
+        Assert.Equal("Another git process is running in this repository. Try again in a moment.", await Explain(repo.Dir, "free"));
+    }
+
+    [Fact]
+    public async Task A_fetch_cancelled_while_the_remote_hangs_returns_at_once_as_failed()
+    {
+        using var repo = new GitTestRepo();
+        repo.Git("remote", "add", "origin", repo.Dir);
+        repo.Git("config", "remote.origin.uploadpack", "sleep 30; git-upload-pack");
+        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+
+        var result = await repo.Service.FetchAsync(repo.Dir, cts.Token);
+
+        Assert.Equal((-1, "fetch cancelled"), (result.ExitCode, result.StdErr));
     }
 }

@@ -2,10 +2,10 @@ using GardaBex.Git;
 
 namespace GardaBex.Tests.Git;
 
-public class HeadWatcherTests
+public sealed class HeadWatcherTests
 {
     [Fact]
-    public async Task RaisesHeadChangedAfterACheckoutInALinkedWorktree()
+    public async Task Raises_HeadChanged_after_a_checkout_in_a_linked_worktree()
     {
         using var repo = new GitTestRepo();
         repo.Git("branch", "other");
