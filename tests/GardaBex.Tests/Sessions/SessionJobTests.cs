@@ -58,8 +58,11 @@ public sealed class SessionJobTests : StandInSessionsBase
 
         await manager.RestartAsync(session.Id);
         Assert.Equal(SessionStatus.Waiting, session.Status);
-        // argv of the spawned claude.exe; on Linux its arguments arrive as one string.
-        Assert.EndsWith("--resume " + conversation + "\0", File.ReadAllText($"/proc/{session.PtySession!.ProcessId}/cmdline"));
+        // argv of the spawned claude.exe; on Linux its arguments arrive as one string. Under load the
+        // kernel can read it back empty for a moment, so it is read until it isn't.
+        var cmdline = $"/proc/{session.PtySession!.ProcessId}/cmdline";
+        await Until(() => File.ReadAllText(cmdline).Length > 0);
+        Assert.EndsWith("--resume " + conversation + "\0", File.ReadAllText(cmdline));
     }
 
     [Fact]
