@@ -211,7 +211,7 @@ public sealed class VelopackUpdateService : IUpdateService, IDisposable
                 catch (Exception ex) { _logger.Warning(ex, "Velopack: UpdateAvailable handler threw"); }
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
