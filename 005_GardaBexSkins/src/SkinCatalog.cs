@@ -181,7 +181,7 @@ public sealed class SkinCatalog
             {
                 manifestText = File.ReadAllText(manifestFile);
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 failing.Add(new FailingSkin(folder, source, "manifest.json", $"could not read manifest.json: {ex.Message}"));
                 continue;
