@@ -413,8 +413,9 @@ public static class SkinManifestValidator
         AnimationStateDto dto, string path, string? folderPath, out AnimationState? state, out SkinManifestResult.Error? error)
     {
         state = null;
-        // A state needs at least one clip; a missing list and an empty list give the same error.
-        if (dto.Animations is null || dto.Animations.Count == 0)
+        // A state needs at least one clip; a missing list, an empty list and a null state give the
+        // same error.
+        if (dto?.Animations is null || dto.Animations.Count == 0)
         {
             error = new SkinManifestResult.Error(
                 $"{path}.animations", $"{path}.animations is required and must be non-empty");
@@ -426,7 +427,7 @@ public static class SkinManifestValidator
         {
             var clipDto = dto.Animations[i];
             var clipPath = $"{path}.animations[{i}]";
-            if (string.IsNullOrWhiteSpace(clipDto.File))
+            if (clipDto is null || string.IsNullOrWhiteSpace(clipDto.File))
             {
                 error = new SkinManifestResult.Error(clipPath, $"{clipPath} must name a clip file");
                 return false;
@@ -642,7 +643,7 @@ public static class SkinManifestValidator
                 return false;
             }
 
-            if (string.IsNullOrWhiteSpace(entry.File))
+            if (entry is null || string.IsNullOrWhiteSpace(entry.File))
             {
                 sounds = ImmutableDictionary<FinishNotificationKind, SkinManifestSound>.Empty;
                 error = new SkinManifestResult.Error(path + ".file", $"{path}.file is required");
@@ -756,7 +757,7 @@ public static class SkinManifestValidator
             var entry = dtoTweaks[i];
             var prefix = $"tweaks[{i}]";
 
-            if (string.IsNullOrEmpty(entry.Type))
+            if (entry is null || string.IsNullOrEmpty(entry.Type))
             {
                 // On failure the tweaks output is a default ImmutableArray, not an empty one.
                 // Callers use it only when the method returns true.
