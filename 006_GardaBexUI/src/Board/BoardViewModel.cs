@@ -1541,7 +1541,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
             if (fgGated) selectedFg = card.TerminalForeground;
             if (bgGated) selectedBg = card.TerminalBackground;
             if (fontGated) selectedFont = card.TerminalFontFamily;
-            await ShowUpsellAsync(Upsell.UpsellReason.Personalization).ConfigureAwait(false);
+            await ShowUpsellAsync(Upsell.UpsellReason.Personalization);
         }
 
         card.TerminalForeground = selectedFg;
@@ -1553,7 +1553,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
         // The store is updated before the broadcast, because GetEffectiveAppearance reads the
         // session's Terminal* fields.
         await _sessionManager.SetTerminalAppearanceAsync(card.SessionId, selectedFg, selectedBg, selectedFont, selectedSize, selectedLh).ConfigureAwait(false);
-        BroadcastEffectiveAppearance(session);
+        await RunOnDispatcherAsync(() => BroadcastEffectiveAppearance(session)).ConfigureAwait(false);
         await _stateStore.SaveAsync(BuildStateFromSessions()).ConfigureAwait(false);
     }
 
@@ -2003,7 +2003,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
         {
             if (fgGated) newFg = _settings.TerminalForeground;
             if (bgGated) newBg = _settings.TerminalBackground;
-            await ShowUpsellAsync(Upsell.UpsellReason.Personalization).ConfigureAwait(false);
+            await ShowUpsellAsync(Upsell.UpsellReason.Personalization);
         }
 
         var terminalColorsChanged = newFg != _settings.TerminalForeground || newBg != _settings.TerminalBackground;
