@@ -100,10 +100,10 @@ public sealed class CardDragBehavior
         var cardWidth = _boardVm.ActiveSkinSize.Width;
         var cardHeight = _boardVm.ActiveSkinSize.Height;
 
-        // If the canvas is narrower than a card, the upper bound falls below zero and Math.Clamp
-        // throws.
-        var proposedX = Math.Clamp(_pressCardX + deltaX, 0, _canvas.Width - cardWidth);
-        var proposedY = Math.Clamp(_pressCardY + deltaY, 0, _canvas.Height - cardHeight);
+        // If the canvas is narrower than a card, the upper bound is held at zero so the card stays
+        // pinned to the left or top edge.
+        var proposedX = Math.Clamp(_pressCardX + deltaX, 0, Math.Max(0, _canvas.Width - cardWidth));
+        var proposedY = Math.Clamp(_pressCardY + deltaY, 0, Math.Max(0, _canvas.Height - cardHeight));
 
         // Every card is assumed to share the active skin size, so obstacles use the dragged card's
         // width and height.
