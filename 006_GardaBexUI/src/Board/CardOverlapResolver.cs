@@ -147,8 +147,20 @@ public static class CardOverlapResolver
         for (var y = startY; y + height <= canvasHeight; y += stepY)
         {
             // Only the first row starts at origin X, and later rows wrap to the left edge. Slots
-            // above startY are never scanned, despite the method's name.
+            // above startY are scanned afterwards by the wrap-around pass below.
             for (var x = (y == startY ? startX : 0.0); x + width <= canvasWidth; x += stepX)
+            {
+                if (FindBlocker(new CardRect(x, y, width, height), obstacles) is null)
+                {
+                    return (x, y);
+                }
+            }
+        }
+
+        // Wrap around to the top-left so space above or left of the start is also considered.
+        for (var y = 0.0; y + height <= canvasHeight; y += stepY)
+        {
+            for (var x = 0.0; x + width <= canvasWidth; x += stepX)
             {
                 if (FindBlocker(new CardRect(x, y, width, height), obstacles) is null)
                 {
