@@ -17,6 +17,7 @@ public sealed partial class CreateWorktreeDialog : ContentDialog
     private readonly IntPtr _ownerHwnd;
     private bool _pathManuallyEdited;
     private bool _isPrimaryEnabled;
+    private string _lastSuggestedPath = string.Empty;
 
     /// <summary>
     /// The user-typed branch name, trimmed.
@@ -55,18 +56,22 @@ public sealed partial class CreateWorktreeDialog : ContentDialog
             // An empty sanitized name clears the path box instead of suggesting a path with no
             // leaf.
             var sanitized = WorktreePathSuggester.SanitizeBranchName(BranchNameBox.Text);
-            NewPathBox.Text = string.IsNullOrEmpty(sanitized)
+            _lastSuggestedPath = string.IsNullOrEmpty(sanitized)
                 ? string.Empty
                 : WorktreePathSuggester.Suggest(_mainRepoPath, sanitized);
+            NewPathBox.Text = _lastSuggestedPath;
         }
         UpdatePrimaryButton();
     }
 
     private void OnNewPathChanged(object sender, TextChangedEventArgs e)
     {
-        // Any change to the path box marks it as manually edited, so later branch-name keystrokes
-        // leave it alone.
-        _pathManuallyEdited = true;
+        // Any change to the path box other than the suggestion itself marks it as manually edited,
+        // so later branch-name keystrokes leave it alone.
+        if (NewPathBox.Text != _lastSuggestedPath)
+        {
+            _pathManuallyEdited = true;
+        }
         UpdatePrimaryButton();
     }
 
