@@ -118,6 +118,7 @@ public sealed partial class SessionCardViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(BranchLookupFailedVisibility))]
     [NotifyPropertyChangedFor(nameof(IsRefreshBranchEnabled))]
+    [NotifyCanExecuteChangedFor(nameof(RefreshBranchCommand))]
     private bool _branchLookupFailed;
 
     [ObservableProperty]
