@@ -80,13 +80,23 @@ public sealed partial class Sidebar : UserControl
 
         // The filtered collection is rebuilt from scratch, so it always follows the current order
         // of the view model's sessions.
-        _filteredSessions.Clear();
-        foreach (var session in _viewModel.Sessions)
+        _suppressSelectionSync = true;
+        try
         {
-            if (SidebarSearchFilter.Matches(_query, session.Name, session.WorkingDirectoryFull))
+            _filteredSessions.Clear();
+            foreach (var session in _viewModel.Sessions)
             {
-                _filteredSessions.Add(session);
+                if (SidebarSearchFilter.Matches(_query, session.Name, session.WorkingDirectoryFull))
+                {
+                    _filteredSessions.Add(session);
+                }
             }
+
+            SessionList.SelectedItem = _viewModel.SelectedSession;
+        }
+        finally
+        {
+            _suppressSelectionSync = false;
         }
     }
 
