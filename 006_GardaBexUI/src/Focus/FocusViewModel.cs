@@ -362,6 +362,9 @@ public sealed partial class FocusViewModel : ObservableObject, IDisposable
             return;
         }
 
+        // Focus may have moved to another session while the shell was starting.
+        if (FocusedSession?.Id != session.Id) return;
+
         var pty = result.Pty;
         // A result with no PTY, or with a PTY that has already exited, counts as a failure. The
         // manager's Error text is shown, or the default message when that text is blank.
@@ -416,6 +419,9 @@ public sealed partial class FocusViewModel : ObservableObject, IDisposable
             SetShellNotLive("The shell could not be started.");
             return;
         }
+
+        // Focus may have moved to another session while the shell was restarting.
+        if (FocusedSession?.Id != session.Id) return;
 
         var pty = result.Pty;
         if (pty is null || !pty.IsRunning)
