@@ -55,6 +55,9 @@ internal sealed class TerminalSessionMux : IDisposable
     // loading, and we don't want those bytes dropped on the floor.
     private readonly ConcurrentQueue<string> _queue = new();
 
+    // Guards the hand-off between queueing and direct sends around OnReady.
+    private readonly object _readyLock = new();
+
     // Visibility is written and read under _sessionsLock; it is advisory,
     // not a correctness invariant.
     private Guid? _visibleSessionId;
@@ -224,16 +227,19 @@ internal sealed class TerminalSessionMux : IDisposable
     public void OnReady()
     {
         if (_disposed == 1) return;
-        // Messages posted after the drain but before _ready is set are still queued, and any left
-        // then would wait for another OnReady.
-        while (_queue.TryDequeue(out var json))
+        // Draining and setting _ready happen under _readyLock, so no message can be queued
+        // between the drain and the flag.
+        lock (_readyLock)
         {
-            try { _outbound(json); }
-            catch (Exception ex) { _logger.Debug(ex, "Outbound failed during ready flush"); }
+            while (_queue.TryDequeue(out var json))
+            {
+                try { _outbound(json); }
+                catch (Exception ex) { _logger.Debug(ex, "Outbound failed during ready flush"); }
+            }
+            // Setting ready only after draining keeps queued messages ahead of new ones from
+            // PostOrQueue.
+            _ready = true;
         }
-        // Setting ready only after draining keeps queued messages ahead of new ones from
-        // PostOrQueue.
-        _ready = true;
     }
 
     public void Dispose()
@@ -401,17 +407,18 @@ internal sealed class TerminalSessionMux : IDisposable
 
     private void PostOrQueue(string json)
     {
-        // _ready is read without a lock; a message posted right as OnReady finishes may still be
-        // queued and left unsent.
-        if (_ready)
+        // _ready is read under _readyLock, so a message is either queued before OnReady drains
+        // or sent directly after it.
+        lock (_readyLock)
         {
-            try { _outbound(json); }
-            catch (Exception ex) { _logger.Debug(ex, "Outbound post failed"); }
+            if (!_ready)
+            {
+                _queue.Enqueue(json);
+                return;
+            }
         }
-        else
-        {
-            _queue.Enqueue(json);
-        }
+        try { _outbound(json); }
+        catch (Exception ex) { _logger.Debug(ex, "Outbound post failed"); }
     }
 
     public void PostSetSubmitMode(bool inverted)
