@@ -467,9 +467,13 @@ internal sealed class WebView2TerminalView : UserControl, ITerminalView, IDispos
         }
         catch (JsonException)
         {
-            // Only JsonException is caught here. An exception from a handler, such as a
-            // wrong-typed field, propagates out of this event handler.
+            // JsonException covers text that is not valid JSON. A handler's missing or
+            // wrong-typed field is caught by the clause below.
             _logger.Debug("Malformed WebMessage (not valid JSON): {Raw}", raw);
+        }
+        catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException)
+        {
+            _logger.Debug(ex, "WebMessage with missing or wrong-typed field: {Raw}", raw);
         }
     }
 
@@ -775,8 +779,8 @@ internal sealed class WebView2TerminalView : UserControl, ITerminalView, IDispos
             return;
         }
 
-        // GetProperty throws KeyNotFoundException when a field is missing. That exception is not
-        // caught by the JsonException handler.
+        // GetProperty throws KeyNotFoundException when a field is missing; OnWebMessageReceived
+        // logs it and drops the message.
         var pct = root.GetProperty("percent").GetDouble();
         var used = root.GetProperty("used").GetInt64();
         var total = root.GetProperty("total").GetInt64();
