@@ -45,6 +45,7 @@ public sealed class BoardUsageProbeService : IUsageProbeService, IAsyncDisposabl
 
     private System.Threading.Timer? _probeTimer;
     private readonly SemaphoreSlim _tickLock = new(1, 1);
+    private bool _stopped;
 
     /// <summary>Probe cadence; default 5 min. Exposed internal for tests.</summary>
     public TimeSpan UsageProbeCadence { get; internal set; } = TimeSpan.FromMinutes(5);
@@ -101,6 +102,7 @@ public sealed class BoardUsageProbeService : IUsageProbeService, IAsyncDisposabl
 
         // Linking to the caller's token means either StopAsync or the caller can cancel the
         // running probe.
+        _stopped = false;
         _probeCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         await BootProbeAndEmitFirstSnapshotAsync(_probeCts.Token).ConfigureAwait(false);
 
@@ -216,39 +218,51 @@ public sealed class BoardUsageProbeService : IUsageProbeService, IAsyncDisposabl
 
     public async Task StopAsync(CancellationToken ct)
     {
-        // If no PTY is running, for example between teardown and respawn, this returns early and
-        // leaves the timer and CTS in place.
-        if (_pty is null) return;
+        // If the timer, CTS and PTY have all been released, there is nothing left to stop.
+        if (_pty is null && _probeCts is null && _probeTimer is null) return;
 
         _probeTimer?.Dispose();
         _probeTimer = null;
         // Cancelling the probe token first ends the drain loop and any pending waits before the
         // process is stopped.
         _probeCts?.Cancel();
-        _probeCts?.Dispose();
-        _probeCts = null;
 
+        // Waiting for the tick lock lets an in-flight tick finish before the PTY is touched.
+        await _tickLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            // Ctrl-C cancels any in-flight /usage panel render.
-            await _pty.WriteAsync(new byte[] { 0x03 }, ct).ConfigureAwait(false);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            _logger.Warning(ex, "Failed to send Ctrl-C to usage probe PTY.");
-        }
+            _stopped = true;
+            _probeCts?.Dispose();
+            _probeCts = null;
 
-        try
-        {
-            await _pty.StopAsync(StopGracePeriod, ct).ConfigureAwait(false);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            _logger.Warning(ex, "Usage probe PTY stop threw; process may have already exited.");
-        }
+            if (_pty is null) return;
 
-        _pty.Dispose();
-        _pty = null;
+            try
+            {
+                // Ctrl-C cancels any in-flight /usage panel render.
+                await _pty.WriteAsync(new byte[] { 0x03 }, ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.Warning(ex, "Failed to send Ctrl-C to usage probe PTY.");
+            }
+
+            try
+            {
+                await _pty.StopAsync(StopGracePeriod, ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.Warning(ex, "Usage probe PTY stop threw; process may have already exited.");
+            }
+
+            _pty.Dispose();
+            _pty = null;
+        }
+        finally
+        {
+            _tickLock.Release();
+        }
     }
 
     public async ValueTask DisposeAsync()
@@ -272,7 +286,8 @@ public sealed class BoardUsageProbeService : IUsageProbeService, IAsyncDisposabl
         if (!await _tickLock.WaitAsync(0).ConfigureAwait(false)) return;
         try
         {
-            // After StopAsync, the CTS is null and this falls back to an uncancellable token.
+            // A tick that was already queued when StopAsync ran must not spawn a new probe.
+            if (_stopped) return;
             var probeCt = _probeCts?.Token ?? CancellationToken.None;
             if (probeCt.IsCancellationRequested) return;
 
