@@ -150,6 +150,7 @@ public class HeadWatcher : IDisposable
         // has already happened it is thrown away unused.
         CancellationTokenSource newCts = new CancellationTokenSource();
         CancellationTokenSource? previousCts;
+        CancellationToken newToken;
         lock (_gate)
         {
             if (_disposed)
@@ -159,6 +160,7 @@ public class HeadWatcher : IDisposable
             }
             previousCts = _debounceCts;
             _debounceCts = newCts;
+            newToken = newCts.Token;
         }
 
         try
@@ -173,7 +175,7 @@ public class HeadWatcher : IDisposable
             // Safe: a previous debounce was already cancelled/disposed.
         }
 
-        Task.Delay(_debounce, newCts.Token).ContinueWith(t =>
+        Task.Delay(_debounce, newToken).ContinueWith(t =>
         {
             if (t.IsCanceled)
             {
