@@ -65,7 +65,9 @@ public abstract class JsonStore<T> where T : class
     protected virtual T PostProcess(T value) => value;
 
     /// <inheritdoc cref="ISettingsStore.LoadAsync" />
-    public async Task<T> LoadAsync(CancellationToken ct = default)
+    public Task<T> LoadAsync(CancellationToken ct = default) => LoadAsync(rethrowReadErrors: false, ct);
+
+    private async Task<T> LoadAsync(bool rethrowReadErrors, CancellationToken ct)
     {
         // A missing file is the normal first-run case and returns defaults without logging.
         if (!_fileSystem.FileExists(_path))
@@ -84,10 +86,10 @@ public abstract class JsonStore<T> where T : class
             // swallowed into defaults.
             throw;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!rethrowReadErrors)
         {
-            // A read failure such as a locked file returns defaults but leaves the file in place,
-            // unlike a parse failure.
+            // A read failure such as a locked file returns defaults (or propagates during an
+            // update) but leaves the file in place, unlike a parse failure.
             _logger.Error(ex, "Failed to read {Path}; returning defaults.", _path);
             return CreateDefault();
         }
@@ -134,7 +136,7 @@ public abstract class JsonStore<T> where T : class
         await _saveLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var current = await LoadAsync(ct).ConfigureAwait(false);
+            var current = await LoadAsync(rethrowReadErrors: true, ct).ConfigureAwait(false);
             // PostProcess also runs on the mutated value, so an update cannot save out-of-range
             // values.
             var mutated = PostProcess(mutate(current));

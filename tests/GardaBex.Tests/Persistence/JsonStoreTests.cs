@@ -50,6 +50,30 @@ public sealed class JsonStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task An_update_while_the_file_cannot_be_read_fails_and_keeps_the_saved_settings()
+    {
+        var path = Path.Combine(_dir, "settings.json");
+        await new JsonSettingsStore(path, Fs, Logger.None).SaveAsync(Settings.Default with { Theme = ThemeMode.Light });
+        var locked = new JsonSettingsStore(path, new UnreadableFileSystem(), Logger.None);
+
+        Assert.Same(Settings.Default, await locked.LoadAsync());
+        await Assert.ThrowsAsync<IOException>(() => locked.UpdateAsync(s => s with { TerminalFontSize = 18 }));
+        Assert.Equal(ThemeMode.Light, (await new JsonSettingsStore(path, Fs, Logger.None).LoadAsync()).Theme);
+    }
+
+    /// <summary>The disk as it is while another process holds the store file locked.</summary>
+    private sealed class UnreadableFileSystem : IFileSystem
+    {
+        public bool FileExists(string path) => Fs.FileExists(path);
+        public void CreateDirectory(string path) => Fs.CreateDirectory(path);
+        public Task<byte[]> ReadAllBytesAsync(string path, CancellationToken ct) => throw new IOException("The file is in use.");
+        public Task WriteAllBytesAsync(string path, ReadOnlyMemory<byte> bytes, CancellationToken ct) => Fs.WriteAllBytesAsync(path, bytes, ct);
+        public void Move(string source, string destination, bool overwrite) => Fs.Move(source, destination, overwrite);
+        public void Delete(string path) => Fs.Delete(path);
+        public void DeleteDirectory(string path, bool recursive) => Fs.DeleteDirectory(path, recursive);
+    }
+
+    [Fact]
     public async Task Hand_edited_values_out_of_range_are_pulled_back_on_load()
     {
         var settingsPath = Path.Combine(_dir, "settings.json");
