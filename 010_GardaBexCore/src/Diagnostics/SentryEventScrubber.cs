@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Sentry;
 
@@ -216,14 +218,35 @@ public static class SentryEventScrubber
                 continue;
             }
 
-            // A changed breadcrumb is rebuilt in its slot.
-            list[i] = new Breadcrumb(
+            // A changed breadcrumb is rebuilt in its slot, keeping its original timestamp.
+            list[i] = WithTimestampOf(crumb, new Breadcrumb(
                 scrubbedMessage ?? string.Empty,
                 crumb.Type ?? string.Empty,
                 scrubbedData,
                 crumb.Category,
-                crumb.Level);
+                crumb.Level));
         }
+    }
+
+    /// <summary>
+    /// Breadcrumb's public constructor stamps the current time, so the rebuilt breadcrumb is read
+    /// back from its JSON with the timestamp of the one it replaces.
+    /// </summary>
+    private static Breadcrumb WithTimestampOf(Breadcrumb original, Breadcrumb rebuilt)
+    {
+        var json = ToJsonObject(rebuilt);
+        json["timestamp"] = ToJsonObject(original)["timestamp"]!.DeepClone();
+        return Breadcrumb.FromJson(JsonSerializer.SerializeToElement(json));
+    }
+
+    private static JsonObject ToJsonObject(Breadcrumb crumb)
+    {
+        using var buffer = new MemoryStream();
+        using (var writer = new Utf8JsonWriter(buffer))
+        {
+            crumb.WriteTo(writer, null);
+        }
+        return JsonNode.Parse(buffer.ToArray())!.AsObject();
     }
 
     private static System.Collections.Generic.IReadOnlyDictionary<string, string> ScrubBreadcrumbData(
