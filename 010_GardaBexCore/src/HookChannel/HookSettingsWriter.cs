@@ -109,9 +109,9 @@ public class HookSettingsWriter
 
     private static object?[] BuildHooks(string helperFwd, string pipe, string eventName, string? matcher = null)
     {
-        // The helper path is inserted without quotes, so a path containing spaces would split into
-        // separate shell words.
-        string command = $"{helperFwd} --pipe {pipe} --event {eventName}";
+        // The helper path is wrapped in double quotes, so a path containing spaces stays a single
+        // shell word.
+        string command = $"\"{helperFwd}\" --pipe {pipe} --event {eventName}";
         Dictionary<string, string> handler = new() { ["type"] = "command", ["command"] = command };
 
         // Only events given a matcher carry the "matcher" key; the rest serialize as a bare hooks

@@ -92,15 +92,15 @@ public sealed class HookChannelTests : IDisposable
         Assert.Equal(Path.Combine(_root, correlator.ToString(), "claude-settings.json"), settingsPath);
         var hooks = JsonDocument.Parse(File.ReadAllText(settingsPath)).RootElement.GetProperty("hooks");
         string Command(string name) => hooks.GetProperty(name)[0].GetProperty("hooks")[0].GetProperty("command").GetString()!;
-        Assert.All(Enum.GetNames<HookEventKind>(), name => Assert.Equal($"{helper} --pipe gardabex-{correlator} --event {name}", Command(name)));
+        Assert.All(Enum.GetNames<HookEventKind>(), name => Assert.Equal($"\"{helper}\" --pipe gardabex-{correlator} --event {name}", Command(name)));
         Assert.Equal("*", hooks.GetProperty("PermissionRequest")[0].GetProperty("matcher").GetString());
 
         await using var server = new HookChannelServer(correlator, _log.Logger);
         var received = new TaskCompletionSource<HookEvent>(TaskCreationOptions.RunContinuationsAsynchronously);
         server.HookEventReceived += (_, e) => received.TrySetResult(e);
         server.Start();
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true };
-        foreach (var arg in Command("PermissionRequest").Split(' ')) psi.ArgumentList.Add(arg);
+        // Run through the shell, as Claude Code runs a hook command.
+        var psi = new ProcessStartInfo("/bin/sh") { RedirectStandardInput = true, ArgumentList = { "-c", "dotnet " + Command("PermissionRequest") } };
         psi.Environment["XDG_DATA_HOME"] = _root;
         using var process = Process.Start(psi)!;
         await process.StandardInput.WriteAsync("""{"session_id":"c-9","tool_name":"Bash","tool_use_id":"t1"}""");
