@@ -136,9 +136,11 @@ public static class ModelPickerParser
             return null;
         }
 
-        // ToDictionary throws if two rows resolve to the same picker label, for example "Opus" and
-        // "Opus Plan".
-        var pickerNameLookup = models.ToDictionary(
+        // Only the first row is kept when two rows resolve to the same picker label, for example
+        // "Opus" and "Opus Plan".
+        var pickerNameLookup = models
+            .DistinctBy(m => ToPickerLabel(m.Alias), StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(
             m => ToPickerLabel(m.Alias),
             m => m.Alias,
             StringComparer.OrdinalIgnoreCase);
@@ -190,7 +192,9 @@ public static class ModelPickerParser
         // rather than a hardcoded model name.
         string currentFocus = models[0].Alias;
 
-        var effortByAlias = models.ToDictionary(
+        var effortByAlias = models
+            .DistinctBy(m => m.Alias, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(
             m => m.Alias,
             _ => new HashSet<string>(StringComparer.OrdinalIgnoreCase),
             StringComparer.OrdinalIgnoreCase);

@@ -47,6 +47,13 @@ public sealed class ScreenParserTests
         Assert.Equal(("opus", "high", true, null), (result.RecommendedModelAlias, result.RecommendedEffortLevel, result.Succeeded, result.FailureReason));
         Assert.Equal([true, false, null], new[] { "claude-opus-4-7", "haiku", "gpt" }.Select(result.TryGetSupportsEffort));
         Assert.Null(ModelPickerParser.Parse("> /model\nLoading…"));
+        // Two rows whose names start with the same word share an alias.
+        Assert.Equal(["opus", "opus"], ModelPickerParser.Parse("""
+            Select model
+            ❯ 1. Opus       Opus 4.7 · Most capable for complex work
+              2. Opus Plan  Opus 4.7 in plan mode, else Sonnet 4.6
+            ○ Low
+            """)!.Models.Select(m => m.Alias));
     }
 
     [Fact]
