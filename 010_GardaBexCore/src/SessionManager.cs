@@ -251,8 +251,10 @@ public class SessionManager : IAsyncDisposable
         var session = await FindAsync(sessionId, ct).ConfigureAwait(false);
         if (session is null) { return; }
 
-        // Only live statuses need a stop; other sessions are removed directly.
-        if (session.Status is SessionStatus.Running or SessionStatus.Working or SessionStatus.Waiting)
+        // Only live sessions (live status or a PTY still attached) need a stop; other sessions are removed directly.
+        if (session.Status is SessionStatus.Running or SessionStatus.Working or SessionStatus.Waiting
+            or SessionStatus.WaitingForPermission
+            || session.PtySession is not null)
         {
             await StopAsync(sessionId, stopGrace, ct).ConfigureAwait(false);
         }

@@ -1,7 +1,11 @@
+using System.Diagnostics;
+using System.IO.Pipes;
 using System.Text;
+using System.Text.Json;
 using GardaBex.ConPty;
 using GardaBex.Core;
 using GardaBex.Core.HookChannel;
+using GardaBex.HookHelper;
 using GardaBex.Persistence;
 using GardaBex.Persistence.Models;
 using GardaBex.Tests.App;
@@ -63,6 +67,32 @@ public sealed class SessionJobTests : StandInSessionsBase
         var cmdline = $"/proc/{session.PtySession!.ProcessId}/cmdline";
         await Until(() => File.ReadAllText(cmdline).Length > 0);
         Assert.EndsWith("--resume " + conversation + "\0", File.ReadAllText(cmdline));
+    }
+
+    [Fact]
+    public async Task Removing_a_session_that_waits_for_permission_ends_its_claude()
+    {
+        var (manager, session) = await StartAsync();
+        using var claude = Process.GetProcessById(session.PtySession!.ProcessId);
+        // The permission request claude would send through its hook, written to the session's pipe.
+        using (var pipe = new NamedPipeClientStream(".", "gardabex-" + session.Correlator, PipeDirection.Out))
+        {
+            await pipe.ConnectAsync(5000);
+            await using var writer = new StreamWriter(pipe) { AutoFlush = true };
+            await writer.WriteLineAsync(JsonSerializer.Serialize(new HookEvent
+            {
+                Correlator = session.Correlator,
+                ClaudeSessionId = session.LastClaudeSessionId,
+                Event = HookEventKind.PermissionRequest,
+                CapturedAt = DateTimeOffset.UtcNow,
+                Payload = JsonDocument.Parse("""{"tool_name":"Bash","tool_use_id":"t1"}""").RootElement,
+            }));
+        }
+        await Until(() => session.Status == SessionStatus.WaitingForPermission);
+
+        await manager.RemoveAsync(session.Id, TimeSpan.FromSeconds(5));
+
+        Assert.True(claude.WaitForExit(5000));
     }
 
     [Fact]
