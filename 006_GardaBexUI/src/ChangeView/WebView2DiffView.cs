@@ -256,6 +256,11 @@ internal sealed class WebView2DiffView : UserControl, IDisposable
         {
             _logger.Debug("Diff view: malformed web message: {Raw}", raw);
         }
+        catch (InvalidOperationException ex)
+        {
+            // A field of the wrong JSON type, such as a numeric "type" or "file", drops the message.
+            _logger.Debug(ex, "Diff view: web message with a wrong-typed field: {Raw}", raw);
+        }
     }
 
     private static string? TryGetPath(JsonElement root)
