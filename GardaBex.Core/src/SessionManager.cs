@@ -46,11 +46,11 @@ public class SessionManager : IAsyncDisposable
     private readonly Task? _heartbeatTask;
     private bool _disposed;
 
-    /// <summary>Generation gate for permission grants — see #118.</summary>
+    /// <summary>Generation gate for permission grants.</summary>
     private readonly ConcurrentDictionary<Guid, GateState> _permissionGates = new();
 
     /// <summary>
-    /// Per-session open background-task count — see issue #174.
+    /// Per-session open background-task count.
     /// </summary>
     private readonly ConcurrentDictionary<Guid, BackgroundTaskState> _backgroundTasks = new();
 
@@ -81,7 +81,7 @@ public class SessionManager : IAsyncDisposable
     public TimeSpan MinWorkingDurationForTurnEndNotification { get; set; } = TimeSpan.FromSeconds(5);
 
     /// <summary>
-    /// §19.7 — controls whether Working → Waiting / Errored transitions on
+    /// Controls whether Working → Waiting / Errored transitions on
     /// unfocused sessions are marked Unseen. Defaults to true; the
     /// BoardViewModel flips it to false on any user-settings save when
     /// UnseenOutputHighlightEnabled is off, so the setting takes effect
@@ -130,7 +130,7 @@ public class SessionManager : IAsyncDisposable
         _modelPickerProbe = modelPickerProbe;
         _toastService = toastService ?? NopToastService.Instance;
         _directoryExists = directoryExists ?? Directory.Exists;
-        // The header watch needs cwd/.git/HEAD only — no git.exe (P6.E, §21).
+        // The header watch needs cwd/.git/HEAD only — no git.exe.
         // The production factory passes the git.exe-resolved HEAD path
         // (null outside a repo → inert watcher). The fallback re-probes the
         // layout itself — it's the no-git back-compat default (tests).
@@ -160,7 +160,7 @@ public class SessionManager : IAsyncDisposable
     public event EventHandler<SessionStatusChangedEventArgs>? SessionStatusChanged;
     public event EventHandler<SessionBackgroundWorkChangedEventArgs>? SessionBackgroundWorkChanged;
     /// <summary>
-    /// Spec §7.5 — fires when a hook event carries a permission_mode value
+    /// Fires when a hook event carries a permission_mode value
     /// that differs from the session's cached value. The VM subscribes so
     /// the toolbar indicator updates without polling.
     /// </summary>
@@ -185,7 +185,7 @@ public class SessionManager : IAsyncDisposable
     public event EventHandler<SessionContextClearedEventArgs>? SessionContextCleared;
     public event EventHandler<SessionRenamedEventArgs>? SessionRenamed;
     public event EventHandler<SessionFinishNotificationRequestedEventArgs>? SessionFinishNotificationRequested;
-    /// <summary>§19.7 Unseen marker — per-session edge event for the
+    /// <summary>Unseen marker — per-session edge event for the
     /// VM to mirror into the SessionCardViewModel.IsUnseen collection
     /// without reading the Session Core model directly.</summary>
     public event EventHandler<SessionUnseenChangedEventArgs>? SessionUnseenChanged;
@@ -203,7 +203,7 @@ public class SessionManager : IAsyncDisposable
     public event EventHandler<SessionRebindInFlightChangedEventArgs>? SessionRebindInFlightChanged;
     /// <summary>Fires when a branch lookup fails. The VM uses this to
     /// surface "branch lookup failed — using previous value: X" through
-    /// both the header tooltip and the toast system (§21, §9.2). The args
+    /// both the header tooltip and the toast system. The args
     /// carry the failure message.</summary>
     public event EventHandler<SessionBranchLookupFailedEventArgs>? SessionBranchLookupFailed;
     /// <summary>
@@ -214,7 +214,7 @@ public class SessionManager : IAsyncDisposable
     /// <see cref="SessionBranchLookupFailed"/>, this fires even when
     /// neither the branch value nor the failure state actually changed
     /// — the consumer needs every flag transition for the stale-branch
-    /// tooltip and retry-in-progress affordance (§21.4 implementation).
+    /// tooltip and retry-in-progress affordance.
     /// </summary>
     public event EventHandler<SessionBranchStateChangedEventArgs>? SessionBranchStateChanged;
 
@@ -334,7 +334,7 @@ public class SessionManager : IAsyncDisposable
             // after killing + respawning the PTY with a new cwd.
             var effectiveCwd = EffectiveCwd(session);
 
-            // §17.5 — pre-spawn cwd existence check. If the effective working
+            // Pre-spawn cwd existence check. If the effective working
             // directory doesn't exist, fail fast with a friendly "Working
             // directory does not exist: <path>" instead of a mid-spawn error.
             if (!_directoryExists(effectiveCwd))
@@ -351,7 +351,7 @@ public class SessionManager : IAsyncDisposable
             // passed in is replaced by the `with` expression below.
             var commandLine = "claude.exe --settings " + QuoteIfHasSpace(settingsPath);
 
-            // §3.9 conversation continuity — spawn with --resume <id> only
+            // Conversation continuity — spawn with --resume <id> only
             // when the id we have was validated as resumable on this machine
             // (same cwd and HasTurn). Otherwise omit --resume.
             var spawnedWithResume =
@@ -420,7 +420,7 @@ public class SessionManager : IAsyncDisposable
             var ptySession = await _ptyFactory.SpawnAsync(opts, ct).ConfigureAwait(false);
             session.PtySession = ptySession;
             session.LastError = null;
-            // §3.9 — observation bookkeeping for the resume-failure rule.
+            // Observation bookkeeping for the resume-failure rule.
             // SpawnedWithResume is set exactly once per spawn; StopAsync
             // reads it back when the process exits non-zero without any
             // hook event having flipped TurnObservedSinceSpawn.
@@ -455,7 +455,7 @@ public class SessionManager : IAsyncDisposable
         var session = await FindAsync(sessionId, ct).ConfigureAwait(false);
         if (session is null) { return; }
 
-        // DESIGN.md §21 rule 4: worktrees are forever. Stopping the session
+        // Worktrees are forever. Stopping the session
         // (by user action or app shutdown) releases claude.exe — the worktree
         // directory at session.WorktreePath stays on disk with its uncommitted
         // changes intact. The header watch stops watching by design (a Stopped
@@ -481,7 +481,7 @@ public class SessionManager : IAsyncDisposable
             // dropped instead of re-opening a status.
             SetTerminated(sessionId);
 
-            // §3.9 — snapshot the resume-pointer state for the
+            // Snapshot the resume-pointer state for the
             // resume-failure rule below.
             var snapSpawned = session.SpawnedWithResume;
             var snapResumed = session.LastClaudeSessionId;
@@ -495,7 +495,7 @@ public class SessionManager : IAsyncDisposable
             else if (pty.ExitCode is { } exit && exit != 0)
             {
                 session.LastError = $"process exited with code {exit}";
-                // §3.9 — a non-zero exit with no turn observed since spawn
+                // A non-zero exit with no turn observed since spawn
                 // means the resume pointer could not be used; clear it.
                 if (!session.TurnObservedSinceSpawn)
                 {
@@ -692,7 +692,7 @@ public class SessionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// Renames a session: trim, reject empty/whitespace (UP §7.7), update the
+    /// Renames a session: trim, reject empty/whitespace, update the
     /// in-memory model, fire <see cref="SessionRenamed"/>, and persist. A no-op
     /// (no event, no persist) when the session is unknown or the trimmed name
     /// equals the current name — keeps slot/working-dir derivations from
@@ -741,7 +741,7 @@ public class SessionManager : IAsyncDisposable
     /// are appended in their current relative order so nothing is silently
     /// dropped. Does not fire a per-item event: the VM already applied the
     /// reorder to its own collection; this only brings Core in line and
-    /// persists the new order. §15.9 master-list reordering.
+    /// persists the new order. Master-list reordering.
     /// </summary>
     public async Task ReorderAsync(IReadOnlyList<Guid> orderedIds, CancellationToken ct = default)
     {
@@ -787,8 +787,7 @@ public class SessionManager : IAsyncDisposable
     /// <summary>
     /// Change a session's binding. The caller picks the case; SessionManager
     /// stops the PTY, fires the git command, spawns on success. On failure the
-    /// session lands in Stopped with a friendly toast (DESIGN.md §7.3, §7.4,
-    /// §9.2, §21).
+    /// session lands in Stopped with a friendly toast.
     /// </summary>
     public async Task RebindAsync(
         Guid sessionId,
@@ -871,7 +870,7 @@ public class SessionManager : IAsyncDisposable
             }
 
             // FS-mutation path (worktree switch/create, cwd change): stop the
-            // PTY, git, respawn (DESIGN.md §21 P6.C).
+            // PTY, git, respawn.
             DisposeHeadWatcher(sessionId);
 
             var oldCorrelator = session.Correlator;
@@ -900,7 +899,7 @@ public class SessionManager : IAsyncDisposable
                 _ => throw new InvalidOperationException("Unknown BindingChange case: " + change.GetType().Name),
             };
 
-            // §19.7.A: git failed → transition to Stopped with toast; do NOT respawn.
+            // git failed → transition to Stopped with toast; do NOT respawn.
             if (gitResult.ExitCode != 0)
             {
                 var label = change switch
@@ -934,7 +933,7 @@ public class SessionManager : IAsyncDisposable
                     // A plain cwd change always leaves any worktree binding, so EffectiveCwd
                     // returns the new directory.
                     session.WorktreePath = null;
-                    // §3.9 + THE PATH-CHANGING-REBIND RULE (issue #200): the
+                    // THE PATH-CHANGING-REBIND RULE: the
                     // rehomed session is the SAME conversation — ONE JSONL,
                     // relocated under the Claude projects root so an
                     // immediate respawn stays resumable.
@@ -979,8 +978,8 @@ public class SessionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// §19.7 — stop and relaunch claude.exe without changing any git state.
-    /// Same-cwd relaunch: the conversation continues (the §3.9 resume flag)
+    /// Stop and relaunch claude.exe without changing any git state.
+    /// Same-cwd relaunch: the conversation continues (the resume flag)
     /// while everything launch-time is recomputed from the current session
     /// flags (e.g. skip-permissions). Re-entrancy is guarded exactly like
     /// rebind — a restart and a rebind for the same session cannot interleave.
@@ -1094,7 +1093,7 @@ public class SessionManager : IAsyncDisposable
             // Log sessions Core still reports as busy: Working itself, OR a
             // non-zero background-task count. The latter is the only way to
             // see a session whose claude turn finished while background
-            // subagents are still running (§21.4 diagnostics).
+            // subagents are still running.
             snapshot = _sessions.Where(s => s.Status == SessionStatus.Working || s.BackgroundTaskCount > 0).ToArray();
         }
         finally
@@ -1223,7 +1222,7 @@ public class SessionManager : IAsyncDisposable
         // Return the main repo of the session's CURRENT checkout, not the
         // original WorkingDirectory. AddWorktreeAsync rejects a path already
         // registered as a worktree (error 128), so using the original repo
-        // root left the registry stale (#168).
+        // root left the registry stale.
         var gitService = _gitService!;
         return await gitService.GetMainRepoPathAsync(EffectiveCwd(s), ct).ConfigureAwait(false);
     }
@@ -1239,7 +1238,7 @@ public class SessionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// THE PATH-CHANGING-REBIND RULE (issue #200).
+    /// THE PATH-CHANGING-REBIND RULE.
     /// Relocate the Claude session JSONL this session was writing under
     /// <paramref name="oldEffectiveCwd"/> to the path <c>claude -r &lt;id&gt;</c>
     /// computes from <paramref name="newCwd"/>, and re-point the session at the new cwd,
@@ -1438,18 +1437,18 @@ public class SessionManager : IAsyncDisposable
         // cwd since spawn.
         session.TurnObservedSinceSpawn = true;
 
-        // Spec §7.5 — capture the claude conversation pointer before the
+        // Capture the claude conversation pointer before the
         // status flip we may emit downstream.
         TryCaptureClaudeSessionPointer(session, evt);
 
-        // Spec §7.5 — capture the permission-mode label.
+        // Capture the permission-mode label.
         TryUpdatePermissionMode(session, evt);
 
         // Model + effort — capture current values.
         TryUpdateModel(session, evt);
         TryUpdateEffort(session, evt);
 
-        // Spec §19.7 status enum (P6.A). TransitionStatus is the single
+        // Status enum. TransitionStatus is the single
         // firing point for SessionStatusChanged and the per-session edge
         // detector.
         var busyBefore = session.Status == SessionStatus.Working || oldBg > 0;
@@ -1465,7 +1464,7 @@ public class SessionManager : IAsyncDisposable
             TransitionStatus(session, next, $"hook({evt.Event})");
         }
 
-        // Spec §21.4: the card's SubagentsBadge drives off the
+        // The card's SubagentsBadge drives off the
         // background-task counter (BackgroundTaskCount).
         if (newBg != oldBg)
         {
@@ -1505,8 +1504,8 @@ public class SessionManager : IAsyncDisposable
         }
     }
 
-    /// <summary>Permission-grant gate (DESIGN.md §19.7 rule 11, §21.10;
-    /// implementation #118). A PermissionRequest opens a grant keyed on its
+    /// <summary>Permission-grant gate.
+    /// A PermissionRequest opens a grant keyed on its
     /// <c>tool_use_id</c>; a PostToolUse or PreToolUse closes exactly that
     /// grant. While a sibling grant is still open those events resolve to
     /// WaitingForPermission. An idle-prompt Notification or a turn end clears
@@ -1531,7 +1530,7 @@ public class SessionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// Per-session open background-task ledger (issue #174): keyed by agent
+    /// Per-session open background-task ledger: keyed by agent
     /// id where one is known, otherwise counted.
     /// </summary>
     private sealed class BackgroundTaskState
@@ -1555,7 +1554,7 @@ public class SessionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// Apply the permission-grant gating rules (implementation #118) to one
+    /// Apply the permission-grant gating rules to one
     /// hook event, returning the status to apply: the event's own mapping, or
     /// <see cref="SessionStatus.WaitingForPermission"/> while a sibling grant
     /// is still open. Gate mutations persist regardless of the result.
@@ -1627,7 +1626,7 @@ public class SessionManager : IAsyncDisposable
     /// <summary>
     /// Update the per-session background-task ledger from one hook event and
     /// return the new open count. SessionEnd clears it; an event carrying a
-    /// <c>background_tasks_snapshot</c> (issue #174) reconciles the ledger to
+    /// <c>background_tasks_snapshot</c> reconciles the ledger to
     /// that snapshot minus the stopping subagent's own id; a background agent
     /// launch opens a task; SubagentStop or an unkeyed close closes one.
     /// </summary>
@@ -2066,7 +2065,7 @@ public class SessionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// Spec §19.7 — user interrupt (Esc / Ctrl+C) while claude.exe is active.
+    /// User interrupt (Esc / Ctrl+C) while claude.exe is active.
     /// Resets <see cref="SessionStatus.Working"/> and
     /// <see cref="SessionStatus.WaitingForPermission"/> back to
     /// <see cref="SessionStatus.Waiting"/>; the next hook event reports the
@@ -2115,7 +2114,7 @@ public class SessionManager : IAsyncDisposable
         }
 
         // Interrupt IS relinquishment: → Waiting via the same
-        // TransitionStatus path every other transition uses (issue #275).
+        // TransitionStatus path every other transition uses.
         TransitionStatus(session, SessionStatus.Waiting, "user-interrupt");
         _logger.Information(
             "User interrupt for session {SessionId} ({Name}): {Previous} → Waiting via PTY keystroke.",
@@ -2133,7 +2132,7 @@ public class SessionManager : IAsyncDisposable
     /// Start (or restart) the session's <c>.git/HEAD</c> watcher. The
     /// factory hands the watcher the HEAD path when the repo layout was
     /// resolved (null = no repo → inert watcher); the watcher itself never
-    /// shells out (P6.E, DESIGN.md §21). The watcher is owned by
+    /// shells out. The watcher is owned by
     /// SessionManager and disposed on the terminate paths.
     /// </summary>
     private async Task AttachHeadWatcherAsync(Session session, string effectiveCwd, CancellationToken ct)
@@ -2165,7 +2164,7 @@ public class SessionManager : IAsyncDisposable
         }
 
         // Inert-for-a-git-repo is suspicious — log a WARN so a regression
-        // that silently disables branch sync (DESIGN.md §21.4) surfaces
+        // that silently disables branch sync surfaces
         // immediately.
         if (gitDir is not null && watcher.IsInert)
         {
@@ -2229,7 +2228,7 @@ public class SessionManager : IAsyncDisposable
 
         string branchRead;
         try { branchRead = await _gitService.GetCurrentBranchAsync(effectiveCwd, ct).ConfigureAwait(false); }
-        catch (OperationCanceledException) { throw; } // caller's cancellation still propagates (slot #272)
+        catch (OperationCanceledException) { throw; } // caller's cancellation still propagates
         catch (Exception ex)
         {
             _logger.Debug(
@@ -2270,11 +2269,11 @@ public class SessionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// Reconcile <see cref="Session.Branch"/> with the real current branch
-    /// (the §21.4 sync). Fired by the <c>.git/HEAD</c> watcher's HeadChanged
+    /// Reconcile <see cref="Session.Branch"/> with the real current branch.
+    /// Fired by the <c>.git/HEAD</c> watcher's HeadChanged
     /// subscription and by <see cref="RefreshBranchAsync"/>. Failures leave
     /// the branch value unchanged and mark the session as
-    /// branch-lookup-failed (§7.3) so consumers can surface staleness.
+    /// branch-lookup-failed so consumers can surface staleness.
     /// </summary>
     private async Task ReconcileBranchAsync(Guid sessionId)
     {
@@ -2350,7 +2349,7 @@ public class SessionManager : IAsyncDisposable
             if (lookupThrew)
             {
                 // Failure path: set the flag but do NOT touch Session.Branch.
-                // Stale display is intentional, with the §9.2 toast as the surface.
+                // Stale display is intentional, with the toast as the surface.
                 if (!session.BranchLookupFailed)
                 {
                     session.BranchLookupFailed = true;
@@ -2431,8 +2430,8 @@ public class SessionManager : IAsyncDisposable
 
 
     /// <summary>
-    /// Single firing point for the per-session status state-change event
-    /// (DESIGN.md §19.7). Same-value calls are no-ops; effectful transitions
+    /// Single firing point for the per-session status state-change event.
+    /// Same-value calls are no-ops; effectful transitions
     /// mutate <see cref="Session.Status"/> then raise the event.
     /// </summary>
     private void TransitionStatus(Session session, SessionStatus next, string trigger = "unspecified")
@@ -2463,7 +2462,7 @@ public class SessionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// §19.7 unseen marker transition logic — fired on every Working →
+    /// Unseen marker transition logic — fired on every Working →
     /// Waiting / Errored edge on an unfocused session. Marker sets are gated
     /// by <see cref="UnseenMarkerEnabled"/> (wired to the app-settings
     /// toggle); entering Working always clears the marker.
@@ -2518,8 +2517,8 @@ public class SessionManager : IAsyncDisposable
 
     /// <summary>
     /// Called by the VM when the user explicitly selects a session card.
-    /// Clears the unseen marker so the dot + highlight go away (UP §15.6 +
-    /// §19.4 + §19.7). No-op when the session is unknown or not currently
+    /// Clears the unseen marker so the dot + highlight go away.
+    /// No-op when the session is unknown or not currently
     /// marked unseen.
     /// </summary>
     public void MarkSeen(Guid sessionId)
