@@ -44,8 +44,8 @@ public static class LoggingFactory
             {
                 o.MinimumEventLevel = LogEventLevel.Error;
                 o.MinimumBreadcrumbLevel = LogEventLevel.Warning;
-                // Sentry SDK is initialized separately by the host (ADR-0008
-                // Option C): each host has its own configure-bound IHub.
+                // Sentry SDK is initialized separately by the host:
+                // each host has its own configure-bound IHub.
                 o.InitializeSdk = false;
             });
         }

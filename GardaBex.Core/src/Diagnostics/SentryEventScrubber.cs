@@ -105,8 +105,7 @@ public static class SentryEventScrubber
     /// the event back (or <see langword="null"/> to drop it). An event with no
     /// message and no exception value left that still shows a user-directory
     /// path shape in a frame is dropped — per the design's honest-limit
-    /// caveat in
-    /// <c>asbuilt/architecture.md</c> § 15.
+    /// caveat.
     ///
     /// <para>
     /// Mutation, not a copy. <see cref="SentryEvent"/>'s
