@@ -536,7 +536,7 @@ public class SessionManager : IAsyncDisposable
         var state = await _stateStore.LoadAsync(ct).ConfigureAwait(false);
         var loaded = state.Sessions.Select(MapToSession).ToArray();
 
-        // P2-10 back-populate: for every loaded session with a resume pointer
+        // Back-populate: for every loaded session with a resume pointer
         // whose JSONL is ALREADY on disk now but HasTurn=false, flip it so the
         // first respawn uses --resume. Purely additive, never clears, probe
         // failures default to false. Returns true iff any session was flipped.
@@ -568,7 +568,7 @@ public class SessionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// P2-10 — for every loaded session, when
+    /// For every loaded session, when
     /// <c>LastClaudeSessionHasTurn</c> is false but
     /// <c>LastClaudeSessionId</c> and <c>LastClaudeSessionCwd</c> are both
     /// non-null, probe <c>File.Exists(ClaudeProjectPath.JsonlPath(...))</c>.
@@ -1832,7 +1832,7 @@ public class SessionManager : IAsyncDisposable
         // Last-wins pointer adoption. The hook JSON "session_id" is claude's
         // ACTIVE conversation id, refreshed on every hook fire — so the
         // pointer tracks whatever claude is currently writing, including
-        // adoption across a mid-turn /clear. (P2-1.)
+        // adoption across a mid-turn /clear.
 
         session.LastClaudeSessionId = evt.ClaudeSessionId;
         // The pointer's cwd is the effective cwd at capture time. SpawnAsync later resumes only
@@ -2626,7 +2626,7 @@ public class SessionManager : IAsyncDisposable
         Branch = p.Branch,
         BoardPosition = new BoardPosition(p.BoardPosition.X, p.BoardPosition.Y),
         SkipPermissions = p.SkipPermissions,
-        // Pre-B2 sessions did not persist PermissionMode; derive a
+        // Sessions did not persist PermissionMode; derive a
         // sensible default from SkipPermissions so the slot-3 label
         // shows "bypass" for sessions that were saved with skip=true.
         PermissionMode = p.SkipPermissions ? "bypassPermissions" : "default",

@@ -9,8 +9,6 @@ namespace GardaBex.Core.Diagnostics;
 /// Centralized Serilog configuration shared by every host.
 /// Single source of truth so a future log path / level / sink change
 /// happens here, once.
-///
-/// Design: <c>asbuilt/tech-stack-decisions.md</c> "Logging — Serilog".
 /// </summary>
 public static class LoggingFactory
 {
