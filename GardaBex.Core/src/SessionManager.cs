@@ -360,9 +360,7 @@ public class SessionManager : IAsyncDisposable
                 session.LastClaudeSessionHasTurn;
             if (spawnedWithResume)
             {
-                var id = session.LastClaudeSessionId!;
-                var quotedId = QuoteIfHasSpace(id);
-                commandLine += " --resume " + quotedId;
+                commandLine += " --resume " + QuoteIfHasSpace(session.LastClaudeSessionId!);
             }
 
             if (session.SkipPermissions)
@@ -873,8 +871,7 @@ public class SessionManager : IAsyncDisposable
             // PTY, git, respawn.
             DisposeHeadWatcher(sessionId);
 
-            var oldCorrelator = session.Correlator;
-            var oldCorrelatorStr = oldCorrelator.ToString();
+            var oldCorrelatorStr = session.Correlator.ToString();
 
             // Snapshot the pre-stop cwd and resume pointer so a working-
             // directory change can carry the conversation across.
@@ -1223,8 +1220,7 @@ public class SessionManager : IAsyncDisposable
         // original WorkingDirectory. AddWorktreeAsync rejects a path already
         // registered as a worktree (error 128), so using the original repo
         // root left the registry stale.
-        var gitService = _gitService!;
-        return await gitService.GetMainRepoPathAsync(EffectiveCwd(s), ct).ConfigureAwait(false);
+        return await _gitService!.GetMainRepoPathAsync(EffectiveCwd(s), ct).ConfigureAwait(false);
     }
 
     private void SetRebindInFlight(Session session, bool value)
@@ -2491,9 +2487,8 @@ public class SessionManager : IAsyncDisposable
         }
         // Only unfocused sessions accumulate the marker; with no focused
         // session every edge fires.
-        var sessionIdAsNullable = (Guid?)session.Id;
         // A null FocusedSessionId never matches, so every unfocused edge marks the session.
-        var focusedMatches = sessionIdAsNullable == FocusedSessionId;
+        var focusedMatches = session.Id == FocusedSessionId;
         if (!focusedMatches)
         {
             SetUnseen(session, true);
