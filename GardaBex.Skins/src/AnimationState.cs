@@ -3,7 +3,7 @@ using System.Collections.Immutable;
 namespace GardaBex.Skins;
 
 /// <summary>
-/// One animation state: a clip sequence plus how to cycle through it (§6.1).
+/// One animation state: a clip sequence plus how to cycle through it.
 /// </summary>
 public sealed record AnimationState(
     ImmutableArray<AnimationClip> Animations,

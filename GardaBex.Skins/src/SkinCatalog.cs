@@ -9,7 +9,7 @@ namespace GardaBex.Skins;
 /// <summary>
 /// Scans the skins folders for skin folders, validates each manifest, and
 /// keeps two disjoint lists — skins that load and skins that fail — so one
-/// bad skin never blocks the rest (§5). Re-runnable through <see cref="Refresh"/>.
+/// bad skin never blocks the rest. Re-runnable through <see cref="Refresh"/>.
 /// </summary>
 public sealed class SkinCatalog
 {

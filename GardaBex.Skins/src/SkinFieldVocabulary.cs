@@ -3,14 +3,14 @@ using System.Collections.Immutable;
 namespace GardaBex.Skins;
 
 /// <summary>
-/// The fixed skin field vocabulary (skin spec §6.3): variables a skin may
+/// The fixed skin field vocabulary: variables a skin may
 /// reference.
 /// </summary>
 public static class SkinFieldVocabulary
 {
     /// <summary>
     /// Skin field name → the <c>GardaBex.Core</c> <c>Present</c> output it
-    /// reads from (skin spec §6.3's explicit alias table).
+    /// reads from.
     /// </summary>
     public static readonly ImmutableDictionary<string, string> Aliases = ImmutableDictionary.CreateRange(
         StringComparer.Ordinal,
@@ -27,7 +27,7 @@ public static class SkinFieldVocabulary
 
     /// <summary>
     /// The set of field names allowed inside a v2 overlay's <c>fields</c>
-    /// array (skin spec §6.5): the keys of <see cref="Aliases"/>.
+    /// array: the keys of <see cref="Aliases"/>.
     /// </summary>
     public static readonly ImmutableHashSet<string> AllowedOverlayFields =
         ImmutableHashSet.ToImmutableHashSet(Aliases.Keys, StringComparer.Ordinal);

@@ -1,8 +1,7 @@
 namespace GardaBex.Skins;
 
 /// <summary>
-/// Pure policy questions about how a skin lays itself out (skin spec
-/// §6.4/§11), kept as static functions over the validated manifest.
+/// Pure policy questions about how a skin lays itself out, kept as static functions over the validated manifest.
 /// </summary>
 public static class SkinHostDecisions
 {
@@ -20,7 +19,7 @@ public static class SkinHostDecisions
 
     /// <summary>
     /// Whether the manifest needs an <c>index.html</c> file on disk to
-    /// render (skin spec §11): true for every v1 manifest and for a v2
+    /// render: true for every v1 manifest and for a v2
     /// manifest that declares no <c>states</c>; false for a v2 manifest
     /// with declared states.
     /// </summary>
@@ -32,7 +31,7 @@ public static class SkinHostDecisions
             && manifest.States is { Count: > 0 })
         {
             // v2 with declared states: its behavior is host-generated from the
-            // states model (skin spec §6), not index.html.
+            // states model, not index.html.
             return false;
         }
 

@@ -4,7 +4,7 @@ using GardaBex.Core.Notifications;
 namespace GardaBex.Skins;
 
 /// <summary>
-/// (v1.0.6) D34 — `<skin>/skin.json` 모델. schema V1.
+/// `<skin>/skin.json` 모델. schema V1.
 /// v1.0.5 = Id/Name/Version/Size/Renders/Fallback/Tweaks (옵션 필드 Sounds 도입).
 /// v1.0.6 = Sounds 없는 생성자 추가 (skin.json 에 sounds 블록 없어도 v1.0.5 manifest 호환).
 /// </summary>
@@ -13,21 +13,21 @@ public sealed record SkinManifest(
     string Id,                               // 식별자 (영문 + _ - 만, 디렉토리명과 일치)
     string Name,                             // 사용자 표시 이름
     string Version,                          // SemVer
-    SkinSize Size,                           // Width/Height (D44 별 z-order)
+    SkinSize Size,                           // Width/Height
     ImmutableArray<string> Renders,          // [dominant/" sub1/" sub2/...]
     string Fallback,                         // renders 미지원 시 대체 skin id
-    ImmutableArray<TweakSchema> Tweaks,      // D34 4종 토글/슬라이더/드롭다운/색
+    ImmutableArray<TweakSchema> Tweaks,      // 4종 토글/슬라이더/드롭다운/색
     ImmutableDictionary<FinishNotificationKind, SkinManifestSound>? Sounds,
-                                             // D35 finish 사운드 4종 (wav).
-                                             // (v1.0.6) Sounds 없는 생성자 = 빈 dict — v1.0.5 호환.
+                                             // finish 사운드 4종 (wav).
+                                             // Sounds 없는 생성자 = 빈 dict — v1.0.5 호환.
     ImmutableDictionary<string, AnimationState>? States = null,
-                                             // (v1.0.6 R2) 상태별 애니메이션 폴더. key = AgentStateKind 식별자
+                                             // 상태별 애니메이션 폴더. key = AgentStateKind 식별자
                                              // ("idle"/"thinking"/"executing"/"asking"). null = 단일 폴더 동작 (v1.0.5 호환).
     OverlaySpec? Overlay = null,
-                                             // (v1.2 P1#4) Mochi 식 인라인 squircle overlay 정의.
-                                             // null = 오버레이 없는 skin (P1#1~3 동작).
+                                             // Mochi 식 인라인 squircle overlay 정의.
+                                             // null = 오버레이 없는 skin.
     bool RendersAccentColor = false)
-                                             // (v1.5.4 P0 #121) 색 변경 도구 ON 여부.
+                                             // 색 변경 도구 ON 여부.
                                              // false = 색 변경 도구 숨김 (팝업 격리).
 {
     /// <summary>

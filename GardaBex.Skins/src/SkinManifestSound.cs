@@ -6,7 +6,7 @@ namespace GardaBex.Skins;
 
 /// <summary>
 /// One validated sound asset declaration from the manifest's optional
-/// <c>sounds</c> map (skin spec §6.2) — still relative at parse time,
+/// <c>sounds</c> map — still relative at parse time,
 /// resolved to a full path by <see cref="SkinCatalog"/>/<see cref="LoadedSkinSound"/>.
 /// </summary>
 public sealed record SkinManifestSound(string File, string Label);

@@ -67,7 +67,7 @@ public static class SkinManifestValidator
         SkinStatus.All.ToImmutableHashSet(StringComparer.Ordinal);
 
     // kind-key → kind map. Single source of truth for sound-key recognition in manifest v1;
-    // see §4.5 of the generic-sounds design note for why this is an explicit dictionary rather
+    // this is an explicit dictionary rather
     // than a string.Replace round-trip (misspellings like "permission_gate" fall through to
     // the unknown-key branch rather than silently collapsing onto a known kind).
     internal static readonly ImmutableDictionary<string, FinishNotificationKind> SoundKeyToKind =
@@ -237,8 +237,8 @@ public static class SkinManifestValidator
             return soundError!;
         }
 
-        // renders-accent-color (§4.2.12): optional boolean gating the settings Accent tile
-        // (§4.2.8). Runs after tweaks/sounds — tweaks/sounds are schema-version-independent,
+        // renders-accent-color: optional boolean gating the settings Accent tile.
+        // Runs after tweaks/sounds — tweaks/sounds are schema-version-independent,
         // so a v2-only field is parsed here and carried through whichever manifest shape is
         // built below.
         if (dto.RendersAccentColor is { Boolean: null })
@@ -335,7 +335,7 @@ public static class SkinManifestValidator
         ImmutableDictionary<FinishNotificationKind, SkinManifestSound> sounds,
         bool rendersAccentColor)
     {
-        // §4.2.2: the two v1-only top-level fields, which would otherwise be
+        // The two v1-only top-level fields, which would otherwise be
         // silently ignored — catch the stray half-migrated document loudly instead.
         if (dto.Renders is not null)
         {
@@ -705,7 +705,7 @@ public static class SkinManifestValidator
                 }
 
                 // Validity check only — full PCM/decode validation is AudioPlayer's job
-                // (private-note §4.4 explicitly defers that; keep a targeted file-header read here,
+                // (keep a targeted file-header read here,
                 // reusing the NAudio dependency AudioPlayer already carries, so corrupt/zero-byte
                 // WAVs are rejected at parse time rather than silently failing at playback).
                 try
