@@ -97,7 +97,7 @@ internal static class CompositionRoot
         var manuallyAddedReposStore = new JsonManuallyAddedReposStore(fileSystem, log);
 
         var ptyFactory = new GardaBex.ConPty.ConPtySessionFactory();
-        // Sprint 13: the UsageProbeService construction lives in
+        // The UsageProbeService construction lives in
         // BoardUsageProbeService inside GardaBex.UI (it needs the
         // SynchronizationContext-bound Dispatcher). Host just owns the
         // container.
@@ -113,7 +113,7 @@ internal static class CompositionRoot
         Settings initialSettingsSnapshot = await settingsStore.LoadAsync();
         var settings = initialSettingsSnapshot;
 
-        // Sprint 17: theme service. Constructed BEFORE BoardViewModel because the VM
+        // Theme service. Constructed BEFORE BoardViewModel because the VM
         // snapshots ThemeMode into its Theme/ThemeModeOptions properties at construction.
         //
         // Disposal lives in ShutdownAsync (singleton lifetime; cheap object).
@@ -124,7 +124,7 @@ internal static class CompositionRoot
             "Theme service initialised: Mode={Mode} Resolved={Resolved}.",
             themeServiceImpl.Mode, themeServiceImpl.Current);
 
-        // Sprint 15: update service — wraps Velopack against the feed URL from settings.json.
+        // Update service — wraps Velopack against the feed URL from settings.json.
         //
         // The feed URL is read from the live BoardViewModel settings once the VM exists,
         // falling back to the initial snapshot, so a feed URL saved in-app feeds the
@@ -135,7 +135,7 @@ internal static class CompositionRoot
             logger: log);
         UpdateService = updateService;
 
-        // Sprint 18: identity + billing wiring. Identity is live when ClerkBuildConfig.IsConfigured;
+        // Identity + billing wiring. Identity is live when ClerkBuildConfig.IsConfigured;
         // billing and entitlement additionally need PaddleBuildConfig.IsConfigured. Otherwise
         // the fields stay null and no identity or billing traffic happens.
         //
@@ -322,7 +322,7 @@ internal static class CompositionRoot
         {
             try
             {
-                // Sprint 17: theme service is passed to BoardViewModel for chore dispatch
+                // Theme service is passed to BoardViewModel for chore dispatch
                 // and to MainWindow for event subscription (afterSetTheme).
                 BoardViewModel = new BoardViewModel(
                     SessionManager,
@@ -354,7 +354,7 @@ internal static class CompositionRoot
                 boardVmRef = BoardViewModel;
 
                 // Wire the Ctrl+Shift+Click collapse-on-submit callback onto the
-                // single shared WebView2's TerminalViewModel. Hard Rule 1: must be set
+                // single shared WebView2's TerminalViewModel. Must be set
                 // here on the UI thread before any session's focus view is opened.
                 BoardViewModel.FocusViewModel.TerminalView.CollapseOnSubmit
                     = BoardViewModel.MarkCollapseOnSubmitOnce;
@@ -382,7 +382,7 @@ internal static class CompositionRoot
                         if (card is not null) BoardViewModel.RestartSessionAsync(card);
                     });
 
-                // Sprint 13 wiring step 3: construct the focused-session-scoped usage
+                // Construct the focused-session-scoped usage
                 // probe facade. MUST be done on the UI thread (BoardUsageProbeService reads
                 // SynchronizationContext.Current at construction).
                 var boardUsageProbe = new GardaBex.UI.Usage.BoardUsageProbeService(
@@ -501,7 +501,7 @@ internal static class CompositionRoot
                         "Failed to attach SystemEventLogger; lock/unlock/suspend/resume timestamps will be unavailable.");
                 }
 
-                // Sprint 15: update auto-check starts on the window's first activation.
+                // Update auto-check starts on the window's first activation.
                 // The handler unsubscribes itself before starting, so a later focus
                 // toggle won't start it again.
                 TypedEventHandler<object, WindowActivatedEventArgs>? activatedOnce = null;
@@ -774,7 +774,7 @@ internal static class CompositionRoot
         // Done after the sessions have flushed their final output.
         ((IDisposable)TerminalViewFactory)?.Dispose();
 
-        // Sprint 17: theme service Dispose — drops its system theme-change subscription.
+        // Theme service Dispose — drops its system theme-change subscription.
         _themeServiceImpl?.Dispose();
 
         // Sound teardown. The coordinator owns the live mixer; the catalog is the
@@ -801,7 +801,7 @@ internal static class CompositionRoot
             Logger?.Warning(entitlementDisposeEx, "Entitlement service Dispose threw during shutdown.");
         }
 
-        // Sprint 18: identity + billing HttpClients. Dispose after SessionManager + the
+        // Identity + billing HttpClients. Dispose after SessionManager + the
         // auto-check timer have stopped.
         _identityHttpClient?.Dispose();
         _billingHttpClient?.Dispose();
