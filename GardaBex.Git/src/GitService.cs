@@ -285,7 +285,7 @@ public sealed class GitService : IGitService
         // Labelled stash so the user can spot Ixberix-created stashes in
         // `git stash list`. The label is informational only — not used for
         // round-tripping (the user's pattern is "I'll pop later if I want
-        // these back", per spec).
+        // these back").
         var stashResult = await _runner.RunAsync(
             workingDirectory,
             new[] { "stash", "push", "-m", $"ixberix: switch to {branch}" },
