@@ -166,12 +166,12 @@ public sealed record Settings
     /// skin folder identifier (e.g. "kiddo-s-sledge"); inner key is the
     /// tweak name as declared in the manifest (e.g. "show_down_arrow");
     /// inner value is a raw <see cref="JsonElement"/> preserving the
-    /// declared JSON type (bool / number / string). Backlog m-2:
-    /// shell name-color overrides piggyback on this slot — keyed by
+    /// declared JSON type (bool / number / string).
+    /// Shell name-color overrides piggyback on this slot — keyed by
     /// theme name (Dark / Light / VS Code Dark+ / …), value is a hex
     /// color string. Absent entries fall back to the skin's parallel
     /// ShellUiColors entry, then to theme-default foreground.
-    /// Backward-compatible with pre-m-2 settings.json (absent field
+    /// Backward-compatible with older settings.json (absent field
     /// deserializes to an empty dictionary).
     /// </summary>
     public IReadOnlyDictionary<string, IReadOnlyDictionary<string, JsonElement>> SkinTweaks { get; init; } = EmptySkinTweaks;
