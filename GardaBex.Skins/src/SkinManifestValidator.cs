@@ -433,26 +433,26 @@ public static class SkinManifestValidator
                 return false;
             }
 
-            var meta = clipDto.File;
-            var extension = Path.GetExtension(meta);
+            var clipFile = clipDto.File;
+            var extension = Path.GetExtension(clipFile);
             if (!SupportedClipExtensions.Contains(extension))
             {
                 error = new SkinManifestResult.Error(
-                    clipPath, $"{clipPath} \"{meta}\" has an unsupported extension; allowed: .webm, .mp4, .html");
+                    clipPath, $"{clipPath} \"{clipFile}\" has an unsupported extension; allowed: .webm, .mp4, .html");
                 return false;
             }
 
             // Relative-path + containment check, mirroring TryValidateSounds: a rooted or
             // traversal-laden path is rejected here at parse, loudly, rather than failing later.
-            var normalized = meta.Replace('\\', '/');
+            var normalized = clipFile.Replace('\\', '/');
             // Both the raw and the slash-normalised forms are tested for rootedness, because a
             // backslash path such as "\clips\a.webm" is rooted only in the form the current
             // platform recognises. Splitting on '/' after normalising catches ".." written with
             // either separator, such as "a\..\..\b.webm".
-            if (Path.IsPathRooted(meta) || Path.IsPathRooted(normalized) || normalized.Split('/').Any(static seg => seg == ".."))
+            if (Path.IsPathRooted(clipFile) || Path.IsPathRooted(normalized) || normalized.Split('/').Any(static seg => seg == ".."))
             {
                 error = new SkinManifestResult.Error(
-                    clipPath, $"{clipPath} \"{meta}\" must be a relative path inside the skin folder");
+                    clipPath, $"{clipPath} \"{clipFile}\" must be a relative path inside the skin folder");
                 return false;
             }
 
@@ -465,20 +465,20 @@ public static class SkinManifestValidator
                 var folderRoot = Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 // GetFullPath collapses "." and ".." and applies the platform's separators, so the
                 // containment test compares canonical paths rather than the raw manifest text.
-                var resolved = Path.GetFullPath(Path.Combine(folderPath, meta));
+                var resolved = Path.GetFullPath(Path.Combine(folderPath, clipFile));
                 // The comparison ignores case, so a root given as "C:\Skins\Neon" still contains
                 // "c:\skins\neon\a.webm".
                 if (!resolved.StartsWith(folderRoot, StringComparison.OrdinalIgnoreCase))
                 {
                     error = new SkinManifestResult.Error(
-                        clipPath, $"{clipPath} \"{meta}\" resolves outside the skin folder");
+                        clipPath, $"{clipPath} \"{clipFile}\" resolves outside the skin folder");
                     return false;
                 }
 
                 if (!File.Exists(resolved))
                 {
                     error = new SkinManifestResult.Error(
-                        clipPath, $"{clipPath} references \"{meta}\" which does not exist in the skin folder");
+                        clipPath, $"{clipPath} references \"{clipFile}\" which does not exist in the skin folder");
                     return false;
                 }
             }
@@ -499,7 +499,7 @@ public static class SkinManifestValidator
                 duration = (int)Math.Round(rawDuration);
             }
 
-            clips.Add(new AnimationClip(meta, duration));
+            clips.Add(new AnimationClip(clipFile, duration));
         }
 
         var cycle = CycleMode.Sequence;
