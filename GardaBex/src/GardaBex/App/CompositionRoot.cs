@@ -772,7 +772,7 @@ internal static class CompositionRoot
 
         // Dispose the shared single-WebView2 TerminalViewFactory — disposes the WebView.
         // Done after the sessions have flushed their final output.
-        ((IDisposable)TerminalViewFactory)?.Dispose();
+        TerminalViewFactory?.Dispose();
 
         // Theme service Dispose — drops its system theme-change subscription.
         _themeServiceImpl?.Dispose();
