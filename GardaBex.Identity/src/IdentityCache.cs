@@ -62,7 +62,7 @@ public sealed class IdentityCache : IIdentityCache
                 meta = JsonSerializer.Deserialize<IdentityMeta>(File.ReadAllText(_metaJsonPath), SerializerOptions);
                 // Any schema other than 1, or a JSON null body, discards the whole cache rather
                 // than migrating it.
-                if (meta is null || meta.SchemaVersion != 1)
+                if (meta is null || meta.SchemaVersion != IdentityMeta.CurrentSchemaVersion)
                 {
                     Clear();
                     return new IdentityCacheState(null, null);
