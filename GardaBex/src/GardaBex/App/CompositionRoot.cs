@@ -412,7 +412,7 @@ internal static class CompositionRoot
                 }
 
                 // Sound bring-up. The audio device catalog is a read-only IMMDevice
-                // view (Core boundary stays clean — it never sees ISoundOut); the
+                // view (Core boundary stays clean — it never sees WasapiOut); the
                 // coordinator owns the device-bound mixer/service it builds per device.
                 var audioCatalog = new GardaBex.Sound.NAudioDeviceCatalog(log);
                 _audioDeviceCatalog = audioCatalog;
