@@ -7,9 +7,9 @@ namespace GardaBex.UI.Account;
 
 /// <summary>
 /// Compact subscription panel screen, reflecting a
-/// <see cref="SubscriptionViewModel"/> (spec §6.6). It renders the current plan and
+/// <see cref="SubscriptionViewModel"/>. It renders the current plan and
 /// status, a red warning line in the soft-warn window, and a Manage button gated by
-/// <c>CanManage</c> (spec "Manage button tests" — disabled outside the entitled
+/// <c>CanManage</c> (disabled outside the entitled
 /// states).
 ///
 /// The panel holds no bindings, so it re-reflects the view model on its

@@ -8,11 +8,11 @@ using Microsoft.UI.Dispatching;
 namespace GardaBex.UI.Account;
 
 /// <summary>
-/// The compact subscription/account panel model (spec §6.6). Reflects the Stripe
+/// The compact subscription/account panel model. Reflects the Stripe
 /// subscription state — exposed on the client as <see cref="SubscriptionClaim"/> via
 /// <see cref="IBillingService.Current"/> — plus the soft-warn window, and a Manage
 /// command backed by <see cref="IBillingService.OpenPortalAsync"/> for real
-/// (non-internal) subscriptions (spec "Manage button tests"; Stripe-portal-only).
+/// (non-internal) subscriptions (Stripe-portal-only).
 ///
 /// This screen is the subscription SURFACE only. It renders the known claim and
 /// warning states; the panel is hidden outside the entitled states and its body is
@@ -25,7 +25,7 @@ public sealed partial class SubscriptionViewModel : ObservableObject
     private readonly DispatcherQueue _dispatcher;
 
     /// <summary>
-    /// True only in the entitled states (spec §5.8: Entitled and the soft-warn
+    /// True only in the entitled states (Entitled and the soft-warn
     /// window) — everything else hides the whole panel. Drives the panel host's
     /// visibility.
     /// </summary>
@@ -58,11 +58,11 @@ public sealed partial class SubscriptionViewModel : ObservableObject
     [ObservableProperty]
     private bool isWarning;
 
-    /// <summary>The red soft-warn line (spec §6.6); empty unless <see cref="HasWarningLine"/>.</summary>
+    /// <summary>The red soft-warn line; empty unless <see cref="HasWarningLine"/>.</summary>
     [ObservableProperty]
     private string warningLine = string.Empty;
 
-    /// <summary>True only during the soft-renewal-failure window (spec §5.8) — drives the red line.</summary>
+    /// <summary>True only during the soft-renewal-failure window — drives the red line.</summary>
     [ObservableProperty]
     private bool hasWarningLine;
 
@@ -75,7 +75,7 @@ public sealed partial class SubscriptionViewModel : ObservableObject
     [NotifyCanExecuteChangedFor(nameof(ManageCommand))]
     private bool canManage;
 
-    /// <summary>True while the portal session is being created/opened (spec §7.5).</summary>
+    /// <summary>True while the portal session is being created/opened.</summary>
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ManageCommand))]
     private bool isBusy;
@@ -116,7 +116,7 @@ public sealed partial class SubscriptionViewModel : ObservableObject
         }
         catch (InvalidOperationException invalidEx)
         {
-            // The internal-grant "contact support" case (spec §7.4): no Stripe
+            // The internal-grant "contact support" case: no Stripe
             // customer, so the portal cannot open this install — a support-path
             // message, not a failure.
             Status = invalidEx.Message;
@@ -124,7 +124,7 @@ public sealed partial class SubscriptionViewModel : ObservableObject
         catch (Exception ex)
         {
             // Unreachable Worker, no signed-in account, or an unparseable response:
-            // an honest inline note rather than a silently empty screen (spec §7.5).
+            // an honest inline note rather than a silently empty screen.
             Status = ex.Message;
         }
         finally
@@ -179,7 +179,7 @@ public sealed partial class SubscriptionViewModel : ObservableObject
         // Ordinal match on the exact logical name; any other plan value, including unknown ones,
         // counts as a real subscription and stays manageable.
         var isInternal = string.Equals(claim.Plan, "internal_v1", StringComparison.Ordinal);
-        // Internal grant (spec §8): named "Team account" rather than by date, and no
+        // Internal grant: named "Team account" rather than by date, and no
         // Stripe-backed renewal/manage path exists to describe.
         StatusLabel = isInternal ? "Active" : FormatStatus(claim.Status);
         PlanLabel = isInternal ? "Team account" : FormatPlan(claim.Plan);

@@ -1,7 +1,7 @@
 namespace GardaBex.UI.FolderPicker;
 
 /// <summary>
-/// The "Browse for folder…" affordance (spec §3.11.4 Browse button). Exposed as
+/// The "Browse for folder…" affordance (Browse button). Exposed as
 /// an interface so <c>BoardViewModel</c> can be unit-tested without a real Win32
 /// window/HWND.
 /// </summary>

@@ -1,8 +1,8 @@
 namespace GardaBex.UI.Notifications;
 
 /// <summary>
-/// Maps a count to a small badge-number icon for the taskbar overlay (spec
-/// §3.13 / §4.3). One of the window-touching seams; the other is
+/// Maps a count to a small badge-number icon for the taskbar overlay.
+/// One of the window-touching seams; the other is
 /// <see cref="ITaskbarSurface"/>.
 /// </summary>
 public interface IBadgeIconCache

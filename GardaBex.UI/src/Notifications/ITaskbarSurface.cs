@@ -2,7 +2,7 @@ namespace GardaBex.UI.Notifications;
 
 /// <summary>
 /// The taskbar window-flash + overlay-icon capability notifications are staged
-/// onto (spec §3.13). A seam so the staging logic is unit-testable without a
+/// onto. A seam so the staging logic is unit-testable without a
 /// real Win32 window.
 /// </summary>
 public interface ITaskbarSurface

@@ -4,7 +4,7 @@ using GardaBex.Core.Notifications;
 namespace GardaBex.UI.Notifications;
 
 /// <summary>
-/// The session-finish notification service (spec §3.13). While the main window is not in
+/// The session-finish notification service. While the main window is not in
 /// front, each finish flashes the taskbar button, sets the overlay badge to the number of
 /// finishes since the window was last in front, and shows the desktop pop-up through the
 /// wrapped pop-up service. <see cref="ClearAll"/> (called when the window comes to the

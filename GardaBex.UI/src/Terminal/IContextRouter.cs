@@ -2,7 +2,7 @@ namespace GardaBex.UI.Terminal;
 
 /// <summary>
 /// Receives the parsed context-percent messages that the terminal view observes
-/// for a session (spec §3.10).
+/// for a session.
 /// </summary>
 public interface IContextRouter
 {

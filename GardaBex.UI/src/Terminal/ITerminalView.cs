@@ -24,7 +24,7 @@ public interface ITerminalView : IDisposable
 
     /// <summary>
     /// Drop any per-session state held for a session that is gone for good
-    /// (§3.8.4) — a no-op for an id this view has never attached to. Distinct from
+    /// — a no-op for an id this view has never attached to. Distinct from
     /// Detach, which only ends the current, still-live attachment.
     /// </summary>
     void RemoveSession(Guid sessionId);
@@ -33,52 +33,52 @@ public interface ITerminalView : IDisposable
     void Focus();
 
     /// <summary>
-    /// Raised when the surface's size changes (spec §3.6) — the caller
+    /// Raised when the surface's size changes — the caller
     /// (BoardViewModel) forwards it to the session.
     /// </summary>
     event EventHandler<TerminalResizedEventArgs>? Resized;
 
     /// <summary>
-    /// Registers the context-percent router and the session's id (spec §3.10).
+    /// Registers the context-percent router and the session's id.
     /// </summary>
     void SetContextRouting(Guid sessionId, IContextRouter contextRouter);
 
     /// <summary>
-    /// Applies the submit-mode chord inversion (spec §3.3/§3.4) to the live
+    /// Applies the submit-mode chord inversion to the live
     /// surface.
     /// </summary>
     void SetSubmitMode(bool inverted);
 
     /// <summary>
     /// Called with the attached session's id whenever this view observes a
-    /// chord-Enter submit (spec §3.7). Null leaves collapsing inert.
+    /// chord-Enter submit. Null leaves collapsing inert.
     /// </summary>
     Action<Guid>? CollapseOnSubmit { get; set; }
 
     /// <summary>
     /// Called (no argument) when the configured Minimize chord fires in this
-    /// terminal (spec §3.5.1) — collapse this window's expanded tile to the
+    /// terminal — collapse this window's expanded tile to the
     /// Board. Null leaves the chord inert.
     /// </summary>
     Action? Minimize { get; set; }
 
     /// <summary>
     /// Called with a 1-based slot (1..9) when the configured RecallSlot1..9
-    /// chord fires in this terminal (spec §3.5.2) — recall this window's
+    /// chord fires in this terminal — recall this window's
     /// expanded tile and focus slot N.
     /// </summary>
     Action<int>? RecallSlot { get; set; }
 
     /// <summary>
     /// Called with the attached session's id when the configured Interrupt chord
-    /// fires in this terminal (spec §3.5.3) — the view-model sends the control
+    /// fires in this terminal — the view-model sends the control
     /// character to that session.
     /// </summary>
     Action<Guid>? Interrupt { get; set; }
 
     /// <summary>
     /// Called with the attached session's id when the configured RestartSession chord
-    /// fires in this terminal (spec §3.5.3) — the view-model restarts that session.
+    /// fires in this terminal — the view-model restarts that session.
     /// </summary>
     Action<Guid>? RestartSession { get; set; }
 

@@ -3,7 +3,7 @@ using Microsoft.UI.Xaml.Controls;
 namespace GardaBex.UI.Toasts;
 
 /// <summary>
-/// A minimal, test-friendly view of a toast's visual state (spec §3.11.3). The
+/// A minimal, test-friendly view of a toast's visual state. The
 /// real implementation wraps a native <c>Microsoft.UI.Xaml.Controls.InfoBar</c>;
 /// BoardViewModel never touches Controls directly.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace GardaBex.UI.Upsell;
 
 /// <summary>
-/// The gated feature an upsell banner is shown for (spec §7.6).
+/// The gated feature an upsell banner is shown for.
 /// </summary>
 public enum UpsellReason
 {
