@@ -10,7 +10,7 @@ using Serilog;
 namespace GardaBex.UI.ChangeView;
 
 /// <summary>
-/// View model for the Changes tab (ADR-0016). Owns the active session's working-tree diff,
+/// View model for the Changes tab. Owns the active session's working-tree diff,
 /// the base/commit selectors, the Context Width control, the merge-base + shallow overlay
 /// pipeline, and the comment-basket service reconciled against the merged diff.
 ///
@@ -19,7 +19,7 @@ namespace GardaBex.UI.ChangeView;
 /// UI-thread-affine); the tab publishes a fully-built <see cref="DiffModel"/> plus a list of
 /// <see cref="CommentBasketEntry"/> back to the UI thread for the diff pane and gutter
 /// comments. Any failure leaves the diff pane empty and never disturbs the terminal or the
-/// session (ADR-0016 "Error handling").
+/// session.
 /// </para>
 /// </summary>
 public sealed partial class ChangesViewModel : ObservableObject
@@ -70,15 +70,14 @@ public sealed partial class ChangesViewModel : ObservableObject
 
     /// <summary>
     /// Bases dropdown options: the resolved default base branch plus branches from the repo.
-    /// Default selection is the resolved default base, otherwise the first listed branch
-    /// (ADR-0016 section 1).
+    /// Default selection is the resolved default base, otherwise the first listed branch.
     /// </summary>
     public ObservableCollection<string> Bases { get; } = new();
 
     /// <summary>Commits dropdown options: "all changes" sentinel + commits since merge-base.</summary>
     public ObservableCollection<CommitChoice> Commits { get; } = new();
 
-    /// <summary>Context Width choices: 3 / 10 / 25 (ADR-0016 section 4).</summary>
+    /// <summary>Context Width choices: 3 / 10 / 25.</summary>
     public static IReadOnlyList<int> ContextWidths { get; } = new[]
     {
         DefaultContextWidth,
@@ -138,7 +137,7 @@ public sealed partial class ChangesViewModel : ObservableObject
 
         _session = session;
 
-        // Restore per-session Context Width (ADR-0016 section 2). SelectedBase and
+        // Restore per-session Context Width. SelectedBase and
         // SelectedCommit intentionally NEVER restore - they always reset to defaults.
         var restoredWidth = _widthBySession.TryGetValue(session.Id, out var w) ? w : DefaultContextWidth;
         await RunOnUiAsync(() =>
@@ -206,7 +205,7 @@ public sealed partial class ChangesViewModel : ObservableObject
         {
             await RunOnUiAsync(() => IsBusy = true).ConfigureAwait(false);
             // Loop so a triggered refresh during an in-flight one still gets a pass at the
-            // end (ADR-0016 section 7 "Triggers and debouncing"). Coalesces rapid bursts.
+            // end. Coalesces rapid bursts.
             do
             {
                 _refreshQueued = false;
@@ -428,7 +427,7 @@ public sealed partial class ChangesViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Turn-end notification for a session (ADR-0016 section 7). On a matching session's
+    /// Turn-end notification for a session. On a matching session's
     /// turn-end, trigger <see cref="RefreshAsync"/> (best-effort) so an assistant edit lands
     /// in the change view.
     /// </summary>
@@ -513,7 +512,7 @@ public sealed partial class ChangesViewModel : ObservableObject
     public string CurrentIntro => _commentIntroProvider();
 
     /// <summary>
-    /// Send-to-CLI flush (ADR-0016 section 5): hand <paramref name="intro"/> and the
+    /// Send-to-CLI flush: hand <paramref name="intro"/> and the
     /// <paramref name="selected"/> entries to the basket, which writes them to this
     /// session's live PTY, then switch back to the terminal and refresh. No-op if the
     /// session has no PTY.
@@ -551,7 +550,7 @@ public sealed partial class ChangesViewModel : ObservableObject
             return;
         }
         // Re-roll the commits dropdown against the new base and reset to "all changes"
-        // (ADR-0016 section 2 - the commit chooser is per-base, not remembered per-session).
+        // (the commit chooser is per-base, not remembered per-session).
         _ = ReloadCommitsAndDiffAsync();
     }
 
