@@ -6,12 +6,12 @@ namespace GardaBex.UI.Controls;
 /// runtime. Lives as a static helper so the unit tests can pin the boundary
 /// behaviour without instantiating the UserControl.
 ///
-/// The keys reference app.xaml entries (D20):
+/// The keys reference app.xaml entries:
 ///   QuotaMeterNeutralBrush  -> default
 ///   StatusStartingBrush     -> at or above <paramref name="warningPercent"/>
 ///   StatusErroredBrush      -> at or above <paramref name="criticalPercent"/>
 ///
-/// Defaults on the meter: warning=0.75, critical=0.90 (D20).
+/// Defaults on the meter: warning=0.75, critical=0.90.
 /// </summary>
 public static class BandToBrushConverter
 {

@@ -8,7 +8,7 @@ namespace GardaBex.UI.Controls;
 /// <summary>
 /// Reusable slim progress bar that replaces the segmented-pill rendering used
 /// by every "5-Hour Window" / "Weekly Window" / "OpenAI · 5-Hour Window" meter
-/// on the Subscription and Usage tabs (D20).
+/// on the Subscription and Usage tabs.
 ///
 /// Bindings:
 ///   <see cref="Label"/>          primary label (e.g. "5-Hour Window · 47 %")
@@ -23,9 +23,9 @@ namespace GardaBex.UI.Controls;
 /// in code-behind from the track's ActualWidth × Percent. The fill brush
 /// is selected from the band key (see <see cref="BandToBrushConverter"/>)
 /// and looked up via TryGetValue at runtime so we never bake hex values
-/// into the .cs file (D23).
+/// into the .cs file.
 ///
-/// The stale state drives a 200 ms opacity animation on the host grid (D21).
+/// The stale state drives a 200 ms opacity animation on the host grid.
 /// </summary>
 public sealed partial class QuotaMeter : UserControl
 {
@@ -102,7 +102,7 @@ public sealed partial class QuotaMeter : UserControl
 
     /// <summary>
     /// Drives a 50 % opacity wash on the host grid via a 200 ms
-    /// animation (D21). Used to grey-out the meter while the underlying
+    /// animation. Used to grey-out the meter while the underlying
     /// snapshot is stale; flipping it back to <c>false</c> restores full
     /// opacity.
     /// </summary>
@@ -223,7 +223,7 @@ public sealed partial class QuotaMeter : UserControl
 
         // App-level ResourceDictionary holds the brushes (app.xaml). The
         // explicit lookup via Application.Current.Resources keeps the
-        // contract obvious (D23: never hardcode hex).
+        // contract obvious (never hardcode hex).
         if (Application.Current.Resources.TryGetValue(key, out object? resource)
             && resource is Brush brush)
         {

@@ -3,7 +3,7 @@ using Microsoft.UI.Xaml.Controls;
 namespace GardaBex.UI.Diagnostics;
 
 /// <summary>
-/// Opt-in export consent dialog. Pinned to D33: every export defaults to excluding
+/// Opt-in export consent dialog. Every export defaults to excluding
 /// raw user content. Confirming here opts the bundle into including it.
 /// </summary>
 public sealed partial class DiagnosticConsentDialog : ContentDialog
@@ -15,7 +15,7 @@ public sealed partial class DiagnosticConsentDialog : ContentDialog
 }
 
 /// <summary>
-/// Pure mapping helper kept separate from the dialog so we can unit-test the D33
+/// Pure mapping helper kept separate from the dialog so we can unit-test the
 /// rule ("ContentDialog result Primary => IncludeUserContent = true; everything
 /// else => false") without standing up a XamlRoot or a WinUI host.
 /// </summary>
