@@ -86,7 +86,7 @@ public sealed partial class ChangesPanel : UserControl
 
         // Each tuple keeps a row's include box, its @ box and its entry together, so the choices
         // can be read back after the dialog closes.
-        var firstCol = new System.Collections.Generic.List<(CheckBox, CheckBox, CommentBasketEntry)>(comments.Count);
+        var rowChoices = new System.Collections.Generic.List<(CheckBox, CheckBox, CommentBasketEntry)>(comments.Count);
         var list = new StackPanel { Spacing = 4 };
         foreach (var entry in comments)
         {
@@ -104,7 +104,7 @@ public sealed partial class ChangesPanel : UserControl
             Grid.SetColumn(atToggle, 1);
             row.Children.Add(check);
             row.Children.Add(atToggle);
-            firstCol.Add((check, atToggle, entry));
+            rowChoices.Add((check, atToggle, entry));
             list.Children.Add(row);
         }
 
@@ -134,7 +134,7 @@ public sealed partial class ChangesPanel : UserControl
 
         // A `with` copy carries the @ choice, so the stored basket entry itself is left unchanged.
         // An unset check box counts as unchecked.
-        var selected = firstCol
+        var selected = rowChoices
             .Where(r => r.Item1.IsChecked ?? false)
             .Select(r => r.Item3 with { IncludeAtPrefix = r.Item2.IsChecked ?? false })
             .ToList();

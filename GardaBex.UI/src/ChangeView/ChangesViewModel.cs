@@ -463,10 +463,10 @@ public sealed partial class ChangesViewModel : ObservableObject
             Commits.Add(new CommitChoice(null, "(all changes since base)"));
             foreach (var c in commits)
             {
-                var subject = c.Hash.Length >= 7
+                var shortHash = c.Hash.Length >= 7
                     ? c.Hash[..7]
                     : c.Hash;
-                Commits.Add(new CommitChoice(c.Hash, $"{subject}  {c.Subject}"));
+                Commits.Add(new CommitChoice(c.Hash, $"{shortHash}  {c.Subject}"));
             }
             SelectedCommit = Commits[0];
         }).ConfigureAwait(false);

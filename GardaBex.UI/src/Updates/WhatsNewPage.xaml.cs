@@ -27,18 +27,18 @@ public sealed partial class WhatsNewPage : UserControl
         InitializeComponent();
 
         // Ctrl+B closes the page.
-        var escape = new KeyboardAccelerator
+        var closeAccelerator = new KeyboardAccelerator
         {
             Key = VirtualKey.B,
             Modifiers = Windows.System.VirtualKeyModifiers.Control
         };
         // Ctrl+B closes the page through the same BackCommand as the Back button and Esc.
-        escape.Invoked += (_, args) =>
+        closeAccelerator.Invoked += (_, args) =>
         {
             _viewModel?.BackCommand.Execute(null);
             args.Handled = true;
         };
-        KeyboardAccelerators.Add(escape);
+        KeyboardAccelerators.Add(closeAccelerator);
         // Hidden placement keeps the Ctrl+B shortcut from appearing in tooltips.
         KeyboardAcceleratorPlacementMode = KeyboardAcceleratorPlacementMode.Hidden;
 
