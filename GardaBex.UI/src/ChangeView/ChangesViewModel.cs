@@ -234,8 +234,7 @@ public sealed partial class ChangesViewModel : ObservableObject
         var worktree = _session.WorktreePath ?? _session.WorkingDirectory;
 
         // Resolve merge-base of the chosen base against the worktree HEAD.
-        var mergeBase = await _git.GetMergeBaseAsync(worktree, SelectedBase).ConfigureAwait(false);
-        _mergeBase = mergeBase;
+        _mergeBase = await _git.GetMergeBaseAsync(worktree, SelectedBase).ConfigureAwait(false);
 
         // The diff's left side: either the chosen commit, or the merge-base ("all changes").
         var left = SelectedCommit?.Hash ?? _mergeBase;

@@ -131,8 +131,7 @@ public sealed partial class WhatsNewButtonViewModel : ObservableObject, IDisposa
 
         // The snapshot flips before the store is touched, so the button clears even when
         // persistence fails or no store was supplied.
-        var updated = _settings with { LastSeenAdvertisedVersion = advertised.Version };
-        _settings = updated;
+        _settings = _settings with { LastSeenAdvertisedVersion = advertised.Version };
         // Recompute sets observable properties, so it is queued on the dispatcher rather than run
         // from whatever thread called this method.
         _dispatcher.TryEnqueue(() => Recompute());

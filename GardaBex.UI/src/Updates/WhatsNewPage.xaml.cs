@@ -151,8 +151,7 @@ public sealed partial class WhatsNewPage : UserControl
     /// </summary>
     private static void NavigateToHtml(WebView2 view, string htmlFragment, ElementTheme theme)
     {
-        var html = WrapWithStyle(htmlFragment, theme);
-        view.NavigateToString(html);
+        view.NavigateToString(WrapWithStyle(htmlFragment, theme));
     }
 
     /// <summary>

@@ -150,8 +150,7 @@ public sealed class BoardUsageProbeService : IUsageProbeService, IAsyncDisposabl
 
         // The trust prompt is answered only when its text appears in the first output; otherwise
         // the probe waits for the REPL prompt directly.
-        var ringHasTrust = RingContainsText("I trust");
-        if (ringHasTrust)
+        if (RingContainsText("I trust"))
         {
             // Trust dialog: answer with option 1.
             await _pty.WriteAsync(Encoding.UTF8.GetBytes("1\n"), probeCt).ConfigureAwait(false);
