@@ -1,8 +1,8 @@
 namespace GardaBex.UI.Board;
 
 /// <summary>
-/// Which of the three directory affordances the view-model is driving (spec
-/// §3.11.4): the text box, the Recents button, or the Browse button. The engine
+/// Which of the three directory affordances the view-model is driving:
+/// the text box, the Recents button, or the Browse button. The engine
 /// itself does not care — both share one validation path — but the view uses the
 /// distinction. Null means the value did not come from a UI affordance at all
 /// (the form opening, or a programmatic

@@ -226,7 +226,7 @@ public sealed partial class NewSessionViewModel : ObservableObject
     [ObservableProperty] private bool _isFetchStale;
     [ObservableProperty] private string _fetchStaleTooltip = string.Empty;
 
-    // Placement decision state (task 27.3)
+    // Placement decision state
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowCreateNewControls))]
     [NotifyPropertyChangedFor(nameof(ShowUseExistingControls))]
@@ -747,7 +747,7 @@ public sealed partial class NewSessionViewModel : ObservableObject
         finally { OnUi(() => { IsFetchInFlight = false; OnPropertyChanged(nameof(CanFetch)); }); }
     }
 
-    // Placement state derivation helpers (task 27.4)
+    // Placement state derivation helpers
 
     private void ApplyPlacementDerivedState()
     {
@@ -1012,7 +1012,7 @@ public sealed partial class NewSessionViewModel : ObservableObject
 
         var target = SelectedExistingWorktree;
 
-        // sockets.md §12.1 — dirty/live warnings BEFORE submit.
+        // Dirty/live warnings BEFORE submit.
         if (target.IsDirty)
         {
             if (!await WarnDirtyConfirmAsync(target))
@@ -1065,7 +1065,7 @@ public sealed partial class NewSessionViewModel : ObservableObject
         var pickedDirectory = WorkingDirectory.Trim();
         var currentBranch = _coordinator.LastProbe.CurrentBranch;
 
-        // sockets.md §12.1 — warn before swapping the branch in the picked directory.
+        // Warn before swapping the branch in the picked directory.
         if (branchName is not null && !string.Equals(branchName, currentBranch, StringComparison.Ordinal))
         {
             var pickedRow = GetPickedDirectoryWorktreeRow();
@@ -1173,7 +1173,7 @@ public sealed partial class NewSessionViewModel : ObservableObject
         }
     }
 
-    // sockets.md §12.1 — warn dialog before destructive branch switch.
+    // Warn dialog before destructive branch switch.
     internal Task<bool> WarnDirtyConfirmAsync(WorktreeRow target)
     {
         if (_warnConfirmAsync is null) return Task.FromResult(true);

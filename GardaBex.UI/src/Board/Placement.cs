@@ -4,20 +4,20 @@ namespace GardaBex.UI.Board;
 
 /// <summary>
 /// The four placement states the pure decision (<see cref="WorktreeEngine.Decide"/>)
-/// can reach (spec §3.11.5): CREATE_NEW, OPEN_EXISTING_SAME_BRANCH,
+/// can reach: CREATE_NEW, OPEN_EXISTING_SAME_BRANCH,
 /// SWITCH_BRANCH_IN_EXISTING, WORK_HERE.
 /// </summary>
 public enum Placement
 {
-    /// <summary>Directory is the main checkout but at the wrong branch — create a worktree (§3.11.5 #15).</summary>
+    /// <summary>Directory is the main checkout but at the wrong branch — create a worktree.</summary>
     CreateNew,
 
-    /// <summary>A worktree at the exact target path already exists (§3.11.5 #14) — reuse it.</summary>
+    /// <summary>A worktree at the exact target path already exists — reuse it.</summary>
     OpenExistingSameBranch,
 
-    /// <summary>Directory is a worktree, but of a different branch — one-click Switch (§3.11.5 #16).</summary>
+    /// <summary>Directory is a worktree, but of a different branch — one-click Switch.</summary>
     SwitchBranchInExisting,
 
-    /// <summary>Directory is the main checkout already at the target branch (§3.11.5 #17) — no worktree; Create opens it directly.</summary>
+    /// <summary>Directory is the main checkout already at the target branch — no worktree; Create opens it directly.</summary>
     WorkHere,
 }

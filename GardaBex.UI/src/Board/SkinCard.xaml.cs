@@ -21,7 +21,7 @@ using System.Threading.Tasks;
 
 namespace GardaBex.UI.Board;
 
-// SkinCard — renders the active session within a v1 skin (ADR-0024).
+// SkinCard — renders the active session within a v1 skin.
 //
 // The skin owns the visual surface inside a WebView2 hosted under a
 // virtual host mapped to the skin folder. The host pushes the SDK contract
@@ -87,12 +87,12 @@ public sealed partial class SkinCard : UserControl
     // type so the unsubscribe path matches the subscription.
     private IThemeService? _themeServiceForRebroadcast;
 
-    // ADR-0043 §2.6 — v2 detection. v1 manifests run the v1 host
+    // v2 detection. v1 manifests run the v1 host
     // contract; v2 manifests additionally get their `states` map in the
     // init message and the SDK runtime injected before skin scripts run.
     private readonly bool _isV2;
 
-    // ADR-0043 §2.8 — skins without an `index.html` (CSS-only) get the host
+    // Skins without an `index.html` (CSS-only) get the host
     // default page so the WebView has something safe to navigate to. The
     // page is generated in C# and served for the skin's index.html URL.
     private readonly bool _generateDefaultPage;
@@ -113,8 +113,8 @@ public sealed partial class SkinCard : UserControl
     // once per UpdateBatchIntervalMs.
     private SessionContractV1? _latestContract;
 
-    // The Unix-ms timestamp of the most recent status-change observation,
-    // per ADR-0036 §4. Captured on Loaded and on every Status change so
+    // The Unix-ms timestamp of the most recent status-change observation.
+    // Captured on Loaded and on every Status change so
     // skins see a stable timestamp across the debounced batch containing
     // multiple mutations — the timestamp tracks the latest status, not
     // the wall-clock of the most recent tween.
@@ -149,7 +149,7 @@ public sealed partial class SkinCard : UserControl
         _activeSkin = activeSkin;
         _logger = logger;
         _isV2 = SkinHostDecisions.IsV2(activeSkin.Manifest);
-        // ADR-0043 §2.8 — only synthesise a default page when the skin
+        // Only synthesise a default page when the skin
         // uses the generated default layout.
         _generateDefaultPage = SkinHostDecisions.UsesGeneratedDefaultLayout(
             activeSkin.Manifest,
@@ -200,13 +200,13 @@ public sealed partial class SkinCard : UserControl
         _vm.PropertyChanged += OnVmPropertyChanged;
         _vm.PulseFinishRequested += OnPulseFinishRequested;
 
-        // Tweak editor (ADR-0031 §v0) — subscribe to per-skin edit
+        // Tweak editor — subscribe to per-skin edit
         // broadcasts on the app-scoped BoardViewModel.
         _boardVmForTweaks = GetBoardViewModel();
         if (_boardVmForTweaks is not null)
         {
             _boardVmForTweaks.TweakEditsBroadcast += OnTweakEditsBroadcast;
-            // ADR-0032 §5 — re-broadcast the host's current theme on every
+            // Re-broadcast the host's current theme on every
             // flip so the skin sees the up-to-date theme. Captured in
             // OnLoaded so OnUnloaded can unhook without poking the WebView.
             var themeService = _boardVmForTweaks.ThemeService;
@@ -266,7 +266,7 @@ public sealed partial class SkinCard : UserControl
     {
         try
         {
-            // ADR-0024 §"Rendering trust boundary": lock down host chrome
+            // Rendering trust boundary: lock down host chrome
             // explicitly so a future WebView2 update that changes the
             // defaults cannot silently expose it to skins.
             SkinWebView.DefaultBackgroundColor = Microsoft.UI.Colors.Transparent;
@@ -281,13 +281,13 @@ public sealed partial class SkinCard : UserControl
             core.Settings.AreDefaultContextMenusEnabled = false;
             core.Settings.AreDevToolsEnabled = false;
 
-            // Failure-recovery bootstrap (ADR-0024 §Failure isolation).
+            // Failure-recovery bootstrap.
             // Install `window.addEventListener('error' | 'unhandledrejection')`
             // BEFORE any skin code runs, and forward unhandled errors to
             // the host via a structured postMessage envelope.
             _ = await core.AddScriptToExecuteOnDocumentCreatedAsync(FailureBootstrapScript);
 
-            // ADR-0043 §2.6 — v2 skins need the SDK runtime BEFORE their
+            // v2 skins need the SDK runtime BEFORE their
             // own scripts run. Inject it via the same OnDocumentCreated
             // pipeline the failure bootstrap uses.
             if (_isV2)
@@ -313,7 +313,7 @@ public sealed partial class SkinCard : UserControl
                 _activeSkin.FolderPath,
                 Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
 
-            // ADR-0043 §2.8 — skins with no index.html ship no markup.
+            // Skins with no index.html ship no markup.
             // Serve a generated default page for the index.html URL via
             // WebResourceRequested. The HTML is built once and cached on
             // this instance.
@@ -341,7 +341,7 @@ public sealed partial class SkinCard : UserControl
 
             core.NavigationCompleted += OnNavigationCompleted;
             core.WebMessageReceived += OnWebMessageReceived;
-            // Per ADR-0024 §"Failure isolation in v1": a rendering-process
+            // A rendering-process
             // failure shows the failure panel for this card only.
             core.ProcessFailed += OnCoreProcessFailed;
 
@@ -380,7 +380,7 @@ public sealed partial class SkinCard : UserControl
         }
     }
 
-    // ADR-0043 §2.8 — serve the host's synthesised HTML for the URL we
+    // Serve the host's synthesised HTML for the URL we
     // navigated the WebView to. Only installed for generated-layout skins.
     private void OnWebResourceRequested(
         CoreWebView2 sender,
@@ -430,7 +430,7 @@ public sealed partial class SkinCard : UserControl
         ShowFailurePanel("process", $"WebView2 process failed: {args.ProcessFailedKind} ({args.Reason})");
     }
 
-    // ADR-0042 §2.5 Failure isolation — receive the failure-recovery
+    // Failure isolation — receive the failure-recovery
     // postMessage envelope the bootstrap script sends. This is the ONLY
     // message a skin may post back:
     //
@@ -529,7 +529,7 @@ public sealed partial class SkinCard : UserControl
 
     private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        // VisualState transitions run on the host (ADR-0024 §"Contract"):
+        // VisualState transitions run on the host:
         // skins style state, the host transitions the visual state manager.
         // Hover, removing and rebind changes are host-only and don't
         // reach the skin contract.
@@ -752,7 +752,7 @@ public sealed partial class SkinCard : UserControl
         TryPost(envelope);
     }
 
-    // ADR-0032 §5 — theme-only message, re-sent on every host theme flip
+    // Theme-only message, re-sent on every host theme flip
     // so the runtime can re-bind palette without re-shipping
     // session/tweaks.
     public void PostThemeMessage()
@@ -776,7 +776,7 @@ public sealed partial class SkinCard : UserControl
         });
     }
 
-    // ADR-0032 §5 — serialise the host's current theme for the skin.
+    // Serialise the host's current theme for the skin.
     // Falls back to "{}" if building the payload fails, so the skin
     // still renders.
     private string SerializeCurrentTheme()
@@ -892,7 +892,7 @@ public sealed partial class SkinCard : UserControl
         }
     }
 
-    // ADR-0031 §3 — wire shape for a coalesced tweak message:
+    // Wire shape for a coalesced tweak message:
     //
     //   { type: "tweak", edits: { [tokenName]: <value> } }
     //
@@ -977,7 +977,7 @@ public sealed partial class SkinCard : UserControl
     }
 
     // -------------------------------------------------------------------
-    // Card context menu — ADR-0024 §"SkinCard composition". Right-click
+    // Card context menu. Right-click
     // on the drag overlay surfaces the per-card MenuFlyout; Chromium's
     // native menu is disabled via AreDefaultContextMenusEnabled = false.
     // -------------------------------------------------------------------
@@ -1007,7 +1007,7 @@ public sealed partial class SkinCard : UserControl
     }
 
     // -------------------------------------------------------------------
-    // Failure recovery — ADR-0024 §"Failure isolation in v1"
+    // Failure recovery
     //
     // Any failure detected on the WebView (JS error, navigation failure,
     // rendering crash) shows an in-card failure panel with "Reset to
