@@ -8,7 +8,7 @@ using Serilog;
 
 namespace GardaBex.UI.Board;
 
-/// <summary>M1.3.E — modal Switch branch dialog. Wires the ViewModel to the XAML
+/// <summary>Modal Switch branch dialog. Wires the ViewModel to the XAML
 /// surface, focuses the search box on open, honors double-tap / Enter to select,
 /// and blocks dismissal when the selection can't be committed.</summary>
 public sealed partial class SwitchBranchDialog : ContentDialog
