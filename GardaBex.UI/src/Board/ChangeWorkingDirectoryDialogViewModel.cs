@@ -7,7 +7,7 @@ using Serilog;
 namespace GardaBex.UI.Board;
 
 /// <summary>
-/// State for the Change Working Directory dialog (T-UI-13). Holds the path
+/// State for the Change Working Directory dialog. Holds the path
 /// the user has chosen (via the Browse button or by clicking a recent row)
 /// plus the recent-directories list. The XAML binds <see cref="SelectedPath"/>
 /// to the read-only path box and the recents list to a ListView; both Browse
@@ -51,7 +51,7 @@ public sealed partial class ChangeWorkingDirectoryDialogViewModel : ObservableOb
     /// <summary>
     /// True when the primary button should enable. Three conditions join: a
     /// non-empty <see cref="SelectedPath"/>, that path passes the directory
-    /// existence check (F-43 guard), and the path differs from the session's
+    /// existence check, and the path differs from the session's
     /// current working directory (clicking the same directory re-seeds nothing
     /// and would be a no-op).
     /// </summary>
@@ -59,7 +59,7 @@ public sealed partial class ChangeWorkingDirectoryDialogViewModel : ObservableOb
     {
         get
         {
-            // F-43 guard: block the primary button while the selected path is
+            // Block the primary button while the selected path is
             // non-existent (e.g. a removable drive pulled between selection
             // and OK-click).
             var path = SelectedPath.Trim();

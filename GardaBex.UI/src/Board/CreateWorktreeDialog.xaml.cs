@@ -5,7 +5,7 @@ using Microsoft.UI.Xaml.Controls;
 namespace GardaBex.UI.Board;
 
 /// <summary>
-/// "New worktree…" dialog (F-41). The user names the branch and the
+/// "New worktree…" dialog. The user names the branch and the
 /// filesystem path for the new worktree; the dialog suggests a sensible
 /// path based on the repo parent and live-validates against on-disk
 /// directories. Primary button is disabled while the path collides with

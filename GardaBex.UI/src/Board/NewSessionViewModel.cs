@@ -243,7 +243,7 @@ public sealed partial class NewSessionViewModel : ObservableObject
 
     [ObservableProperty] private bool _isCreating;
 
-    // Error banner on concurrent-create — 27.5
+    // Error banner on concurrent-create
     [ObservableProperty] private string _createErrorTitle = string.Empty;
     [ObservableProperty] private string _createErrorMessage = string.Empty;
     public bool HasCreateError => !string.IsNullOrEmpty(CreateErrorMessage);
