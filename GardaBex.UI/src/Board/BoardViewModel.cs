@@ -2326,11 +2326,11 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
         if (_xamlRoot is null || _gitService is null) return;
 
         var effectiveCwd = target.WorktreePath ?? target.WorkingDirectoryFull;
-        var defaultBranch = target.Branch;
+        var currentBranch = target.Branch;
         var dialog = new SwitchBranchDialog(
             _gitService,
             effectiveCwd,
-            defaultBranch,
+            currentBranch,
             _toastService,
             _logger,
             _dispatcher);
@@ -2340,7 +2340,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
         var selected = dialog.SelectedBranchName;
         if (string.IsNullOrEmpty(selected)) return;
         // Re-picking the current branch is ignored and no rebind happens.
-        if (string.Equals(selected, defaultBranch, StringComparison.Ordinal)) return;
+        if (string.Equals(selected, currentBranch, StringComparison.Ordinal)) return;
 
         await SwitchBranchAsync(target, selected);
     }

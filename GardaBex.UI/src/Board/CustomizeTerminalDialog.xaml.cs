@@ -958,9 +958,9 @@ public sealed partial class CustomizeTerminalDialog : ContentDialog
         PreviewText.LineHeight = LineHeightSlider.Value *
             (PreviewText.FontSize > 0 ? PreviewText.FontSize : 15);
 
-        if (fg is Color fgColorOrNull && bg is Color bgColorOrNull)
+        if (fg is Color foregroundColor && bg is Color backgroundColor)
         {
-            var ratio = WcagContrastRatio(fgColorOrNull, bgColorOrNull);
+            var ratio = WcagContrastRatio(foregroundColor, backgroundColor);
             // The AA threshold for normal text. A ratio of 4.49 still shows the warning, and 4.5
             // or more hides it.
             if (ratio < 4.5)

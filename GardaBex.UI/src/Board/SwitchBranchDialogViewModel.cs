@@ -337,10 +337,10 @@ public sealed partial class SwitchBranchDialogViewModel : ObservableObject
     {
         try
         {
-            var currentPath = await _git.GetMainRepoPathAsync(_workingDirectory, ct).ConfigureAwait(false);
+            var mainRepoPath = await _git.GetMainRepoPathAsync(_workingDirectory, ct).ConfigureAwait(false);
             // Listed from the main repository path so that every linked worktree is included, not
             // only ones below the working directory.
-            var worktrees = await _git.ListWorktreesAsync(currentPath, ct).ConfigureAwait(false);
+            var worktrees = await _git.ListWorktreesAsync(mainRepoPath, ct).ConfigureAwait(false);
             var map = new Dictionary<string, string>(StringComparer.Ordinal);
             foreach (var wt in worktrees)
             {
