@@ -432,7 +432,7 @@ public sealed partial class CustomizeTerminalDialog : ContentDialog
         row.Children.Add(valueReadout);
         content.Children.Add(row);
 
-        var slider0 = new Slider
+        var sliderControl = new Slider
         {
             Minimum = slider.Min,
             Maximum = slider.Max,
@@ -442,7 +442,7 @@ public sealed partial class CustomizeTerminalDialog : ContentDialog
             Value = currentNumber,
             HorizontalAlignment = HorizontalAlignment.Stretch,
         };
-        slider0.ValueChanged += async (_, args) =>
+        sliderControl.ValueChanged += async (_, args) =>
         {
             if (_boardVmForSkins is null) return;
             // The readout updates before the override is written, so the label tracks the thumb
@@ -453,7 +453,7 @@ public sealed partial class CustomizeTerminalDialog : ContentDialog
             var raw = JsonDocument.Parse(JsonSerializer.Serialize(args.NewValue)).RootElement;
             await _boardVmForSkins.SetTweakOverrideAsync(skinId, slider.Key, raw);
         };
-        content.Children.Add(slider0);
+        content.Children.Add(sliderControl);
 
         return shell;
     }

@@ -1083,12 +1083,12 @@ public sealed partial class NewSessionViewModel : ObservableObject
 
         // Resolve the picked directory to a worktree: set WorktreePath when needed.
         string? worktreePath = null;
-        var pickedRow2 = GetPickedDirectoryWorktreeRow();
-        if (pickedRow2 is not null)
+        var pickedDirectoryRow = GetPickedDirectoryWorktreeRow();
+        if (pickedDirectoryRow is not null)
         {
             var mainRepo = NormalizeFullPath(_coordinator.LastProbe.MainRepoPath ?? string.Empty);
-            var pickedIsMain = mainRepo.Length > 0 && string.Equals(NormalizeFullPath(pickedRow2.Path), mainRepo, StringComparison.OrdinalIgnoreCase);
-            worktreePath = pickedIsMain ? null : pickedRow2.Path;
+            var pickedIsMain = mainRepo.Length > 0 && string.Equals(NormalizeFullPath(pickedDirectoryRow.Path), mainRepo, StringComparison.OrdinalIgnoreCase);
+            worktreePath = pickedIsMain ? null : pickedDirectoryRow.Path;
         }
 
         var result = new NewSessionResult(
