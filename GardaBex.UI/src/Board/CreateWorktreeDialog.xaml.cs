@@ -104,8 +104,7 @@ public sealed partial class CreateWorktreeDialog : ContentDialog
             // Trailing separators are trimmed first, so "C:\wt\feature\" starts the picker at
             // "C:\wt" rather than inside "feature". For a root path GetDirectoryName returns null,
             // which means no start location.
-            var dir = Path.GetDirectoryName(current.TrimEnd('\\', '/'));
-            return dir;
+            return Path.GetDirectoryName(current.TrimEnd('\\', '/'));
         }
         catch
         {

@@ -631,7 +631,7 @@ public sealed partial class SessionCardViewModel : ObservableObject, IDisposable
         if (limit <= 0) return null;
 
         // The subtitle uses integer division, so 199999 shows as "199k".
-        var vm = new QuotaMeterViewModel
+        return new QuotaMeterViewModel
         {
             Percent = (double)ContextTokensUsed.Value / limit,
             TrailingText = FormatTokensGerman(ContextTokensUsed.Value),
@@ -642,8 +642,6 @@ public sealed partial class SessionCardViewModel : ObservableObject, IDisposable
             WarningPercent = (double)tokensSettings.WarningTokens / limit,
             CriticalPercent = (double)tokensSettings.CriticalTokens / limit,
         };
-
-        return vm;
     }
 
     private static string FormatTokensGerman(long tokens)

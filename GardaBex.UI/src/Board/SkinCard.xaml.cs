@@ -394,12 +394,11 @@ public sealed partial class SkinCard : UserControl
             var stream = new MemoryStream(Encoding.UTF8.GetBytes(_generatedPageHtml))
                 .AsRandomAccessStream();
             // The headers argument is a raw header block, one "Name: value" per line.
-            var response = sender.Environment.CreateWebResourceResponse(
+            args.Response = sender.Environment.CreateWebResourceResponse(
                 stream,
                 200,
                 "OK",
                 "Content-Type: text/html; charset=utf-8");
-            args.Response = response;
         }
         catch (Exception ex)
         {
@@ -805,8 +804,7 @@ public sealed partial class SkinCard : UserControl
         if (contract is null || !_webViewReady) return;
         var sessionJson = SessionContractSerializer.Serialize(contract);
         var tweaksJson = SerializeCurrentTweaks();
-        var msg = "{\"type\":\"update\",\"tweaks\":" + tweaksJson + ",\"session\":" + sessionJson + "}";
-        TryPost(msg);
+        TryPost("{\"type\":\"update\",\"tweaks\":" + tweaksJson + ",\"session\":" + sessionJson + "}");
     }
 
     // Pulse finish — one-shot message sent alongside the host's finish
@@ -921,8 +919,7 @@ public sealed partial class SkinCard : UserControl
             writer.WriteEndObject();
             writer.WriteEndObject();
         }
-        var msg = Encoding.UTF8.GetString(stream.ToArray());
-        TryPost(msg);
+        TryPost(Encoding.UTF8.GetString(stream.ToArray()));
     }
 
     /// <summary>
