@@ -408,8 +408,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
         {
             return;
         }
-        var reloaded = await _settingsStore.LoadAsync().ConfigureAwait(false);
-        _settings = reloaded;
+        _settings = await _settingsStore.LoadAsync().ConfigureAwait(false);
     }
 
     /// <summary>
@@ -628,8 +627,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
     public async Task RefreshSettingsFromDiskAsync()
     {
         if (_settingsStore is null) return;
-        var loaded = await _settingsStore.LoadAsync().ConfigureAwait(false);
-        _settings = loaded;
+        _settings = await _settingsStore.LoadAsync().ConfigureAwait(false);
     }
 
     private async Task PersistShellCommandsAsync(IReadOnlyList<GardaBex.Persistence.Models.SavedShellCommand> commands)
@@ -639,8 +637,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
             return;
         }
 
-        var updated = await _settingsStore.UpdateAsync(s => s with { ShellCommands = commands }).ConfigureAwait(false);
-        _settings = updated;
+        _settings = await _settingsStore.UpdateAsync(s => s with { ShellCommands = commands }).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -1241,8 +1238,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
         {
             try
             {
-                var updated = await _settingsStore.UpdateAsync(s => s with { LastSkipPermissionsChoice = result.SkipPermissions });
-                _settings = updated;
+                _settings = await _settingsStore.UpdateAsync(s => s with { LastSkipPermissionsChoice = result.SkipPermissions });
             }
             catch (Exception ex)
             {
@@ -1575,8 +1571,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
         {
             try
             {
-                var updated = await _settingsStore.UpdateAsync(s => s with { Theme = mode });
-                _settings = updated;
+                _settings = await _settingsStore.UpdateAsync(s => s with { Theme = mode });
             }
             catch (Exception ex)
             {
@@ -2205,8 +2200,7 @@ public sealed partial class BoardViewModel : ObservableObject, IDisposable
         {
             setFeedUrl = async (string url) =>
             {
-                var updated = await _settingsStore.UpdateAsync(s => s with { UpdateFeedUrl = url }).ConfigureAwait(false);
-                _settings = updated;
+                _settings = await _settingsStore.UpdateAsync(s => s with { UpdateFeedUrl = url }).ConfigureAwait(false);
             };
         }
 
