@@ -44,7 +44,7 @@ public sealed partial class SkinCard : UserControl
     /// </summary>
     private const double UpdateBatchIntervalMs = 16.0;
     /// <summary>
-    /// Window passed to TweakCoalescer. The flush timer below uses the same 16 ms literal.
+    /// Window passed to TweakCoalescer. The flush timer below uses the same window.
     /// </summary>
     private const int TweakCoalesceWindowMs = 16;
 
@@ -860,7 +860,7 @@ public sealed partial class SkinCard : UserControl
     {
         _tweakFlushTimer ??= new DispatcherTimer
         {
-            Interval = TimeSpan.FromMilliseconds(16),
+            Interval = TimeSpan.FromMilliseconds(TweakCoalesceWindowMs),
         };
         // The unsubscribe-then-subscribe pair keeps exactly one Tick handler, because this method
         // runs again on every pending edit and from the tick itself.
