@@ -495,8 +495,8 @@ public static class SkinManifestValidator
                 }
 
                 // Math.Round uses round-half-to-even here, so 2.5 becomes 2, 3.5 becomes 4 and 1.7
-                // becomes 2.
-                duration = (int)Math.Round(rawDuration);
+                // becomes 2. Half a second or less would round to 0, so it becomes 1 and stays positive.
+                duration = Math.Max(1, (int)Math.Round(rawDuration));
             }
 
             clips.Add(new AnimationClip(clipFile, duration));
@@ -536,8 +536,8 @@ public static class SkinManifestValidator
             }
 
             // The same round-half-to-even rule applies as for clip durations, so an interval of
-            // 4.5 seconds becomes 4.
-            intervalSeconds = (int)Math.Round(rawInterval);
+            // 4.5 seconds becomes 4 and one of 0.3 seconds becomes 1.
+            intervalSeconds = Math.Max(1, (int)Math.Round(rawInterval));
         }
 
         state = new AnimationState(clips.ToImmutable(), cycle, intervalSeconds, dto.Random ?? false);

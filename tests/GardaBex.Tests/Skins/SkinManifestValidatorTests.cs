@@ -55,6 +55,19 @@ public sealed class SkinManifestValidatorTests
     }
 
     [Fact]
+    public void A_duration_or_interval_under_a_second_stays_positive()
+    {
+        const string json = """
+            {"schema":"gardabex-skin/2","id":"neon","name":"Neon","version":"1.0.0","size":{"width":200,"height":120},
+             "states":{"*":{"animations":[{"file":"a.webm","duration":0.3}],"cycle":"timed","interval":0.5}}}
+            """;
+
+        var state = Assert.IsType<SkinManifestResult.Ok>(SkinManifestValidator.Parse(json, "neon")).Manifest.States!["*"];
+
+        Assert.Equal((1, 1), (state.Animations[0].Duration, state.Interval));
+    }
+
+    [Fact]
     public void A_full_v2_manifest_parses_into_its_model()
     {
         const string json = """
