@@ -20,8 +20,9 @@ public sealed partial class ChangeWorkingDirectoryDialog : ContentDialog
         ILogger logger,
         IDispatcher? dispatcher = null)
     {
+        // With no current directory, no picked folder counts as the one the session already has.
         ViewModel = new ChangeWorkingDirectoryDialogViewModel(
-            currentDirectory,
+            currentDirectory ?? string.Empty,
             browseFolderAsync,
             recentsStore,
             logger,
