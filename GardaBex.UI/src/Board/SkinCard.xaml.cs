@@ -108,6 +108,10 @@ public sealed partial class SkinCard : UserControl
     // Set once the failure panel is shown; cleared by Reload.
     private bool _hasFailed;
 
+    // Set when Unloaded closes the WebView2. A closed WebView2 can't be initialised again, so
+    // the next Loaded puts a fresh one in its place.
+    private bool _webViewClosed;
+
     // Most recent contract envelope. _latestContract is rebuilt on every
     // observed VM change; _updateDebounceTimer coalesces bursts and posts
     // once per UpdateBatchIntervalMs.
@@ -220,6 +224,14 @@ public sealed partial class SkinCard : UserControl
         // Initial contract — built once, posted after navigation completes.
         _latestContract = BuildContract();
 
+        if (_webViewClosed)
+        {
+            var index = CardBody.Children.IndexOf(SkinWebView);
+            SkinWebView = new WebView2 { Visibility = SkinWebView.Visibility };
+            CardBody.Children[index] = SkinWebView;
+            _webViewClosed = false;
+        }
+
         // Initialize WebView - VM is now guaranteed to be bound
         _ = InitializeWebViewAsync();
     }
@@ -253,6 +265,9 @@ public sealed partial class SkinCard : UserControl
         try { _tweakFlushTimer?.Stop(); } catch { }
         _tweakFlushTimer = null;
 
+        // Nothing is posted until the WebView2 that the next Loaded brings has navigated.
+        _webViewReady = false;
+        _webViewClosed = true;
         // Close is in a try because it may run when the WebView2 never finished initialising.
         try { SkinWebView.Close(); }
         catch (Exception ex) { _logger.Debug(ex, "SkinCard {SessionId}: WebView2 close failed", _vm?.SessionId); }
